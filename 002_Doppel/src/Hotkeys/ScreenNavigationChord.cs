@@ -234,8 +234,9 @@ public sealed record ShortcutConfig
 
     private static bool TryParseVirtualKey(string token, out int virtualKey)
     {
-        // Any other single character becomes its uppercase char code, e.g. "a" → 0x41 and "1" →
-        // 0x31.
+        // Any other single letter or digit becomes its uppercase char code, e.g. "a" → 0x41 and
+        // "1" → 0x31. Other characters are not recognised: their char codes are other keys, e.g.
+        // "." is 0x2E, VK_DELETE.
         virtualKey = token.Trim().ToLowerInvariant() switch
         {
             "space" => VirtualKeys.Space,
@@ -246,7 +247,7 @@ public sealed record ShortcutConfig
             "down" => VirtualKeys.Down,
             "left" => VirtualKeys.Left,
             "right" => VirtualKeys.Right,
-            _ when token.Length == 1 => char.ToUpperInvariant(token[0]),
+            _ when token.Length == 1 && char.IsAsciiLetterOrDigit(token[0]) => char.ToUpperInvariant(token[0]),
             _ => 0,
         };
 
@@ -305,9 +306,9 @@ public sealed record ShortcutConfig
     }
 
     /// <summary>
-    /// Used only to reject arrow keys as the XMB key.
+    /// Rejects arrow keys as the XMB key, and gives the keyboard hook its arrow directions.
     /// </summary>
-    private static DesktopNavigationDirection? TryMapDirection(int virtualKey) =>
+    internal static DesktopNavigationDirection? TryMapDirection(int virtualKey) =>
         virtualKey switch
         {
             VirtualKeys.Up => DesktopNavigationDirection.Up,

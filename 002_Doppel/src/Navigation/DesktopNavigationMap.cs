@@ -207,8 +207,10 @@ public sealed class DesktopNavigationMap
     }
 
     /// <summary>
-    /// Order is origin, then the four direct neighbours, then square rings of radius 2 to 20, each
-    /// ring top and bottom rows first, then the side columns.
+    /// Order is origin, then the four direct neighbours, then square rings of radius 1 to 20, each
+    /// ring top and bottom rows first, then the side columns. Ring 1 adds the four diagonals, which
+    /// touch two direct neighbours, so desktops 6 to 9 stay reachable by arrows; the direct
+    /// neighbours it repeats are already taken.
     /// </summary>
     private static IEnumerable<(int X, int Y)> EnumerateMapSlots()
     {
@@ -219,7 +221,7 @@ public sealed class DesktopNavigationMap
         yield return (-1, 0);
 
         const int maxRadius = 20;
-        for (int radius = 2; radius <= maxRadius; radius++)
+        for (int radius = 1; radius <= maxRadius; radius++)
         {
             for (int x = -radius; x <= radius; x++)
             {
