@@ -15,6 +15,7 @@ namespace StandIn
         public const string PlayerRig = "StandIn.Rig.Player";
         public const string DefaultAvatar = "StandIn.Avatar.Default";
         public const string PlayerTag = "StandIn.Tag.Player";
+        public const string Kart = "StandIn.Vehicle.Kart";
 
         /// <summary>Every gun crate registered, by barcode, with the name of its CommonBarcodes field.</summary>
         public static readonly Dictionary<string, string> Guns = new Dictionary<string, string>();
@@ -25,6 +26,7 @@ namespace StandIn
             Guns.Clear();
             Add(StandInGame.Asset(StandInRig.Build("[RigManager (Blank)]", playerTag, DefaultAvatar).gameObject), PlayerRig, "Player rig", new SpawnableCrate());
             Add(StandInGame.Asset(BuildAvatar("Avatar", StandInRig.EyeHeight)), DefaultAvatar, "Default avatar", new AvatarCrate());
+            Add(StandInGame.Asset(BuildKart("Kart")), Kart, "Kart", new SpawnableCrate());
             foreach (FieldInfo field in typeof(BoneLib.CommonBarcodes.Guns).GetFields(BindingFlags.Public | BindingFlags.Static))
             {
                 if (field.FieldType != typeof(string) || !(field.GetValue(null) is string barcode) || Guns.ContainsKey(barcode)) continue;
@@ -52,6 +54,23 @@ namespace StandIn
             voice.transform.SetParent(go.transform, false);
             voice.transform.localPosition = new Vector3(0f, eyeHeight, 0f);
             voice.AddComponent<AudioSource>();
+            return go;
+        }
+
+        /// <summary>A one-seat kart: a body, the seat and the steering wheel; the stand-in physics drives it from the seated
+        /// rig's controllers (right trigger on, left trigger back, left stick side to side steers).</summary>
+        public static GameObject BuildKart(string name)
+        {
+            var go = new GameObject(name);
+            var body = go.AddComponent<Rigidbody>();
+            body.mass = 150f;
+            go.AddComponent<MarrowEntity>();
+            Part(go, "Body", new Vector3(0f, 0.3f, 0f)).AddComponent<BoxCollider>().size = new Vector3(1.2f, 0.4f, 2f);
+            var seat = Part(go, "Seat", new Vector3(0f, 0.35f, -0.2f)).AddComponent<Seat>();
+            seat.seatRb = body;
+            var wheel = Part(go, "Wheel", new Vector3(0f, 0.8f, 0.35f));
+            wheel.AddComponent<BoxCollider>().size = new Vector3(0.35f, 0.05f, 0.35f);
+            wheel.AddComponent<Grip>();
             return go;
         }
 

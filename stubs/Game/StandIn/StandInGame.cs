@@ -50,6 +50,8 @@ namespace StandIn
             Block("Ground", new Vector3(0f, -0.5f, 0f), new Vector3(200f, 1f, 200f));
             Block("Box", new Vector3(-5f, 0.25f, 8f), new Vector3(1f, 0.5f, 1f));
             Block("Ledge", new Vector3(6f, 0.6f, 12f), new Vector3(4f, 1.2f, 2f));
+            SpawnableCrate kart = new SpawnableCrateReference(new Barcode(StandInCrates.Kart)).Crate;
+            Il2CppSLZ.Marrow.Pool.Poolee.Spawn(kart, new Vector3(-4f, 0f, 3f), Quaternion.identity, Vector3.zero, null, null);
             Player = StandInRig.Build("[RigManager (Blank)]", playerTag, StandInCrates.DefaultAvatar);
             BoneLib.Player.RigManager = Player;
             AmmoInventory.Instance = Player.GetComponentInChildren<AmmoInventory>();
@@ -84,7 +86,11 @@ namespace StandIn
         public static void Frame(Action onUpdate, Action onFixedUpdate)
         {
             Time.Advance(FrameTime);
-            while (Time.AdvanceFixed()) onFixedUpdate?.Invoke();
+            while (Time.AdvanceFixed())
+            {
+                onFixedUpdate?.Invoke();
+                StandInPhysics.Step();
+            }
             PlayerInput();
             foreach (RigManager rig in UnityEngine.Object.FindObjectsOfType<RigManager>())
             {
@@ -98,13 +104,55 @@ namespace StandIn
             foreach (RigManager rig in UnityEngine.Object.FindObjectsOfType<RigManager>()) StandInRig.Follow(rig);
         }
 
-        /// <summary>What the player's hands do on the controllers: the walk stick toward the place asked, nothing otherwise.</summary>
+        /// <summary>The player takes the wheel of the nearest free vehicle within 3 m with the left hand and sits in it; when
+        /// seated, gets out again and lets go. Seated, <see cref="WalkPlayerTo"/> drives there.</summary>
+        public static void SeatPlayer()
+        {
+            Il2CppSLZ.Marrow.Hand hand = Player.physicsRig.leftHand;
+            Seat sat = Player.activeSeat;
+            if (sat != null)
+            {
+                sat.EgressRig(true);
+                Grip held = hand.m_CurrentAttachedGO != null ? hand.m_CurrentAttachedGO.GetComponent<Grip>() : null;
+                if (held != null) held.ForceDetach(hand);
+                Player.Teleport(sat.transform.position - sat.transform.right * 1.2f, true);
+                walkTo = null;
+                return;
+            }
+            Seat best = null;
+            Vector3 feet = Player.physicsRig.centerOfPressure.position;
+            foreach (Seat seat in UnityEngine.Object.FindObjectsOfType<Seat>())
+                if (seat.rigManager == null && (seat.transform.position - feet).magnitude < 3f
+                    && (best == null || (seat.transform.position - feet).magnitude < (best.transform.position - feet).magnitude)) best = seat;
+            if (best == null) return;
+            Rigidbody car = best.GetComponentInParent<Rigidbody>();
+            Grip wheel = car != null ? car.GetComponentInChildren<Grip>() : null;
+            if (wheel != null) wheel.OnGrabConfirm(hand, false);
+            best.IngressRig(Player);
+            walkTo = null;
+        }
+
+        /// <summary>What the player's hands do on the controllers: on foot the walk stick toward the place asked; seated, the
+        /// right trigger and the left stick side to side toward it.</summary>
         static void PlayerInput()
         {
             if (Player == null) return;
             var controls = Player.ControllerRig.TryCast<OpenControllerRig>();
             Vector2 stick = Vector2.zero;
-            if (walkTo.HasValue)
+            float go = 0f, steer = 0f;
+            Seat seat = Player.activeSeat;
+            if (seat != null && walkTo.HasValue)
+            {
+                Vector3 to = walkTo.Value - seat.transform.position, ahead = seat.transform.forward;
+                to.y = ahead.y = 0f;
+                if (to.magnitude < 2f) walkTo = null;
+                else
+                {
+                    steer = Mathf.Clamp(Vector3.SignedAngle(ahead, to, Vector3.up) / 30f, -1f, 1f);
+                    go = 1f - 0.5f * Mathf.Abs(steer);
+                }
+            }
+            else if (walkTo.HasValue)
             {
                 Vector3 to = walkTo.Value - Player.physicsRig.centerOfPressure.position;
                 to.y = 0f;
@@ -115,8 +163,16 @@ namespace StandIn
                     stick = new Vector2(0f, Mathf.Clamp01(to.magnitude));
                 }
             }
-            controls.leftController._thumbstickAxis = stick;
+            controls.leftController._thumbstickAxis = seat != null ? new Vector2(steer, 0f) : stick;
+            controls.rightController._primaryAxis = go;
             controls._axisPrimary = stick;
+            // A person is never quite still: the hands sway a little (a slow circle), swing with the steps while walking,
+            // and the head bobs with the steps.
+            float t = Time.time, swing = stick.magnitude * 0.15f * Mathf.Sin(t * 11f);
+            Vector3 sway = new Vector3(0f, Mathf.Sin(t * 1.3f), Mathf.Cos(t * 1.3f)) * 0.02f;
+            controls.leftController.transform.localPosition = new Vector3(-0.25f, 1.0f, 0.1f + swing) + sway;
+            controls.rightController.transform.localPosition = new Vector3(0.25f, 1.0f, 0.1f - swing) + sway;
+            controls.headset.localPosition = new Vector3(0f, StandInRig.EyeHeight + stick.magnitude * 0.02f * Mathf.Abs(Mathf.Sin(t * 11f)), 0f);
         }
 
         /// <summary>The ground under a point: the highest solid, non-moving surface below it that is not part of any rig.</summary>

@@ -174,8 +174,14 @@ namespace StandIn
             hand.transform.SetPositionAndRotation(controller.transform.position, controller.transform.rotation);
             GameObject held = hand.m_CurrentAttachedGO;
             if (held == null) return;
-            // The held thing's body is turned and moved so its grip sits in the palm, turned as the hand is.
+            // The held thing's body is turned and moved so its grip sits in the palm, turned as the hand is; a thing too
+            // heavy to carry (a vehicle) holds the hand on its grip instead.
             Rigidbody item = held.GetComponentInParent<Rigidbody>();
+            if (item != null && item.mass > 30f)
+            {
+                hand.transform.SetPositionAndRotation(held.transform.position, held.transform.rotation);
+                return;
+            }
             Transform moved = item != null ? item.transform : held.transform;
             Quaternion gripInItem = Quaternion.Inverse(moved.rotation) * held.transform.rotation;
             moved.rotation = hand.transform.rotation * Quaternion.Inverse(gripInItem);

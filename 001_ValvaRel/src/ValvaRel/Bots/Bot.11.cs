@@ -410,7 +410,7 @@ namespace ValvaRel.Bots
             bool eligible = !moving && HandsFree && Time.time >= waveUntil && waveDue < 0f && !falling
                 && nearestSeen.transform == null && brainTarget.transform == null
                 && Time.time - flinchAt > 0.6f && Time.time - heardTime > 1.5f && Time.time - landAt > 1.2f
-                && (mode == Mode.Clear || mode == Mode.Follow || mode == Mode.Wander || mode == Mode.Brain);
+                && (mode == Mode.Stand || mode == Mode.Follow || mode == Mode.Wander || mode == Mode.Brain);
             if (fid == Fid.None)
             {
                 // While not eligible, or when fidget.every is 0 or less, the timer is cleared, so

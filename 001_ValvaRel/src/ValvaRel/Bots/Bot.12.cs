@@ -53,7 +53,7 @@ namespace ValvaRel.Bots
                 if (pick > 0f) continue;
 
                 fid = lastFid = f;
-                fidLong = this.Random(min, max);
+                fidLong = Random(min, max);
                 break;
             }
             // Stays None only when every weight was zero or the loop ran past all poses, in which
@@ -535,7 +535,7 @@ namespace ValvaRel.Bots
                 play = Play.GoTo;
                 playAt = Time.time;
                 nav.SetGoal(item.worldCenterOfMass);
-                Lab.Event("weapon: going for the " + this.ThingName(melee) + " (" + far.ToString("0") + " m) to hit with");
+                Lab.Event("weapon: going for the " + ThingName(melee) + " (" + far.ToString("0") + " m) to hit with");
                 return true;
             }
             meleeWanted = false;
@@ -608,7 +608,7 @@ namespace ValvaRel.Bots
             play = Play.GoTo;
             playAt = Time.time;
             nav.SetGoal(this.item.worldCenterOfMass);
-            Lab.Event("weapon: going for the " + this.ThingName(item) + " (" + far.ToString("0") + " m) to hit with");
+            Lab.Event("weapon: going for the " + ThingName(item) + " (" + far.ToString("0") + " m) to hit with");
         }
 
         // a turn whose -Z lies along where the tool is asked to point, with the forearm for up.
@@ -688,7 +688,7 @@ namespace ValvaRel.Bots
             hitClip = null;
             // Puts the last punch far in the past so one can start at once.
             punchAt = -10f;
-            Lab.Event("weapon: has the " + this.ThingName(item) + " to hit with, by its " + (grip != null ? grip.name : "?") + " (reaches " + meleeReach.ToString("0.0") + " m)");
+            Lab.Event("weapon: has the " + ThingName(item) + " to hit with, by its " + (grip != null ? grip.name : "?") + " (reaches " + meleeReach.ToString("0.0") + " m)");
         }
     }
 }

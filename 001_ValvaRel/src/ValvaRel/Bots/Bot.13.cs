@@ -465,7 +465,7 @@ namespace ValvaRel.Bots
 
             /* Otherwise the off hand goes where the source motion had it,
                coasting there from where it started while reaching. */
-            if (support != null && motion.left != null && step != Step.None)
+            if (support != null && motion.left != null && step != Step.OneHand)
             {
                 Pose ofNow = GunMoves.U(motion.left, Pose.identity);
                 Vector3 target        = hip + turned * (ofNow.position + chest);

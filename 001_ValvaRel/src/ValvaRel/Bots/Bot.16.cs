@@ -40,7 +40,7 @@ namespace ValvaRel.Bots
             // cover, tops up a gun that is running low.
             bool needsHands = mode == Mode.Brain;
             bool walking = goal == Goal.Explore || goal == Goal.Follow ||
-                goal == Goal.Get || goal == Goal.Investigate || goal == Goal.Guard;
+                goal == Goal.ArmUp || goal == Goal.Investigate || goal == Goal.Guard;
             bool sheltering = goal == Goal.TakeCover && coverReachedAt > 0f;
             bool resupply = needsHands && ((walking && nearestSeen.transform == null &&
                 AmmoFraction() < ReloadBelow) || (sheltering &&
@@ -231,7 +231,7 @@ namespace ValvaRel.Bots
                 Vector3 stance = learned
                     ? head.position + Quaternion.Euler(0f, bodyYaw, 0f) * new Vector3(0f, -0.3f, 5f)
                     : head.position + Quaternion.Euler(0f, bodyYaw, 0f) * new Vector3(0f, -1.3f, 2.5f);
-                Aim(stance, head, learned ? Hold.Aimed : Hold.Ready);
+                Aim(stance, head, learned ? Hold.Aimed : Hold.Low);
                 labAimError = -1f;
                 return true;
             }
@@ -279,7 +279,7 @@ namespace ValvaRel.Bots
                 bool holdFire = Time.time - lastTargetAt < Tuning.F("fire.ready", 3f) &&
                     lastAimPoint != Vector3.zero && !hiding;
                 Aim(holdFire ? lastAimPoint : Lookout(head), head,
-                    holdFire ? Hold.Aimed : Hold.Ready);
+                    holdFire ? Hold.Aimed : Hold.Low);
                 labAimError = -1f;
                 if (needsHands)
                 {

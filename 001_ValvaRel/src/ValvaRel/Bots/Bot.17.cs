@@ -74,7 +74,7 @@ public partial class Bot
         // A target next to the player is dropped unless it is the player itself, so the bot does
         // not keep firing at something beside its own player.
         if (target.transform != null && Targets.InSight(head.position, TargetPoint(), target.transform, rig)
-            && (target.player || !Targets.NearPlayer(TargetPoint())))
+            && (target.player || !Targets.NearPlayer(TargetPoint(), 1.2f)))
         {
             lostTargetAt = -1f;
 
@@ -99,7 +99,7 @@ public partial class Bot
                         shotsAtTarget = 0;
                         // A new target costs a fresh reaction delay, about halved while an enemy
                         // bot is furious.
-                        reaction = Random.Range(ThinkEvery, 0.4f) * personality.reaction * (enemy && Furious ? Tuning.F("fury.reaction", 0.5f) : 1f);
+                        reaction = UnityEngine.Random.Range(ThinkEvery, 0.4f) * personality.reaction * (enemy && Furious ? Tuning.F("fury.reaction", 0.5f) : 1f);
                     }
                 }
             }
@@ -131,7 +131,7 @@ public partial class Bot
             {
                 targetSince = Time.time;
                 shotsAtTarget = 0;
-                reaction = Random.Range(ThinkEvery, 0.4f) * personality.reaction * (enemy && Furious ? Tuning.F("fury.reaction", 0.5f) : 1f);
+                reaction = UnityEngine.Random.Range(ThinkEvery, 0.4f) * personality.reaction * (enemy && Furious ? Tuning.F("fury.reaction", 0.5f) : 1f);
             }
 
             lostTargetAt = -1f;
@@ -347,7 +347,7 @@ public partial class Bot
             total += spot.Item3;
         }
 
-        float roll = Random.value * total;
+        float roll = UnityEngine.Random.value * total;
         foreach (var spot in spots)
         {
             if (roll < spot.Item3)
@@ -364,7 +364,7 @@ public partial class Bot
 
         // The scatter adds to the spot just chosen and falls to zero at skill 1. At skill 0 it is
         // up to 0.22 m.
-        aimSpot += Random.insideUnitCircle * Tuning.F("aim.scatter", 0.22f) * (1f - skill);
+        aimSpot += UnityEngine.Random.insideUnitCircle * Tuning.F("aim.scatter", 0.22f) * (1f - skill);
     }
 
     /// <summary>Where on the body to aim: sideways and up from its middle, as seen from where the shot comes.</summary>
@@ -414,7 +414,7 @@ public partial class Bot
         {
             NewAimSpot();
             Pull(true);
-            tapLength = Random.Range(0.06f, 0.11f);
+            tapLength = UnityEngine.Random.Range(0.06f, 0.11f);
             burstUntil = Time.time + (auto ? Tuning.F("fire.burst.most", 1.2f) : 0f);
             // Automatics fire bursts of a few rounds, drawn from the recordings when
             // there are any, scaled by skill and shortened at range.
@@ -466,7 +466,7 @@ public partial class Bot
         {
         }
 
-        spacing *= Skill[2] * Random.Range(0.85f, 1.25f);
+        spacing *= Skill[2] * UnityEngine.Random.Range(0.85f, 1.25f);
         if (enemy && Furious)
         {
             spacing *= Tuning.F("fury.gap", 0.7f);
@@ -486,9 +486,9 @@ public partial class Bot
             return Mathf.Max(0.1f, sampled);
         }
 
-        float roll = Random.value;
-        return roll < 0.22f ? Random.Range(0.14f, 0.22f)
-            : roll < 0.85f ? Random.Range(0.32f, 0.7f) : Random.Range(0.9f, CloseCallRange);
+        float roll = UnityEngine.Random.value;
+        return roll < 0.22f ? UnityEngine.Random.Range(0.14f, 0.22f)
+            : roll < 0.85f ? UnityEngine.Random.Range(0.32f, 0.7f) : UnityEngine.Random.Range(0.9f, CloseCallRange);
     }
 
     /// <summary>Rounds in the next burst, weighted by how close the target is.</summary>
@@ -503,9 +503,9 @@ public partial class Bot
 
         Transform head = Head;
         bool near = target.transform != null && head != null && (TargetPoint() - head.position).magnitude < 5f;
-        float burst = Random.value;
+        float burst = UnityEngine.Random.value;
         // Close targets, under 5 m, get more 4-6 round bursts: 20% of draws against 10%.
-        return burst < 0.3f ? 1 : burst < 0.65f ? 2 : burst < (near ? 0.8f : 0.9f) ? 3 : Random.Range(4, 7);
+        return burst < 0.3f ? 1 : burst < 0.65f ? 2 : burst < (near ? 0.8f : 0.9f) ? 3 : UnityEngine.Random.Range(4, 7);
     }
 
     private float NextBurst()
@@ -518,8 +518,8 @@ public partial class Bot
 
         Transform head = Head;
         bool near = target.transform != null && head != null && (TargetPoint() - head.position).magnitude < 5f;
-        float burst = Random.value;
-        return burst < ThinkEvery ? 0.05f : burst < (near ? 0.6f : 0.85f) ? Random.Range(0.12f, 0.35f) : Random.Range(0.45f, 0.9f);
+        float burst = UnityEngine.Random.value;
+        return burst < ThinkEvery ? 0.05f : burst < (near ? 0.6f : 0.85f) ? UnityEngine.Random.Range(0.12f, 0.35f) : UnityEngine.Random.Range(0.45f, 0.9f);
     }
 
     /// <summary>The pause after a burst, before the next one: how this body pauses between bursts.</summary>
@@ -531,7 +531,7 @@ public partial class Bot
             return Mathf.Clamp(sampled, 0.12f, 2.5f);
         }
 
-        return Random.value < ThinkEvery ? Random.Range(1.0f, 1.8f) : Random.Range(0.3f, 0.9f);
+        return UnityEngine.Random.value < ThinkEvery ? UnityEngine.Random.Range(1.0f, 1.8f) : UnityEngine.Random.Range(0.3f, 0.9f);
     }
 
     private void Pull(bool on)

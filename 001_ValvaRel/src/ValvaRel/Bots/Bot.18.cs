@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Text.Json;
-using ValvaRel.Com;
 using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Il2CppSLZ.Marrow;
@@ -87,14 +86,14 @@ public partial class Bot
             // A grip given up on earlier is tried again once the bot is calm enough.
             if (support == null && frontRetry != null && item != null && Time.time >= frontRetryAt) {
                 var rb = Pelvis();
-                bool calm = rb == null || Flat(rb.velocity).magnitude
+                bool still = rb == null || Flat(rb.velocity).magnitude
                             < Tuning.F("front.retry.speed", 1.2f);
                 // A remembered grip that no longer belongs to the current gun is dropped for good
                 // rather than retried.
                 if (frontRetry.GetComponentInParent<Gun>() != gun) { frontRetry = null; }
-                else if (calm) {
+                else if (still) {
                     support = frontRetry; frontRetry = null;
-                    ValvaRel.Com.Lab.Event("front hand: trying "
+                    Lab.Event("front hand: trying "
                         + support.name + " again");
                     // The reach starts over from a fresh step time, so its timings and the 2.5 s
                     // give-up count from here.
@@ -316,7 +315,7 @@ public partial class Bot
                 leftInGun = Pose.Of(gunT).Inverse() * Pose.Of(sup.transform);
                 leftInGunSet = true;
                 leftOnHeld = open2; leftOnHeldSet = true;
-                ValvaRel.Com.Lab.Event("front hand settled on " + support.name
+                Lab.Event("front hand settled on " + support.name
                           + " after " + hd.ToString("0.00") + " s (" + (settleCalmSince >= 0f ? "calm" : "NOT calm")
                           + "), its place on the gun taken");
                 NextStep(Step.Ready);
@@ -353,10 +352,6 @@ public partial class Bot
     /// grip held or to be tried again.</summary>
     bool LongGun => gunIsLong || support != null || frontRetry != null;
 
-    /// <summary>The two-hand hold's steadiness for the run file: the turning of the gun
-    /// (deg/s), reported every five seconds.</summary>
-    float steadyFrom = -1f, steadyN, steadySum, steadyMost;
-
     /// <summary>Measures the gun's turning in the two-hand hold, from a second after the take
     /// and away from shots, and says it every five seconds.</summary>
     void SteadyMeter() {
@@ -369,7 +364,7 @@ public partial class Bot
         steadySum += d;
         steadyN++;
         if (Time.time - steadyFrom >= 5f) {
-            ValvaRel.Com.Lab.Event("two-hand steady: gun turning at most " + steadyMost.ToString("0")
+            Lab.Event("two-hand steady: gun turning at most " + steadyMost.ToString("0")
                       + " deg/s, mean " + (steadySum / Mathf.Max(1, steadyN)).ToString("0")
                       + " deg/s over 5 s (" + (support != null ? support.name : "?") + ")");
             // Everything resets together; steadyFrom at -1 restarts the five-second window on the
@@ -412,7 +407,7 @@ public partial class Bot
             // carries.
             foreach (var b in GunWeight.RootOf(gun).GetComponentsInChildren<Rigidbody>())
                 kg += b != null && !b.isKinematic ? b.mass : 0f;
-            ValvaRel.Com.Lab.Event("one-hand steady (" + (LongGun ? "long" : "pistol") + ", " + kg.ToString("0.00")
+            Lab.Event("one-hand steady (" + (LongGun ? "long" : "pistol") + ", " + kg.ToString("0.00")
                       + " kg): gun turning in its grip mean " + (meterRelSum / Mathf.Max(1, meterN)).ToString("0")
                       + " deg/s, most " + meterRelMost.ToString("0")
                       + "; gun turning against its hips mean " + (meterCtlSum / Mathf.Max(1, meterN)).ToString("0")
@@ -463,7 +458,7 @@ public partial class Bot
         // Kept in a static set, so the grip is avoided for every bot and every copy of the gun for
         // the rest of the run.
         boltGrips.Add(GripKey(gun, support));
-        ValvaRel.Com.Lab.Event("front hand: the " + support.name + " works the bolt of the "
+        Lab.Event("front hand: the " + support.name + " works the bolt of the "
                   + gun.name + " (" + gun.slideState + "): let go, another grip");
         LetGoOfSupport();
         support = SupportGrip(gun);

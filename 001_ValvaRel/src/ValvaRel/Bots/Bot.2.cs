@@ -270,7 +270,7 @@ public partial class Bot
         string name = Recorder.Latest();
         if (name == null)
         {
-            Spawnables.Notify("Nothing recorded yet (turn on Record my play)");
+            Spawnables.Notify("Nothing recorded yet (turn on Learn from me)");
             return false;
         }
         try
@@ -700,7 +700,7 @@ public partial class Bot
     private readonly List<Rigidbody> heldBodies = new List<Rigidbody>();
     private readonly float[] cloneGrip = new float[2];
     private string coverBehind = "";
-    private readonly List<(Collider, Collider)> coverNoTouch = new List<(Collider, Collider)>();
+    private readonly List<(Collider a, Collider b)> coverNoTouch = new List<(Collider, Collider)>();
     private string tinkerCode = "";
     private string tinkerName = "";
     private string trialAction = "";
@@ -729,7 +729,7 @@ public partial class Bot
     private readonly Dictionary<int, Il2CppSLZ.Marrow.Pool.Poolee> exactItems = new Dictionary<int, Il2CppSLZ.Marrow.Pool.Poolee>();
     private readonly HashSet<int> exactAsked = new HashSet<int>();
     private readonly HashSet<int> exactPouched = new HashSet<int>();
-    private readonly List<(ExactClone.Item item, Bot.Pose offset, HashSet<nint> before, float askedAt)> exactPending = new List<(ExactClone.Item, Bot.Pose, HashSet<nint>, float)>();
+    private readonly List<(ExactClone.Item it, Bot.Pose at, HashSet<nint> seen, float askedAt)> exactPending = new List<(ExactClone.Item, Bot.Pose, HashSet<nint>, float)>();
     private readonly List<ExactClone.Grab> exactDid = new List<ExactClone.Grab>();
 
     private float fidNext = -1f;
@@ -794,7 +794,6 @@ public partial class Bot
     private Step step = Step.Ready;
     private float frontClosingAt = -10f;
     private float frontArrivedAt = -1f;
-    private float frontLetUntil = -10f;
     private bool frontJoltSaid = true;
     private float steadyFrom = -1f;
     private float settleCalmSince = -1f;
@@ -807,7 +806,6 @@ public partial class Bot
     private readonly List<Collider> stowedOff = new List<Collider>();
     private float drawnAt = -10f;
     private float fastSaidAt = -10f;
-    private readonly HashSet<nint> noPushDone = new HashSet<nint>();
     private float liftedAt = -100f;
     private float hurtAt = -100f;
 

@@ -34,7 +34,7 @@ namespace ValvaRel.Bots {
                 if(rise<-0.3f||rise>1.4f)continue;
                 // Up to 4 m of random cost spreads the choice among near props instead of always
                 // the nearest.
-                float cost=Flat(body.worldCenterOfMass-feet).magnitude+Random.value*4f;
+                float cost=Flat(body.worldCenterOfMass-feet).magnitude+UnityEngine.Random.value*4f;
                 if(cost>=bestCost)continue;
                 bestCost=cost;
                 best=body;
@@ -385,7 +385,7 @@ namespace ValvaRel.Bots {
                 Lab.Event("fists: the recorded punches ("+whole[whole.Length-1].time.ToString("0.0")+" s) cut into "+strikes.Count+": "+told);
             }
             if(strikes.Count==0)return whole;
-            var strike=strikes[Random.Range(0,strikes.Count)];
+            var strike=strikes[UnityEngine.Random.Range(0,strikes.Count)];
             // Only a repeat of the very last punch is stepped past, to the next in the list, and
             // only when there is another to pick.
             if(ReferenceEquals(strike,lastStrike)&&strikes.Count>1)strike=strikes[(strikes.IndexOf(strike)+1)%strikes.Count];
@@ -480,8 +480,8 @@ namespace ValvaRel.Bots {
             if(coming&&Time.time>defendUntil&&Time.time-defendSeenAt>0.5f){
                 defendSeenAt=Time.time;
                 // Better aim makes defending likelier, from 0.7 to 1.3 times the base chance.
-                if(Random.value<Tuning.F("fist.defend",0.55f)*Mathf.Lerp(0.7f,1.3f,personality.aim)){
-                    defendBlock=Random.value<Tuning.F("fist.block",0.6f);
+                if(UnityEngine.Random.value<Tuning.F("fist.defend",0.55f)*Mathf.Lerp(0.7f,1.3f,personality.aim)){
+                    defendBlock=UnityEngine.Random.value<Tuning.F("fist.block",0.6f);
                     defendUntil=Time.time+Tuning.F("fist.defend.time",0.45f);
                     if(defendBlock)LabBlocks++;
                     else LabSteps++;
@@ -500,7 +500,7 @@ namespace ValvaRel.Bots {
                 leftTurn=Quaternion.Euler(-60,25,0);
                 walk=Vector2.zero;
             }
-            else walk=new Vector2(Random.Range(-0.3f,0.3f),-1f)*MotionLibrary.WalkPush*Tuning.F("fist.step",1.2f);
+            else walk=new Vector2(UnityEngine.Random.Range(-0.3f,0.3f),-1f)*MotionLibrary.WalkPush*Tuning.F("fist.step",1.2f);
             return true;
         }
 
@@ -532,7 +532,7 @@ namespace ValvaRel.Bots {
         private bool TallWallAbout(Vector3 feet,out Vector3 foot,out Vector3 inward,out float height,out Vector3 top){
             foot=inward=top=Vector3.zero;height=0;
             if(Lessons.For("climb")==null)return false;
-            float a0=Random.Range(0f,360f);
+            float a0=UnityEngine.Random.Range(0f,360f);
             for(int i=0;i<12;i++){
                 var dir=Quaternion.Euler(0,a0+i*30,0)*Vector3.forward;
                 if(!FindTallWall(feet,dir,25f,out foot,out inward,out height,out top))continue;

@@ -792,7 +792,7 @@ namespace ValvaRel.Bots
             {
                 // After the reload, the support hold is tried again when there is a support grip.
                 // Otherwise the gun is settled.
-                step = support != null ? Step.Support : Step.Settle;
+                step = support != null ? Step.OneHand : Step.Settle;
                 stepAt = Time.time;
                 if (controls.leftController != null) leftStart = Pose.Of(controls.leftController.transform);
             }

@@ -236,7 +236,7 @@ namespace ValvaRel.Bots
             runnerLookAt = Time.time + wait;
             // Only a bot that is idle, strolling or jogging in Wander or Brain mode, and not met
             // up, changes what it is doing.
-            var free = (mode == Mode.Wander || mode == Mode.Brain) && (act == Act.None || act == Act.Stroll || act == Act.Jog) && friend == null;
+            var free = (mode == Mode.Wander || mode == Mode.Brain) && (act == Act.Idle || act == Act.Stroll || act == Act.Jog) && friend == null;
             var note = "";
             if (free && runnerAlarm)
             {
@@ -271,7 +271,7 @@ namespace ValvaRel.Bots
                 // seconds between meetings.
                 return !dead && friend == null && CalmNow && Time.time - metAt > Tuning.F("meet.every", 40f)
                        && Time.time - born > 8f && Time.time >= waveUntil && waveDue < 0 && Time.time > rushStepUntil
-                       && (mode == Mode.None || mode == Mode.Follow || mode == Mode.Wander || mode == Mode.Brain);
+                       && (mode == Mode.Stand || mode == Mode.Follow || mode == Mode.Wander || mode == Mode.Brain);
             }
         }
 
@@ -347,7 +347,7 @@ namespace ValvaRel.Bots
                        || Time.time > meetUntil
                        || nearestSeen.transform != null || brainTarget.transform != null || climbing
                        || InLesson || Playing || Time.time - flinchAt < 0.6f
-                       || ((mode == Mode.Wander || mode == Mode.Brain) && act != Act.None);
+                       || ((mode == Mode.Wander || mode == Mode.Brain) && act != Act.Idle);
             var dist = oh != null ? Flat(oh.position - head.position).magnitude : 0f;
             // After done, oh may be null. The return keeps the Look call below from running on a
             // null head.
@@ -413,7 +413,7 @@ namespace ValvaRel.Bots
             running = false;
             // Only the lead walks over, and only until stage 1. If they are closer than 0.9 m,
             // either bot backs off at half push.
-            if (meetLead && mode != Mode.None && dist > Tuning.F("meet.near", 1.7f) && meetStage == 0)
+            if (meetLead && mode != Mode.Stand && dist > Tuning.F("meet.near", 1.7f) && meetStage == 0)
             {
                 var body = Quaternion.Euler(0, -bodyYaw, 0) * (gap / dist);
                 walk = new Vector2(body.x, body.z) * MotionLibrary.WalkPush * 0.85f;

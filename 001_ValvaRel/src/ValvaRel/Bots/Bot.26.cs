@@ -475,7 +475,7 @@ public partial class Bot
         "c1534c5a-c061-4c5c-a5e2-3d955269666c"
     };
     // Guns somebody has decided to pick up, by the claimant and when.
-    private static readonly Dictionary<nint, (Bot by, float at)> claims = new();
+    private static readonly Dictionary<nint, (Bot bot, float at)> claims = new();
     private static readonly HashSet<nint> magless = new();
     private static readonly Dictionary<nint, float> wontLoad = new();
     #endregion
@@ -483,7 +483,6 @@ public partial class Bot
     private static float zombieDamage = 25f;
     #endregion
     #region Reload
-    private static readonly HashSet<string> boltGrips = new();
     /// <summary>One blow: the clip it was in, how hard it landed, and the hand that was swinging.</summary>
     private class Strike { public Frame[] clip; public float peak; public bool right; }
     private static readonly Dictionary<Frame[], List<Strike>> strikesOf = new();

@@ -11,7 +11,6 @@ using Il2CppSLZ.Marrow.Utilities;
 using BoneLib;
 using MelonLoader;
 using MelonLoader.Utils;
-using ValvaRel.Tools;
 using UnityEngine;
 using UnityEngine.AI;
 using UnityEngine.SceneManagement;
@@ -278,7 +277,7 @@ namespace ValvaRel.Bots
         }
 
         /// <summary>Whether any hand but those of the given rig holds the thing.</summary>
-        static bool HeldByAnyone(Transform thing, RigManager but)
+        static bool HeldByAnyone(Transform thing, RigManager but = null)
         {
             foreach (var g in thing.GetComponentsInChildren<Grip>())
             {

@@ -1,6 +1,7 @@
 using System;
 using System.Text.Json;
 using Il2CppInterop.Runtime;
+using BoneLib;
 using Il2CppSLZ.Marrow;
 using Il2CppSLZ.Marrow.Pool;
 using Il2CppSLZ.Marrow.Warehouse;
@@ -88,14 +89,14 @@ namespace ValvaRel.Bots
             if (Tuning.F("fight.cover", 1f) < 0.5f || !GunThreat(out _)) return false;
             // a fresh threat after a lapse: it holds out a little before wanting cover
             if (Time.time - gunThreatAt > DroppedFor)
-                coverWantAt = Time.time + Random.Range(2.5f, 6f);
+                coverWantAt = Time.time + UnityEngine.Random.Range(2.5f, 6f);
             gunThreatAt = Time.time;
             // resting from cover it has just given up on
             if (Time.time < coverRestUntil) return false;
             // or has stayed behind the same one long enough
             if (coverReachedAt > 0f && Time.time - coverReachedAt > coverStay)
             {
-                CoverDone(Random.Range(4f, 9f));
+                CoverDone(UnityEngine.Random.Range(4f, 9f));
                 return false;
             }
             // recovering from a hit, or the wait is over
@@ -109,8 +110,8 @@ namespace ValvaRel.Bots
         {
             coverRestUntil = Time.time + rest;
             // and a little more before it wants cover again
-            coverWantAt = coverRestUntil + Random.Range(0f, 5f);
-            coverStay = Random.Range(1.5f, 3.5f);
+            coverWantAt = coverRestUntil + UnityEngine.Random.Range(0f, 5f);
+            coverStay = UnityEngine.Random.Range(1.5f, 3.5f);
         }
 
         // ---- long-term goal ---------------------------------------------------------
@@ -131,7 +132,7 @@ namespace ValvaRel.Bots
                 var worth = Knowledge.Worth(g.ToString(), seen);
                 // Worth scales the fit: for example, a fit of 0.8 with a worth of 0.5 gives 0.8 ×
                 // 1.3 = 1.04. The ±0.03 noise settles near ties at random.
-                float value = fit * (1f + 0.6f * worth) + Random.Range(-0.03f, 0.03f);
+                float value = fit * (1f + 0.6f * worth) + UnityEngine.Random.Range(-0.03f, 0.03f);
                 // The current goal gets +0.25 in its first 2.5 s and +0.08 after that, which cuts
                 // down flip-flopping.
                 if (g == goal) value += Time.time - goalSince < 2.5f ? 0.25f : 0.08f;
@@ -175,7 +176,7 @@ namespace ValvaRel.Bots
             // earned it.
             LearnWindow();
             // Leaving cover while not already resting starts a rest of 6 to 12 s.
-            if (goal == Goal.TakeCover && Time.time > coverRestUntil) CoverDone(Random.Range(6f, 12f));
+            if (goal == Goal.TakeCover && Time.time > coverRestUntil) CoverDone(UnityEngine.Random.Range(6f, 12f));
             goal = next;
             goalSince = Time.time;
             // The new goal picks a fresh place; cover has to be reached again.
@@ -393,7 +394,7 @@ namespace ValvaRel.Bots
             walk = new Vector2(local.x, local.z) * MotionLibrary.WalkPush;
             // Random.value < dt makes this roughly once a second at any frame rate, and never
             // within 1 s of a close call.
-            if (Time.time - closeCallAt > 1f && Random.value < dt) Feel("in the way");
+            if (Time.time - closeCallAt > 1f && UnityEngine.Random.value < dt) Feel("in the way");
         }
 
         // where the head looks: a heard shot, the player's back while guarding, or a slow sweep

@@ -1,3 +1,4 @@
+using BoneLib;
 using Il2CppInterop.Runtime;
 using Il2CppSLZ.Marrow;
 using Il2CppSLZ.Marrow.Pool;

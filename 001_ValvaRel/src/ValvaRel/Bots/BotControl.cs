@@ -25,7 +25,7 @@ public partial class Bot
         return !dead && !down && !surrendered && !Puppet && !climbing && !Playing
             && gun == null && hand != null && hand.m_CurrentAttachedGO == null
             && target.transform == null && !InLesson && !sitting && rescuing == null
-            && (mode == Mode.Brain || mode == Mode.Wander || mode == Mode.Idle || mode == Mode.Follow);
+            && (mode == Mode.Brain || mode == Mode.Wander || mode == Mode.Stand || mode == Mode.Follow);
     }
 
     /// <summary>

@@ -124,6 +124,8 @@ public static class BotManager
             // at true and block every later spawn.
             spawning = false;
             Recorder.Stop();
+            GunMoves.Teaching = false;
+            if (recordToggle != null) recordToggle.Value = false;
         };
         Hooking.OnLevelUnloaded += onLevelUnloaded;
 
@@ -399,7 +401,7 @@ public static class BotManager
             // This is cleared before any early return, so shutdown or a later failure cannot leave
             // spawning blocked.
             spawning = false;
-            if (shutDown) return;
+            if (shutDown || rig == null) return;
             // The enemy mark is a child object on the rig, which is how other code can see that it
             // is an enemy.
             if (enemy) new GameObject("BotEnemyMark").transform.SetParent(rig.transform, false);

@@ -23,12 +23,12 @@ namespace ValvaRel.Bots
         {
             var settings = MarrowSettings.RuntimeInstance;
             SpawnableCrate crate = settings != null && settings.DefaultPlayerRig != null ? settings.DefaultPlayerRig.Crate : null;
-            if (crate == null) { Spawnables.Notify("The game's player rig could not be found"); return; }
+            if (crate == null) { Spawnables.Notify("The game's player rig could not be found"); made(null); return; }
 
             crate.MainGameObject.LoadAsset((Il2CppSystem.Action<GameObject>)new Action<GameObject>(asset =>
             {
                 try { made(Make(asset, feet, forward)); }
-                catch (Exception e) { MelonLogger.Error("The bot's body could not be made: " + e); }
+                catch (Exception e) { MelonLogger.Error("The bot's body could not be made: " + e); made(null); }
             }));
         }
 

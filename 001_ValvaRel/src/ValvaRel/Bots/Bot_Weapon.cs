@@ -407,7 +407,7 @@ namespace ValvaRel.Bots
 
             // A negative hp is reported as full health.
             return Name + " " + mode
-                + "/" + goal + "/" + play + (act != Bot.Act.None ? "/" + act : "")
+                + "/" + goal + "/" + play + (act != Bot.Act.Idle ? "/" + act : "")
                 + ", health " + (hp < 0 ? "full" : hp.ToString("0.0"))
                 + ", nearest hostile " + (nearest > 900.0f ? "none"
                     : nearest.ToString("0.0") + " m" + (sees ? " in sight" : " NOT in sight (behind " + Targets.LastBlocker + ")"))

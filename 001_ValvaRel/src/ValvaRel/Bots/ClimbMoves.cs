@@ -118,6 +118,28 @@ namespace ValvaRel.Bots
             Lab.Event("climb: watching (edge " + taking.height.ToString("0.00") + " m up)");
         }
 
+        /// <summary>
+        /// Your hands taking hold and letting go. Each is noted for the climb being taken; while
+        /// learning, a grab on an edge (the world, or something that does not move) begins one.
+        /// </summary>
+        public static void OnGrip(Grip grip, Hand hand, bool on)
+        {
+            if (grip == null || hand == null) return;
+            int h = hand == BoneLib.Player.LeftHand ? 0 : hand == BoneLib.Player.RightHand ? 1 : -1;
+            if (h < 0) return;   // a bot's hand
+            holding[h] = on;
+            // A hand letting go was holding until now, so the moment counts as held.
+            lastHeldAt = Time.time;
+            if (!on || taking != null || !Learning) return;
+            try
+            {
+                if (grip.GetComponentInParent<RigManager>() != null) return;
+                var body = grip.GetComponentInParent<Rigidbody>();
+                if (grip.TryCast<WorldGrip>() != null || body == null || body.isKinematic) Begin(hand);
+            }
+            catch (Exception e) { MelonLogger.Warning("Bot Player: a climb could not be begun: " + e.Message); }
+        }
+
         public static void Update()
         {
             if (taking == null) return;

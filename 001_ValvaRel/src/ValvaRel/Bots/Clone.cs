@@ -9,7 +9,6 @@ using Il2CppSLZ.Marrow.Warehouse;
 using Il2CppSLZ.VRMK;
 using MelonLoader;
 using UnityEngine;
-using ValvaRel.Map;
 using Object = UnityEngine.Object;
 using Vector3 = UnityEngine.Vector3;
 using Quaternion = UnityEngine.Quaternion;

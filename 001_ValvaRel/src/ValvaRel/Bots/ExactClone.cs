@@ -328,6 +328,7 @@ namespace ValvaRel.Bots
 
         static void Save(Take take, string file)
         {
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
             using (var w = new BinaryWriter(File.Create(file)))
             {
                 // The field order below is the file layout; Load must read back exactly the same

@@ -55,7 +55,7 @@ namespace ValvaRel.Bots
             return count;
         }
 
-        private static string File => Path.Combine(AssetFiles.SaveFolder(), "gunmoves.json");
+        private static string File => Path.Combine(AssetFiles.SaveFolder(""), "gunmoves.json");
         private static Store Data
         {
             get

@@ -607,7 +607,7 @@ public static class Lessons
                 Clone.Lesson.taking.events.Add(new Clone.Event
                 {
                     t = Clone.Lesson.Now,
-                    kind = (on ? Clone.Kind.Grip : Clone.Kind.Release),
+                    kind = (on ? Clone.Kind.Grab : Clone.Kind.Release),
                     hand = hand, name = "@wall",
                 });
         }
