@@ -44,10 +44,15 @@ namespace StandIn
             return go;
         }
 
-        /// <summary>Open ground with a low box and a ledge to climb, and the player standing at the origin facing +z.</summary>
+        /// <summary>A walled yard with a low box, a ledge to climb and a kart, and the player standing at the origin facing +z.</summary>
         public static void LoadLevel()
         {
-            Block("Ground", new Vector3(0f, -0.5f, 0f), new Vector3(200f, 1f, 200f));
+            // A walled yard, 60 m across, from 20 m behind the player's start to 44 m ahead of it.
+            Block("Ground", new Vector3(0f, -0.5f, 12f), new Vector3(61f, 1f, 65f));
+            Block("Wall (north)", new Vector3(0f, 1.5f, 45f), new Vector3(61f, 3f, 1f));
+            Block("Wall (south)", new Vector3(0f, 1.5f, -21f), new Vector3(61f, 3f, 1f));
+            Block("Wall (east)", new Vector3(30.5f, 1.5f, 12f), new Vector3(1f, 3f, 67f));
+            Block("Wall (west)", new Vector3(-30.5f, 1.5f, 12f), new Vector3(1f, 3f, 67f));
             Block("Box", new Vector3(-5f, 0.25f, 8f), new Vector3(1f, 0.5f, 1f));
             Block("Ledge", new Vector3(6f, 0.6f, 12f), new Vector3(4f, 1.2f, 2f));
             SpawnableCrate kart = new SpawnableCrateReference(new Barcode(StandInCrates.Kart)).Crate;
@@ -115,7 +120,7 @@ namespace StandIn
                 sat.EgressRig(true);
                 Grip held = hand.m_CurrentAttachedGO != null ? hand.m_CurrentAttachedGO.GetComponent<Grip>() : null;
                 if (held != null) held.ForceDetach(hand);
-                Player.Teleport(sat.transform.position - sat.transform.right * 1.2f, true);
+                Player.Teleport(GroundUnder(sat.transform.position - sat.transform.right * 1.2f, Player), true);
                 walkTo = null;
                 return;
             }

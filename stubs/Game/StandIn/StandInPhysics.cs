@@ -65,6 +65,7 @@ namespace StandIn
             forward.y = 0f;
             forward = forward.sqrMagnitude > 0.001f ? forward.normalized : Vector3.forward;
             float speed = Vector3.Dot(car.velocity, forward);
+            Vector3 seatWas = seat.transform.position;
             speed += (go * 6f - speed * (Mathf.Abs(go) > 0.05f ? 0.6f : 1.5f)) * dt;
             Quaternion turn = Quaternion.Euler(0f, steer * speed * 20f * dt, 0f);
             t.rotation = turn * t.rotation;
@@ -74,8 +75,8 @@ namespace StandIn
             car.velocity = ahead * speed;
             RigManager driver = seat.rigManager;
             if (driver == null) return;
-            driver.transform.rotation = turn * driver.transform.rotation;
-            driver.Teleport(seat.transform.position, false);
+            // The driver is carried round with the seat.
+            driver.transform.SetPositionAndRotation(seat.transform.position + turn * (driver.transform.position - seatWas), turn * driver.transform.rotation);
         }
 
         /// <summary>A loose body: gravity, then it rests on the ground under it and its slide dies away.</summary>

@@ -159,6 +159,7 @@ namespace StandIn
             if (body == null || controls == null || controls.headset == null || !body.gameObject.activeInHierarchy) return;
             Transform headset = controls.headset;
             Vector3 ground = StandInGame.GroundUnder(headset.position, rig);
+            Fall(rig, ground.y);
             Quaternion facing = Quaternion.Euler(0f, headset.eulerAngles.y, 0f);
             float crouch = Mathf.Max(0.3f, headset.position.y - ground.y);
             body.m_pelvis.SetPositionAndRotation(new Vector3(headset.position.x, ground.y + crouch * 0.6f, headset.position.z), facing);
@@ -166,6 +167,24 @@ namespace StandIn
             body.centerOfPressure.SetPositionAndRotation(ground, facing);
             Reach(body.leftHand, controls.leftController);
             Reach(body.rightHand, controls.rightController);
+        }
+
+        static readonly System.Collections.Generic.Dictionary<RigManager, float> falling = new System.Collections.Generic.Dictionary<RigManager, float>();
+
+        /// <summary>A rig not seated stands on the ground: one below it falls there, one sunk into it (a step up) stands on it.</summary>
+        static void Fall(RigManager rig, float ground)
+        {
+            Transform root = rig.transform;
+            falling.TryGetValue(rig, out float speed);
+            if (rig.activeSeat != null || root.position.y <= ground + 0.001f)
+            {
+                if (rig.activeSeat == null) root.position = new Vector3(root.position.x, ground, root.position.z);
+                falling.Remove(rig);
+                return;
+            }
+            speed += -Physics.gravity.y * Time.deltaTime;
+            falling[rig] = speed;
+            root.position = new Vector3(root.position.x, Mathf.Max(ground, root.position.y - speed * Time.deltaTime), root.position.z);
         }
 
         static void Reach(Il2CppSLZ.Marrow.Hand hand, BaseController controller)
