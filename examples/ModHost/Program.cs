@@ -2,7 +2,8 @@
 // MelonInfo attribute, starts it, runs frames, presses and sets menu elements, and stops it again.
 //   ModHost [--userdata DIR] [--fusion] [--seed N] steps...
 //   steps, in order: --frames N | --press "Page/Element" | --set "Page/Element=value" | --player x,y,z (walk, or drive, there)
-//                    | --seat (get in the nearest vehicle, or out) | --lab "command" (a line for lab/commands.txt)
+//                    | --seat (get in the nearest vehicle, or out) | --avatar barcode (the player changes avatar)
+//                    | --lab "command" (a line for lab/commands.txt)
 //                    | --unload (the level unloads) | --menu
 using System;
 using System.Collections.Generic;
@@ -72,13 +73,14 @@ static class Program
                     File.AppendAllText(Path.Combine(lab, "commands.txt"), value + Environment.NewLine);
                     break;
                 case "--seat": StandInGame.SeatPlayer(); break;
+                case "--avatar": StandInGame.PlayerWears(value); break;
                 case "--unload": StandInGame.UnloadLevel(); break;
                 case "--menu": StandInMenu.Print(Console.Out); break;
                 default: Console.Error.WriteLine("unknown step: " + verb); return 2;
             }
         }
 
-        Console.WriteLine("player at " + StandInGame.Player.physicsRig.centerOfPressure.position);
+        Console.WriteLine("player at " + StandInGame.Player.physicsRig.centerOfPressure.position + ", wears " + ValvaRel.Bots.BotRig.AvatarOf(StandInGame.Player));
         foreach (ValvaRel.Bots.Bot bot in ValvaRel.Bots.BotManager.All)
             Console.WriteLine("bot " + bot.Name + ": " + bot.mode + " at " + bot.rig.physicsRig.centerOfPressure.position
                 + ", holds " + Held(bot.rig.physicsRig.leftHand) + " / " + Held(bot.rig.physicsRig.rightHand)

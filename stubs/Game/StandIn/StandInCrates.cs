@@ -14,6 +14,7 @@ namespace StandIn
     {
         public const string PlayerRig = "StandIn.Rig.Player";
         public const string DefaultAvatar = "StandIn.Avatar.Default";
+        public const string TallAvatar = "StandIn.Avatar.Tall";
         public const string PlayerTag = "StandIn.Tag.Player";
         public const string Kart = "StandIn.Vehicle.Kart";
 
@@ -26,6 +27,7 @@ namespace StandIn
             Guns.Clear();
             Add(StandInGame.Asset(StandInRig.Build("[RigManager (Blank)]", playerTag, DefaultAvatar).gameObject), PlayerRig, "Player rig", new SpawnableCrate());
             Add(StandInGame.Asset(BuildAvatar("Avatar", StandInRig.EyeHeight)), DefaultAvatar, "Default avatar", new AvatarCrate());
+            Add(StandInGame.Asset(BuildAvatar("Tall avatar", 1.85f)), TallAvatar, "Tall avatar", new AvatarCrate());
             Add(StandInGame.Asset(BuildKart("Kart")), Kart, "Kart", new SpawnableCrate());
             foreach (FieldInfo field in typeof(BoneLib.CommonBarcodes.Guns).GetFields(BindingFlags.Public | BindingFlags.Static))
             {

@@ -22,9 +22,13 @@ namespace StandIn
         static BoneTagReference playerTag;
         static Vector3? walkTo;
 
-        /// <summary>Starts the game: user data under <paramref name="userData"/>, the settings and warehouse, then the level.</summary>
+        /// <summary>Starts the game: user data under <paramref name="userData"/>, the settings and warehouse, then the level.
+        /// Started again, whatever the last start made goes first.</summary>
         public static void Start(string userData)
         {
+            foreach (GameObject go in Resources.FindObjectsOfTypeAll<GameObject>())
+                if (go != null && go.transform.parent == null) UnityEngine.Object.DestroyImmediate(go);
+            assets.Clear();
             MelonEnvironment.UserDataDirectory = Path.GetFullPath(userData);
             Directory.CreateDirectory(MelonEnvironment.UserDataDirectory);
             playerTag = new BoneTagReference(new Barcode(StandInCrates.PlayerTag));
@@ -109,6 +113,16 @@ namespace StandIn
             foreach (RigManager rig in UnityEngine.Object.FindObjectsOfType<RigManager>()) StandInRig.Follow(rig);
         }
 
+        /// <summary>The player changes into the avatar of the crate under <paramref name="barcode"/>, as the game's avatar changer does.</summary>
+        public static void PlayerWears(string barcode)
+        {
+            if (!AssetWarehouse.Instance.TryGetCrate(new Barcode(barcode), out AvatarCrate crate)) throw new ArgumentException("no avatar crate " + barcode);
+            GameObject worn = UnityEngine.Object.Instantiate(crate.MainGameObject.Asset, Player.transform);
+            worn.SetActive(true);
+            Player.SwapAvatar(worn.GetComponent<Il2CppSLZ.VRMK.Avatar>());
+            Player._avatarCrate = new AvatarCrateReference(crate.Barcode);
+        }
+
         /// <summary>The player takes the wheel of the nearest free vehicle within 3 m with the left hand and sits in it; when
         /// seated, gets out again and lets go. Seated, <see cref="WalkPlayerTo"/> drives there.</summary>
         public static void SeatPlayer()
@@ -120,7 +134,7 @@ namespace StandIn
                 sat.EgressRig(true);
                 Grip held = hand.m_CurrentAttachedGO != null ? hand.m_CurrentAttachedGO.GetComponent<Grip>() : null;
                 if (held != null) held.ForceDetach(hand);
-                Player.Teleport(GroundUnder(sat.transform.position - sat.transform.right * 1.2f, Player), true);
+                Player.Teleport(GroundUnder(sat.transform.position - sat.transform.right * 1.2f), true);
                 walkTo = null;
                 return;
             }
@@ -181,7 +195,7 @@ namespace StandIn
         }
 
         /// <summary>The ground under a point: the highest solid, non-moving surface below it that is not part of any rig.</summary>
-        public static Vector3 GroundUnder(Vector3 above, RigManager rig)
+        public static Vector3 GroundUnder(Vector3 above)
         {
             Vector3 best = new Vector3(above.x, float.NegativeInfinity, above.z);
             foreach (RaycastHit hit in Physics.RaycastAll(above + Vector3.up * 0.5f, Vector3.down, 50f, ~0, QueryTriggerInteraction.Ignore))

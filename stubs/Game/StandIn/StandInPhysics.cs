@@ -12,7 +12,7 @@ namespace StandIn
         /// <summary>How much of a push is left after one second on the ground.</summary>
         const float Friction = 0.05f;
 
-        static readonly Dictionary<Rigidbody, Vector3> reported = new Dictionary<Rigidbody, Vector3>();
+        static readonly Dictionary<Rigidbody, Vector3> walked = new Dictionary<Rigidbody, Vector3>();
 
         /// <summary>One fixed step, after the mods' own: bodies move by their velocity.</summary>
         public static void Step()
@@ -24,17 +24,16 @@ namespace StandIn
                 Rigidbody pelvis = rig.physicsRig != null && rig.physicsRig.m_pelvis != null ? rig.physicsRig.m_pelvis.GetComponent<Rigidbody>() : null;
                 if (pelvis == null) continue;
                 seen.Add(pelvis);
-                // What was added since the last step is a push: it carries the whole rig, and the ground takes it away.
-                reported.TryGetValue(pelvis, out Vector3 was);
+                // Beyond the legs' walk, its velocity is a push: it carries the whole rig, and the ground takes it away.
+                walked.TryGetValue(pelvis, out Vector3 was);
                 Vector3 push = pelvis.velocity - was;
                 push.y = 0f;
                 if (rig.activeSeat == null) rig.transform.position += push * dt;
-                push *= keep;
                 Vector3 walk = rig.remapHeptaRig != null ? rig.remapHeptaRig._currentVelocity : Vector3.zero;
-                pelvis.velocity = walk + push;
-                reported[pelvis] = pelvis.velocity;
+                pelvis.velocity = walk + push * keep;
+                walked[pelvis] = walk;
             }
-            foreach (Rigidbody gone in new List<Rigidbody>(reported.Keys)) if (!seen.Contains(gone)) reported.Remove(gone);
+            foreach (Rigidbody gone in new List<Rigidbody>(walked.Keys)) if (!seen.Contains(gone)) walked.Remove(gone);
 
             foreach (Seat seat in Object.FindObjectsOfType<Seat>()) Drive(seat, dt);
 
@@ -71,7 +70,7 @@ namespace StandIn
             t.rotation = turn * t.rotation;
             Vector3 ahead = turn * forward;
             t.position += ahead * speed * dt;
-            t.position = new Vector3(t.position.x, StandInGame.GroundUnder(t.position + Vector3.up, null).y, t.position.z);
+            t.position = new Vector3(t.position.x, StandInGame.GroundUnder(t.position + Vector3.up).y, t.position.z);
             car.velocity = ahead * speed;
             RigManager driver = seat.rigManager;
             if (driver == null) return;
@@ -85,7 +84,7 @@ namespace StandIn
             Vector3 v = body.velocity + Physics.gravity * dt;
             body.transform.position += v * dt;
             float bottom = Bottom(body);
-            Vector3 ground = StandInGame.GroundUnder(new Vector3(body.transform.position.x, bottom + 0.05f, body.transform.position.z), null);
+            Vector3 ground = StandInGame.GroundUnder(new Vector3(body.transform.position.x, bottom + 0.05f, body.transform.position.z));
             if (bottom <= ground.y)
             {
                 body.transform.position += Vector3.up * (ground.y - bottom);

@@ -158,7 +158,7 @@ namespace StandIn
             ControllerRig controls = rig.ControllerRig;
             if (body == null || controls == null || controls.headset == null || !body.gameObject.activeInHierarchy) return;
             Transform headset = controls.headset;
-            Vector3 ground = StandInGame.GroundUnder(headset.position, rig);
+            Vector3 ground = StandInGame.GroundUnder(headset.position);
             Fall(rig, ground.y);
             Quaternion facing = Quaternion.Euler(0f, headset.eulerAngles.y, 0f);
             float crouch = Mathf.Max(0.3f, headset.position.y - ground.y);
