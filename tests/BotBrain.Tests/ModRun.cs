@@ -20,8 +20,8 @@ using Xunit;
 [CollectionDefinition("Mod", DisableParallelization = true)]
 public class ModCollection { }
 
-/// <summary>A build of the brain: BotBrain and DoppelMod (with Game too when <paramref name="own"/> names it) from the
-/// test's folder, every other assembly shared with the test.</summary>
+/// <summary>A build of the brain: the assemblies <paramref name="own"/> names (BotBrain and DoppelMod; Game too for a game of
+/// its own) loaded afresh from the test's folder, every other assembly shared with the test.</summary>
 sealed class Build(params string[] own) : AssemblyLoadContext("BotBrain build")
 {
     protected override Assembly Load(AssemblyName name)
