@@ -56,8 +56,9 @@ namespace MelonLoader
         private static Dictionary<string, Dictionary<string, string>> Saved()
         {
             if (saved != null) return saved;
-            saved = new Dictionary<string, Dictionary<string, string>>();
-            if (!File.Exists(FilePath)) return saved;
+            // Kept only once the file was read, so a failed read is not remembered as an empty file.
+            var read = new Dictionary<string, Dictionary<string, string>>();
+            if (!File.Exists(FilePath)) return saved = read;
             Dictionary<string, string> current = null;
             foreach (string raw in File.ReadAllLines(FilePath))
             {
@@ -66,13 +67,13 @@ namespace MelonLoader
                 if (line.StartsWith("[") && line.EndsWith("]"))
                 {
                     string name = line.Substring(1, line.Length - 2);
-                    if (!saved.TryGetValue(name, out current)) saved[name] = current = new Dictionary<string, string>();
+                    if (!read.TryGetValue(name, out current)) read[name] = current = new Dictionary<string, string>();
                     continue;
                 }
                 int eq = line.IndexOf('=');
                 if (current != null && eq > 0) current[line.Substring(0, eq).Trim()] = line.Substring(eq + 1).Trim();
             }
-            return saved;
+            return saved = read;
         }
     }
 
