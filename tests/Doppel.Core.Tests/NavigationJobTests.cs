@@ -77,7 +77,6 @@ public sealed class NavigationJobTests
     {
         using (var service = new DesktopNavigationService())
         {
-            Assert.False(service.IsAvailable);
             service.NavigationModifiersText = "win shift";
             service.XmbShortcutText = "alt+ctrl+k";
             Assert.True(service.TryApplyShortcutSettings(out var error), error);

@@ -103,8 +103,18 @@ public partial class MainWindow : Window
         Activate();
     }
 
+    /// <summary>
+    /// Without the virtual-desktop API no desktop list can be read, and the editor's snapshot
+    /// would sync the saved map to none; the settings window says the API is unavailable instead.
+    /// </summary>
     public void OpenMapEditor()
     {
+        if (!_navigationService.IsAvailable)
+        {
+            ShowSettings();
+            return;
+        }
+
         _mapEditor = ShowOrActivate(
             _mapEditor, () => new DesktopMapEditorWindow(_navigationService), () => _mapEditor = null);
         _mapEditor.Refresh();

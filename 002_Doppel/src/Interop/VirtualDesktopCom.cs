@@ -11,6 +11,9 @@ internal static class VirtualDesktopCom
     private static readonly Guid VirtualDesktopManagerClsid = new("AA509086-5CA9-4C25-8F95-589D3C07B48A");
     private static readonly Guid ImmersiveShellClsid = new("C2F03A33-21F5-47FA-B4BB-156362A2F239");
 
+    /// <summary>Windows 11 24H2: the first build whose interface layout is declared below.</summary>
+    public const int FirstSupportedBuild = 26100;
+
     /// <summary>
     /// The documented manager; it moves only this process's windows. Throws where the class is not
     /// registered.
@@ -52,8 +55,8 @@ internal static class VirtualDesktopCom
 }
 
 /// <summary>
-/// Interfaces of the undocumented shell API as of Windows 11 23H2 (22631.3085 and later) and
-/// 24H2. Method order must match the vtable; slots the code never calls are still declared so the
+/// Interfaces of the undocumented shell API as of Windows 11 24H2 (build 26100 and later); 23H2
+/// answers the same manager id without SwitchDesktopAndMoveForegroundView. Method order must match the vtable; slots the code never calls are still declared so the
 /// later ones line up. Views are passed as raw IApplicationView pointers.
 /// </summary>
 [ComImport]

@@ -14,28 +14,41 @@ internal sealed class VirtualDesktopOperations
 
     private IVirtualDesktopManagerInternal? _manager;
     private string? _initError;
+    private IReadOnlyList<Guid> _lastDesktopIds = [];
 
     public bool IsAvailable => TryGetManager(out _, out _);
 
+    /// <summary>
+    /// A failed read is retried like TryGetCurrentDesktopId; if it still fails, the last list
+    /// read is returned (empty when none was), so callers never take a failed read for "no desktops".
+    /// </summary>
     public IReadOnlyList<Guid> GetAllDesktopIds()
     {
-        var ids = new List<Guid>();
         if (!TryGetManager(out var manager, out _))
-            return ids;
+            return _lastDesktopIds;
 
-        try
+        for (var attempt = 1; attempt <= 5; attempt++)
         {
-            var desktops = manager.GetDesktops();
-            var iid = typeof(IVirtualDesktop).GUID;
-            for (var i = 0; i < desktops.GetCount(); i++)
-                ids.Add(((IVirtualDesktop)desktops.GetAt(i, ref iid)).GetId());
-        }
-        catch
-        {
-            ids.Clear();
+            try
+            {
+                var ids = new List<Guid>();
+                var desktops = manager.GetDesktops();
+                var iid = typeof(IVirtualDesktop).GUID;
+                for (var i = 0; i < desktops.GetCount(); i++)
+                    ids.Add(((IVirtualDesktop)desktops.GetAt(i, ref iid)).GetId());
+                return _lastDesktopIds = ids;
+            }
+            catch (COMException) when (attempt < 5)
+            {
+                Thread.Sleep(20);
+            }
+            catch
+            {
+                break;
+            }
         }
 
-        return ids;
+        return _lastDesktopIds;
     }
 
     /// <summary>Guid.Empty when the current desktop cannot be read.</summary>
@@ -225,13 +238,19 @@ internal sealed class VirtualDesktopOperations
         }
     }
 
-    /// <summary>A failed creation is remembered, so later calls report it without retrying.</summary>
+    /// <summary>
+    /// A failed creation is remembered, so later calls report it without retrying. Below the
+    /// first build whose interface layout VirtualDesktopCom declares, the manager is not created.
+    /// </summary>
     private bool TryGetManager(out IVirtualDesktopManagerInternal manager, out string? error)
     {
-        if (_manager is null && _initError is null &&
-            !VirtualDesktopCom.TryQueryShellService(ManagerInternalServiceId, out _manager, out var queryError))
+        if (_manager is null && _initError is null)
         {
-            _initError = queryError ?? "不明なエラー";
+            var build = Environment.OSVersion.Version.Build;
+            if (!OperatingSystem.IsWindows() || build < VirtualDesktopCom.FirstSupportedBuild)
+                _initError = $"Windows ビルド {build} は未対応です ({VirtualDesktopCom.FirstSupportedBuild} 以降が必要)";
+            else if (!VirtualDesktopCom.TryQueryShellService(ManagerInternalServiceId, out _manager, out var queryError))
+                _initError = queryError ?? "不明なエラー";
         }
 
         manager = _manager!;
