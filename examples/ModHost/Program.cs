@@ -4,6 +4,8 @@
 //   steps, in order: --frames N | --press "Page/Element" | --set "Page/Element=value" | --player x,y,z (walk, or drive, there)
 //                    | --seat (get in the nearest vehicle, or out) | --avatar barcode (the player changes avatar)
 //                    | --lab "command" (a line for lab/commands.txt)
+//                    | --hold Button+Button (the player holds these controller buttons, named as MoveSlots.Button names them,
+//                      until the next --hold; --hold none lets go)
 //                    | --unload (the level unloads) | --menu
 using System;
 using System.Collections.Generic;
@@ -14,6 +16,7 @@ using MelonLoader;
 using MelonLoader.Utils;
 using StandIn;
 using UnityEngine;
+using ValvaRel.Bots;
 
 static class Program
 {
@@ -72,6 +75,13 @@ static class Program
                     Directory.CreateDirectory(lab);
                     File.AppendAllText(Path.Combine(lab, "commands.txt"), value + Environment.NewLine);
                     break;
+                case "--hold":
+                    var controls = StandInGame.Player.ControllerRig;
+                    foreach (MoveSlots.Button button in Enum.GetValues<MoveSlots.Button>()) Hold(controls, button, false);
+                    if (value != "none")
+                        try { foreach (string name in value.Split('+')) Hold(controls, Enum.Parse<MoveSlots.Button>(name), true); }
+                        catch (ArgumentException e) { Console.Error.WriteLine(e.Message); return 2; }
+                    break;
                 case "--seat": StandInGame.SeatPlayer(); break;
                 case "--avatar": StandInGame.PlayerWears(value); break;
                 case "--unload": StandInGame.UnloadLevel(); break;
@@ -98,6 +108,26 @@ static class Program
     static void FusionHandlers() => Console.WriteLine("fusion: " + LabFusion.SDK.Modules.ModuleMessageManager.Handlers.Count + " module message handler(s)");
 
     static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
+
+    /// <summary>Holds down, or lets go of, a button of the player's controllers, as MoveSlots reads them.</summary>
+    static void Hold(Il2CppSLZ.Marrow.ControllerRig controls, MoveSlots.Button button, bool down)
+    {
+        var left = controls.leftController;
+        var right = controls.rightController;
+        switch (button)
+        {
+            case MoveSlots.Button.LeftStickClick: left._thumbstick = down; break;
+            case MoveSlots.Button.RightStickClick: right._thumbstick = down; break;
+            case MoveSlots.Button.LeftX: left._aButton = down; break;
+            case MoveSlots.Button.LeftY: left._bButton = down; break;
+            case MoveSlots.Button.RightA: right._aButton = down; break;
+            case MoveSlots.Button.RightB: right._bButton = down; break;
+            case MoveSlots.Button.LeftTrigger: left._primaryInteractionButton = down; break;
+            case MoveSlots.Button.RightTrigger: right._primaryInteractionButton = down; break;
+            case MoveSlots.Button.LeftGrip: left._secondaryInteractionButton = down; break;
+            case MoveSlots.Button.RightGrip: right._secondaryInteractionButton = down; break;
+        }
+    }
 
     static string Held(Il2CppSLZ.Marrow.Hand hand)
     {

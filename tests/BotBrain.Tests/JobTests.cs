@@ -184,8 +184,12 @@ public class JobTests
         run.Frames(30);
         Slot1().Press();
         Assert.True(run.Said("Idle 1 picked."));
-        run.Lab("signal", "wait 7", "signal");      // the shortcut: it counts three, records four seconds, and stops
-        run.Seconds(9f);
+        // The shortcut, both sticks held: it counts three, records four seconds, and stops at the next hold.
+        var controls = StandInGame.Player.ControllerRig;
+        void Hold(bool down) => controls.leftController._thumbstick = controls.rightController._thumbstick = down;
+        Hold(true); run.Seconds(1f); Hold(false);
+        run.Seconds(7f);
+        Hold(true); run.Seconds(1f); Hold(false);
         Assert.True(run.Said("Idle 1 saved: "));
         Slot1().Press();
         StandInMenu.Press(idle + "Show the picked slot on a bot");
@@ -217,13 +221,15 @@ public class JobTests
     public void PopUpMessagesAreKeptInThePreferences()
     {
         using var run = new ModRun();
-        var popups = (BoolElement)StandInMenu.Find("Doppel/Pop-up messages");
-        Assert.True(popups.Value);
-        string prefs = Path.Combine(run.UserData, "MelonPreferences.cfg");
-        popups.Press();
-        Assert.Contains("Popups = false", File.ReadAllLines(prefs));
-        popups.Press();
-        Assert.Contains("Popups = true", File.ReadAllLines(prefs));
+        const string popups = "Doppel/Pop-up messages";
+        Assert.True(((BoolElement)StandInMenu.Find(popups)).Value);
+        StandInMenu.Press(popups);
+        StandInMenu.Press("Doppel/Spawn bot");
+        Assert.True(run.Said("Bot spawned: "));
+        Assert.False(run.Said("Doppel: Bot spawned: "));     // logged, but sent as no notice
+        run.Start();
+        Assert.False(((BoolElement)StandInMenu.Find(popups)).Value);
+        StandInMenu.Press(popups);      // on again, so the next test starts with them
     }
 
     [Fact]
@@ -234,7 +240,6 @@ public class JobTests
         StandInMenu.Press("Doppel/Learn from me (watches everything you do)");
         run.Frames(30);
         StandInGame.UnloadLevel();
-        run.Frames(2);
         Assert.Empty(run.Bots);
         Assert.True(run.Said("Recording saved: "));
         Assert.False(((BoolElement)StandInMenu.Find("Doppel/Learn from me (watches everything you do)")).Value);
@@ -251,6 +256,9 @@ public class JobTests
         StandInMenu.Press(thinking);
         StandInMenu.Press(driving);
         var body = ModRun.Rig(Assert.Single(run.Bots));
+        // An exact clone still being recorded when the old build stops is kept.
+        StandInMenu.Press("Doppel/Record EXACT clone (new)");
+        run.Seconds(1f);
         run.Start();
         Assert.True(run.Said("an earlier build that had not been stopped was stopped"));
         object bot = Assert.Single(run.Bots);
@@ -265,6 +273,9 @@ public class JobTests
         // Both off again, so the next test starts without them.
         StandInMenu.Press(thinking);
         StandInMenu.Press(driving);
+        StandInMenu.Press("Doppel/Play EXACT clone (new)");
+        run.Frames(2);
+        Assert.Equal("Exact", ModRun.Mode(bot));
     }
 
     [Fact]

@@ -58,14 +58,12 @@ namespace MelonLoader
     {
         public MelonInfoAttribute(Type type, string name, string version, string author, string downloadLink = null)
         {
-            SystemType = type; Name = name; Version = version; Author = author; DownloadLink = downloadLink;
+            SystemType = type; Name = name; Version = version;
         }
 
         public Type SystemType { get; }
         public string Name { get; }
         public string Version { get; }
-        public string Author { get; }
-        public string DownloadLink { get; }
     }
 
     /// <summary>Names the game a mod assembly is for.</summary>

@@ -16,9 +16,6 @@ namespace Il2CppSLZ.Marrow
         public HealthMode healthMode = HealthMode.Mortal;
         public float max_Health;
 
-        /// <summary>The health left.</summary>
-        public float curr_Health => Mathf.Max(0f, max_Health - taken);
-
         public void SetFullHealth() => taken = 0f;
 
         /// <summary>0 makes it invincible, 1 mortal.</summary>

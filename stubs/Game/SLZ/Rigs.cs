@@ -145,12 +145,15 @@ namespace Il2CppSLZ.Marrow
         public TraversalState travState;
 
         /// <summary>Moves the rig this frame by the stick (x right, y forward, length up to 1) times <see cref="maxVelocity"/>,
-        /// turned to the head's heading; without input, or seated, the rig stands. A jump under way lands after <see cref="JumpFlight"/>.</summary>
+        /// turned to the head's heading; without input, seated, ragdolled or shut down, the rig stands. A jump under way lands after
+        /// <see cref="JumpFlight"/>.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void ApplyMovement(Vector2 axis, bool inputPressed)
         {
             if (manager == null) return;
-            Vector2 stick = inputPressed && manager.activeSeat == null ? Vector2.ClampMagnitude(axis, 1f) : Vector2.zero;
+            PhysicsRig body = manager.physicsRig;
+            bool walks = manager.activeSeat == null && (body == null || body.ballLocoEnabled && !body.shutdown);
+            Vector2 stick = inputPressed && walks ? Vector2.ClampMagnitude(axis, 1f) : Vector2.zero;
             ControllerRig controls = manager.ControllerRig;
             Transform heading = controls != null && controls.headset != null ? controls.headset : manager.transform;
             Vector3 velocity = Quaternion.Euler(0f, heading.eulerAngles.y, 0f) * new Vector3(stick.x, 0f, stick.y) * maxVelocity;

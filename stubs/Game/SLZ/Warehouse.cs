@@ -1,4 +1,5 @@
-// Stands in for the game's content warehouse (Il2CppSLZ.Marrow.Warehouse): crates and data cards by barcode, references to them, loadable assets.
+// Stands in for the game's content warehouse (Il2CppSLZ.Marrow.Warehouse): crates by barcode, references to them, loadable assets.
+// The stand-in level has no data cards, so the warehouse holds none.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -17,19 +18,15 @@ namespace Il2CppSLZ.Marrow.Warehouse
     public class AssetWarehouse : Il2CppSystem.Object
     {
         private readonly Dictionary<string, Crate> crates = new Dictionary<string, Crate>();
-        private readonly Dictionary<string, DataCard> dataCards = new Dictionary<string, DataCard>();
 
         public static AssetWarehouse Instance { get; set; } = new AssetWarehouse();
 
         /// <summary>Adds or replaces the crate under its barcode.</summary>
         public void AddCrate(Crate crate) => crates[crate.Barcode.ID] = crate;
 
-        /// <summary>Adds or replaces the data card under its barcode.</summary>
-        public void AddDataCard(DataCard dataCard) => dataCards[dataCard.Barcode.ID] = dataCard;
-
         public bool HasCrate(Barcode barcode) => barcode != null && barcode.ID != null && crates.ContainsKey(barcode.ID);
 
-        public bool HasDataCard(Barcode barcode) => barcode != null && barcode.ID != null && dataCards.ContainsKey(barcode.ID);
+        public bool HasDataCard(Barcode barcode) => false;
 
         public bool TryGetCrate(Barcode barcode, out Crate crate)
         {
@@ -46,8 +43,8 @@ namespace Il2CppSLZ.Marrow.Warehouse
 
         public bool TryGetDataCard<T>(Barcode barcode, out T dataCard) where T : DataCard
         {
-            dataCard = barcode != null && barcode.ID != null && dataCards.TryGetValue(barcode.ID, out DataCard found) ? found as T : null;
-            return dataCard != null;
+            dataCard = null;
+            return false;
         }
     }
 

@@ -88,8 +88,6 @@ namespace StandIn
         /// <summary>The player walks (stick forward, facing the place) until within half a metre of it.</summary>
         public static void WalkPlayerTo(Vector3 place) => walkTo = place;
 
-        public static bool PlayerWalking => walkTo.HasValue;
-
         /// <summary>One frame: time moves on, the fixed steps due, the game's early update of every rig (input, the controller
         /// rig's drive, the walk), the loader's update, then the bodies follow their controller rigs.</summary>
         public static void Frame(Action onUpdate, Action onFixedUpdate)

@@ -186,8 +186,9 @@ namespace ValvaRel.Bots
         private float climbHeight;                           // how high to come up, past the feet
         /// <summary>
         /// An unset Quaternion field holds all zeros, which is not the identity rotation, so it
-        /// should only be read once it has been written. The same goes for handTurn, leftTurn,
-        /// stowTurn, meterRel and meterCtl.
+        /// should only be read once it has been written. The same goes for handTurn, stowTurn,
+        /// meterRel and meterCtl; leftTurn starts at the identity, as a reload can pose the left
+        /// hand before any of its branches has turned it.
         /// </summary>
         private Quaternion climbFacing;
         private ClimbMoves.Climb climbMove;                   // which motion it has been given, and where in it
@@ -585,7 +586,7 @@ namespace ValvaRel.Bots
 
         private bool leftOverride;
         private Vector3 leftAt;
-        private Quaternion leftTurn;
+        private Quaternion leftTurn = Quaternion.identity;
 
         private Frame[] pickClip;
         private IntPtr pickFor;

@@ -217,6 +217,7 @@ public static class BotManager
         Hooking.OnGripAttached -= onGripOn;
         Hooking.OnGripDetached -= onGripOff;
         Clone.Stop();
+        ExactClone.Stop();
         MoveSlots.Shutdown();
         GripBook.Shutdown();
         SelfTaught.Save();
