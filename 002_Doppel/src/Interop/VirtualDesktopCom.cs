@@ -56,8 +56,9 @@ internal static class VirtualDesktopCom
 
 /// <summary>
 /// Interfaces of the undocumented shell API as of Windows 11 24H2 (build 26100 and later); 23H2
-/// answers the same manager id without SwitchDesktopAndMoveForegroundView. Method order must match the vtable; slots the code never calls are still declared so the
-/// later ones line up. Views are passed as raw IApplicationView pointers.
+/// answers the same manager id without SwitchDesktopAndMoveForegroundView. Method order must
+/// match the vtable; slots the code never calls are still declared so the later ones line up.
+/// Views are passed as raw IApplicationView pointers.
 /// </summary>
 [ComImport]
 [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
