@@ -24,21 +24,47 @@ internal sealed class VirtualDesktopOperations
     /// </summary>
     public IReadOnlyList<Guid> GetAllDesktopIds()
     {
-        if (!TryGetManager(out var manager, out _))
-            return _lastDesktopIds;
-
-        for (var attempt = 1; attempt <= 5; attempt++)
-        {
-            try
+        if (TryGetManager(out var manager, out _) && TryRead(() =>
             {
                 var ids = new List<Guid>();
                 var desktops = manager.GetDesktops();
                 var iid = typeof(IVirtualDesktop).GUID;
                 for (var i = 0; i < desktops.GetCount(); i++)
                     ids.Add(((IVirtualDesktop)desktops.GetAt(i, ref iid)).GetId());
-                return _lastDesktopIds = ids;
+                return ids;
+            }, 5, out var read))
+        {
+            _lastDesktopIds = read;
+        }
+
+        return _lastDesktopIds;
+    }
+
+    /// <summary>Guid.Empty when the current desktop cannot be read.</summary>
+    public Guid GetCurrentDesktopId() => TryGetCurrentDesktopId(out var id, 1) ? id : Guid.Empty;
+
+    /// <summary>Read while a switch animates, the shell may refuse: see TryRead.</summary>
+    public bool TryGetCurrentDesktopId(out Guid desktopId, int maxAttempts)
+    {
+        desktopId = Guid.Empty;
+        return TryGetManager(out var manager, out _) &&
+               TryRead(() => manager.GetCurrentDesktop().GetId(), maxAttempts, out desktopId);
+    }
+
+    /// <summary>
+    /// The shell briefly rejects calls while a switch is animating, so a read that fails with a
+    /// COM error is retried up to maxAttempts times, 20 ms apart; any other failure ends at once.
+    /// </summary>
+    private static bool TryRead<T>(Func<T> read, int maxAttempts, out T value)
+    {
+        for (var attempt = 1; attempt <= maxAttempts; attempt++)
+        {
+            try
+            {
+                value = read();
+                return true;
             }
-            catch (COMException) when (attempt < 5)
+            catch (COMException) when (attempt < maxAttempts)
             {
                 Thread.Sleep(20);
             }
@@ -48,39 +74,7 @@ internal sealed class VirtualDesktopOperations
             }
         }
 
-        return _lastDesktopIds;
-    }
-
-    /// <summary>Guid.Empty when the current desktop cannot be read.</summary>
-    public Guid GetCurrentDesktopId() => TryGetCurrentDesktopId(out var id, 1) ? id : Guid.Empty;
-
-    /// <summary>
-    /// The shell briefly rejects calls while a switch is animating, so a failed read is retried
-    /// up to maxAttempts times, 20 ms apart.
-    /// </summary>
-    public bool TryGetCurrentDesktopId(out Guid desktopId, int maxAttempts)
-    {
-        desktopId = Guid.Empty;
-        if (!TryGetManager(out var manager, out _))
-            return false;
-
-        for (var attempt = 1; attempt <= maxAttempts; attempt++)
-        {
-            try
-            {
-                desktopId = manager.GetCurrentDesktop().GetId();
-                return true;
-            }
-            catch (COMException) when (attempt < maxAttempts)
-            {
-                Thread.Sleep(20);
-            }
-            catch
-            {
-                return false;
-            }
-        }
-
+        value = default!;
         return false;
     }
 
