@@ -157,7 +157,7 @@ namespace ValvaRel.Bots
             // Pitch comes from height over flat distance, with the flat distance floored at 0.1 m
             // so a point straight above or below gives a finite angle; 57.29578 turns radians into
             // degrees.
-            playPitch = Mathf.Clamp(-Mathf.Atan2(toPoint.y, Mathf.Max(new Vector2(toPoint.x, toPoint.z).magnitude, 0.1f)) * 57.29578f, -40f, Range);
+            playPitch = Mathf.Clamp(-Mathf.Atan2(toPoint.y, Mathf.Max(new Vector2(toPoint.x, toPoint.z).magnitude, 0.1f)) * 57.29578f, -40f, 50f);
             playYaw = Mathf.Clamp(Mathf.Atan2(toPoint.x, toPoint.z) * 57.29578f, -40f, 40f);
             playHeight = standingHeight * 0.97f;
             return distance;
@@ -325,7 +325,7 @@ namespace ValvaRel.Bots
             handAt = new Vector3(0.17f, playHeight - 0.3f, 0.28f);
             handTurn = Quaternion.Euler(-10f, -10f, 0f);
             leftAt = new Vector3(-0.17f, playHeight - 0.28f, 0.3f);
-            leftTurn = Quaternion.Euler(-10f, SeekRadius, 0f);
+            leftTurn = Quaternion.Euler(-10f, 10f, 0f);
             fists = true;
             // Fist offsets are measured only while at guard, at least 0.6 s after a punch, so the
             // guard pose is what is compared.
