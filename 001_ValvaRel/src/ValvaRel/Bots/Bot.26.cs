@@ -439,7 +439,7 @@ public partial class Bot
         // The flat distance is floored at 0.1 m so that a point straight above or below gives a
         // finite pitch. When carrying, the fixed (0, −0.15, 1) looks about 8.5° down.
         playPitch = Mathf.Clamp(-Mathf.Atan2(toP.y, Mathf.Max(new Vector2(toP.x, toP.z).magnitude, 0.1f)) * Mathf.Rad2Deg, -50f, 60f);
-        playYaw = Mathf.Clamp(Mathf.Atan2(toP.x, toP.z) * Mathf.Rad2Deg, -50f, Range);
+        playYaw = Mathf.Clamp(Mathf.Atan2(toP.x, toP.z) * Mathf.Rad2Deg, -50f, 50f);
         return true;
     }
 
