@@ -564,6 +564,10 @@ namespace ValvaRel.Bots
                 // when the clone is not seated.
                 controls.leftController._thumbstickAxis = Vector2.zero;
             }
+            if (controls.rightController != null)
+            {
+                controls.rightController._thumbstickAxis = Vector2.zero;
+            }
             controls._axisPrimary = Vector2.zero;
             if (cloneLesson != null && rig.activeSeat != null)
             {
