@@ -40,7 +40,7 @@ namespace ValvaRel.Bots
                     reason = hasSight ? "enemy " + nearestSeenDistance.ToString("0") + " m" + (seenEnemies.Count > 1 ? ", " + seenEnemies.Count + " seen" : "") : "";
                     if (hasSight && Armed) return 0.9f;
                     // a lull between targets is not the end of the fight
-                    float hold = coverPhase != CoverPhase.None ? Tuning.F("cover.keep", MaxMass) : Tuning.F("brain.keep", 4.5f);
+                    float hold = coverPhase != CoverPhase.None ? Tuning.F("cover.keep", 65f) : Tuning.F("brain.keep", 4.5f);
                     // 0.72 is below the 0.9 for a fight in sight, so a real sighting of another
                     // goal can still win during the lull.
                     if (Armed && Time.time - lastEnemyTime < hold) return 0.72f;
