@@ -137,6 +137,7 @@ namespace ValvaRel.Bots
             Haptor haptor = original.haptor;
             var ui = go.GetComponent<Il2CppSLZ.Bonelab.UIControllerInput>();
             if (ui != null) UnityEngine.Object.DestroyImmediate(ui);
+            UnityEngine.Object.DestroyImmediate(original);
 
             // The new controller is added on the same object, so the rest of the rig keeps its
             // references to it.
