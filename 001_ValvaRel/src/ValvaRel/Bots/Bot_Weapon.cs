@@ -651,7 +651,7 @@ namespace ValvaRel.Bots
         {
             // Dividing the pointer by 16 before taking one of eight 45 degree steps spreads bots
             // whose pointers share low bits.
-            float angle = Mathf.Abs((float)(rig.Pointer.ToInt64() / 16L)) % 8.0f * 45.0f;
+            float angle = (float)Math.Abs((rig.Pointer.ToInt64() / 16L) % 8L) * 45.0f;
             return Quaternion.Euler(0.0f, angle, 0.0f) * Vector3.forward * far;
         }
 
