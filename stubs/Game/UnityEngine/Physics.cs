@@ -376,8 +376,18 @@ namespace UnityEngine
     {
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
 
-        /// <summary>Contacts are not simulated, so there is nothing to ignore.</summary>
-        public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true) { }
+        private static readonly HashSet<(Collider, Collider)> ignored = new HashSet<(Collider, Collider)>();
+
+        /// <summary>Contacts are not simulated; the pair is only kept, so GetIgnoreCollision can answer for it.</summary>
+        public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true)
+        {
+            if (ignore) ignored.Add((collider1, collider2));
+            else ignored.Remove((collider1, collider2));
+            ignored.Remove((collider2, collider1));
+        }
+
+        public static bool GetIgnoreCollision(Collider collider1, Collider collider2)
+            => ignored.Contains((collider1, collider2)) || ignored.Contains((collider2, collider1));
 
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
             => Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);

@@ -51,12 +51,12 @@ public static class CarDoors
             Collider[] botCols = null;
             foreach (var door in doors)
             {
-                // Each bot-door pair is sewn once for the life of the set, keyed by native
-                // pointers; a recycled pointer from a destroyed rig or door would be taken as
-                // already done.
-                if (!done.Add((bot.rig.Pointer, door.Pointer))) continue;
-                // Bot colliders are fetched lazily, only when some door is new for that bot.
+                // Each bot-door pair is keyed by native pointers and sewn again only if the ignore
+                // state was lost (the colliders were deactivated, e.g. pooled and respawned); a
+                // recycled pointer from a destroyed rig or door would be checked the same way.
+                // Bot colliders are fetched lazily, only when the bot has some door to look at.
                 botCols ??= rig.GetComponentsInChildren<Collider>(true);
+                if (!done.Add((bot.rig.Pointer, door.Pointer)) && StillSewn(door, botCols)) continue;
                 foreach (var dc in door.GetComponentsInChildren<Collider>(true))
                 {
                     // Only solid colliders owned by this exact door body are cut, so frame or seat
@@ -70,5 +70,16 @@ public static class CarDoors
         }
         if (sewn > 0)
             Lab.Event($"doors: {doors.Count} car doors of {seenPoolees.Count} cars, bots now pass through them ({sewn} new bot-door pairs)");
+    }
+
+    private static bool StillSewn(Rigidbody door, Collider[] botCols)
+    {
+        foreach (var dc in door.GetComponentsInChildren<Collider>(true))
+        {
+            if (dc == null || dc.isTrigger || dc.attachedRigidbody != door) continue;
+            foreach (var bc in botCols)
+                if (bc != null && !bc.isTrigger) return Physics.GetIgnoreCollision(dc, bc);
+        }
+        return true;
     }
 }
