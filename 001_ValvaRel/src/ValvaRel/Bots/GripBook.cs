@@ -58,6 +58,7 @@ namespace ValvaRel.Bots
         private const int Samples = 12;
         private static StreamWriter items;
         private static float itemsAt;
+        private static float itemsRow;
         private static readonly Watch[] watching = { new Watch(), new Watch() };
 
         /// <summary>
@@ -541,6 +542,7 @@ namespace ValvaRel.Bots
                 // byte-order mark.
                 items = new StreamWriter(Path.Combine(folder, "items_" + DateTime.Now.ToString("yyyyMMdd_HHmmss", CultureInfo.InvariantCulture) + ".csv"), false, new UTF8Encoding(false));
                 items.WriteLine("t,head,left,right,lItem,lGrip,lThing,lHandInThing,lTrigger,rItem,rGrip,rThing,rHandInThing,rTrigger,shot");
+                itemsRow = Time.time;
             }
             var root = rig.vrRoot;
             var line = new StringBuilder();
@@ -550,8 +552,10 @@ namespace ValvaRel.Bots
             line.Append(',').Append(P(root, rig.rightController.transform));
             Hand(line, root, Player.LeftHand, rig.leftController);
             Hand(line, root, Player.RightHand, rig.rightController);
-            // A shot is marked only within 1/30 s of firing, so it appears on one row.
-            line.Append(',').Append(Time.time - PlayerWatch.FiredAt < 1f / 30f ? "1" : "0");
+            // A shot is marked on the first row after firing, within 1/30 s or the time since the
+            // previous row, so it appears on one row.
+            line.Append(',').Append(Time.time - PlayerWatch.FiredAt < Mathf.Max(1f / 30f, Time.time - itemsRow) ? "1" : "0");
+            itemsRow = Time.time;
             items.WriteLine(line.ToString());
         }
 
