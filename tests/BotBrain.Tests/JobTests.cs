@@ -206,6 +206,24 @@ public class JobTests
     }
 
     [Fact]
+    public void ClearingAReloadSlotKeepsTheGunsReloadsWhileAnotherSlotHasThatGun()
+    {
+        using var run = new ModRun(saves =>
+        {
+            string set = Directory.CreateDirectory(Path.Combine(saves, "moves", "mine")).FullName;
+            File.WriteAllLines(Path.Combine(set, "set.txt"), ["StandIn.Avatar.Default", "Default"]);
+            foreach (int i in new[] { 1, 2 }) File.WriteAllText(Path.Combine(set, $"Reload_{i}.csv"), "#,gun=Pistol;gunName=Pistol;count=1\n");
+            File.WriteAllText(Path.Combine(saves, "gunmoves.json"), "{\"guns\":{\"Pistol\":{\"reloads\":[{\"end\":1}]}}}");
+        });
+        const string reload = "Doppel/Moves (record in slots)/Reload";
+        Page page = ((PageLinkElement)StandInMenu.Find(reload)).Page;
+        page.Elements.First(e => e.Name.TrimStart('>', ' ').StartsWith("Slot 1:", System.StringComparison.Ordinal)).Press();
+        StandInMenu.Press(reload + "/Clear the picked slot");
+        Assert.True(run.Said("Reload 1 cleared"));
+        Assert.Contains("\"end\":1", File.ReadAllText(Path.Combine(run.Saves, "gunmoves.json")));
+    }
+
+    [Fact]
     public void LabCommandsRunFromTheFileAndEmptyIt()
     {
         using var run = new ModRun();

@@ -1009,7 +1009,13 @@ namespace ValvaRel.Bots
             // Climbs are kept by tag, so the tag's climbs are forgotten along with the slot.
             if (kind == Kind.Climb) ClimbMoves.ClearSlot(Tag(kind, i));
             if (kind == Kind.Reload || kind == Kind.Fire)
-                if (old.gun.Length > 0) GunMoves.ForgetGun(old.gun, kind == Kind.Reload, kind == Kind.Fire);
+                if (old.gun.Length > 0)
+                {
+                    bool otherStill = false;
+                    var list = Slots[(int)kind];
+                    for (int j = 0; j < list.Count; j++) otherStill |= j != i && list[j].filled && list[j].gun == old.gun;
+                    if (!otherStill) GunMoves.ForgetGun(old.gun, kind == Kind.Reload, kind == Kind.Fire);
+                }
             Slots[(int)kind][i] = new Slot();
             try { File.Delete(FileOf(kind, i)); } catch (Exception) { }
             Spawnables.Notify(Names[(int)kind] + " " + (i + 1) + " cleared");
