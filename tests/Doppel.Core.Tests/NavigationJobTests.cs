@@ -48,6 +48,17 @@ public sealed class NavigationJobTests
     }
 
     [Fact]
+    public void Workspace_file_without_its_lists_loads_instead_of_throwing()
+    {
+        var map = new WorkspaceNavigationMap();
+        File.WriteAllText(map.ConfigFilePath, $"{{ \"workspaces\": [ {{ \"id\": \"{A}\", \"name\": \"仕事\" }} ] }}");
+        Assert.Empty(Assert.Single(new WorkspaceNavigationMap().Workspaces).DesktopIds);
+
+        File.WriteAllText(map.ConfigFilePath, "{}");
+        Assert.Empty(new WorkspaceNavigationMap().Workspaces);
+    }
+
+    [Fact]
     public void Overlay_snapshot_spans_the_occupied_cells_and_marks_the_current_desktop()
     {
         new NavigationMapStore().Save([new(A, -1, 0), new(B, 2, 1)]);

@@ -413,7 +413,7 @@ public sealed class WorkspaceNavigationMap
     {
         _workspaces.Clear();
         var file = _store.LoadOrEmpty();
-        foreach (var entry in file.Workspaces)
+        foreach (var entry in file.Workspaces ?? [])
         {
             // Entries with an empty id are dropped on load.
             if (entry.Id == Guid.Empty)
@@ -423,7 +423,7 @@ public sealed class WorkspaceNavigationMap
 
             // Empty ids and duplicates within one workspace are removed on load, keeping
             // first-occurrence order.
-            var desktopIds = entry.DesktopIds
+            var desktopIds = (entry.DesktopIds ?? [])
                 .Where(id => id != Guid.Empty)
                 .Distinct()
                 .ToList();
