@@ -155,10 +155,9 @@ namespace ValvaRel.Bots
             // and tilted towards it, so the guard aims where it is aiming rather than dead ahead.
             Vector3 toPoint = Quaternion.Inverse(Quaternion.Euler(0f, bodyYaw, 0f)) * (point - head.position);
             // Pitch comes from height over flat distance, with the flat distance floored at 0.1 m
-            // so a point straight above or below gives a finite angle; 57.29578 turns radians into
-            // degrees.
-            playPitch = Mathf.Clamp(-Mathf.Atan2(toPoint.y, Mathf.Max(new Vector2(toPoint.x, toPoint.z).magnitude, 0.1f)) * 57.29578f, -40f, 50f);
-            playYaw = Mathf.Clamp(Mathf.Atan2(toPoint.x, toPoint.z) * 57.29578f, -40f, 40f);
+            // so a point straight above or below gives a finite angle.
+            playPitch = Mathf.Clamp(-Mathf.Atan2(toPoint.y, Mathf.Max(new Vector2(toPoint.x, toPoint.z).magnitude, 0.1f)) * Mathf.Rad2Deg, -40f, 50f);
+            playYaw = Mathf.Clamp(Mathf.Atan2(toPoint.x, toPoint.z) * Mathf.Rad2Deg, -40f, 40f);
             playHeight = standingHeight * 0.97f;
             return distance;
         }
@@ -194,7 +193,7 @@ namespace ValvaRel.Bots
             // next.
             if (since > length)
             {
-                Lab.Event("fists: that blow (" + length.ToString("0.0") + " s): hands up to " + hitFast.ToString("0.0") + " m/s, turning " + (hitSpin * 57.29578f).ToString("0") + " deg/s, body " + hitBody.ToString("0.0") + " m/s");
+                Lab.Event("fists: that blow (" + length.ToString("0.0") + " s): hands up to " + hitFast.ToString("0.0") + " m/s, turning " + (hitSpin * Mathf.Rad2Deg).ToString("0") + " deg/s, body " + hitBody.ToString("0.0") + " m/s");
                 hitBody = hitSpin = hitFast = 0f;
                 hitClip = null;
                 return false;

@@ -196,7 +196,7 @@ public partial class Bot
                 float hang = Quaternion.Angle(sup.transform.rotation, target.rotation);
                 // Decays 3% per call and holds the largest recent gun spin in deg/s, the "before"
                 // figure logged with the hold.
-                if (item != null) frontBefore = Mathf.Max(frontBefore * 0.97f, item.angularVelocity.magnitude * 57.29578f);
+                if (item != null) frontBefore = Mathf.Max(frontBefore * 0.97f, item.angularVelocity.magnitude * Mathf.Rad2Deg);
                 // There: close enough in place and turn, looser once the reach runs late.
                 bool close = a > CloseCallRange;
                 // Arrived only once the reach time is up; after CloseCallRange seconds the limits
@@ -259,7 +259,7 @@ public partial class Bot
             if (!frontJoltSaid && item != null) {
                 // Counts each hold once: frontCounted stays set until the report below clears it.
                 if (!frontCounted) { frontCounted = true; frontHolds++; frontKept = false; }
-                float spin = item.angularVelocity.magnitude * 57.29578f;
+                float spin = item.angularVelocity.magnitude * Mathf.Rad2Deg;
                 if (spin > frontJolt) {
                     frontJolt = spin;
                     var lcf = controls.leftController; var rcf = controls.rightController;
@@ -289,7 +289,7 @@ public partial class Bot
             var rbG = Pelvis();
             // The gun's speed is taken relative to the pelvis, so walking while holding still
             // counts as calm.
-            bool calmOk = item.angularVelocity.magnitude * 57.29578f < Tuning.F("hold.calm.spin", DroppedFor)
+            bool calmOk = item.angularVelocity.magnitude * Mathf.Rad2Deg < Tuning.F("hold.calm.spin", DroppedFor)
                           && (item.velocity - (rbG != null ? rbG.velocity : Vector3.zero)).magnitude
                              < Tuning.F("hold.calm.speed", 0.12f);
             if (!calmOk) settleCalmSince = -1f;
@@ -359,7 +359,7 @@ public partial class Bot
         // nor recoil enters the figures.
         if (item == null || Time.time - twoHandSince < 1f || Time.time - firedAt < 0.5f) return;
         if (steadyFrom < 0f) steadyFrom = Time.time;
-        float d = item.angularVelocity.magnitude * 57.29578f;
+        float d = item.angularVelocity.magnitude * Mathf.Rad2Deg;
         steadyMost = Mathf.Max(steadyMost, d);
         steadySum += d;
         steadyN++;

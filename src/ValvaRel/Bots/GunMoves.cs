@@ -143,7 +143,7 @@ namespace ValvaRel.Bots
             string kind = KindOf(gun);
             Data.kinds[barcode] = kind; dirty = true;
             float reach = gun.triggerGrip != null && gun.firePointTransform != null
-                ? (float)(gun.firePointTransform.position - gun.triggerGrip.transform.position).magnitude : 0f;
+                ? (gun.firePointTransform.position - gun.triggerGrip.transform.position).magnitude : 0f;
             Lab.Event("gun kind: " + gun.name + " is a " + kind + " (" + reach.ToString("0.00") + " m from handle to muzzle)");
         }
 
@@ -281,7 +281,7 @@ namespace ValvaRel.Bots
             // A punch is a fist moving at speed, forward from its own head
             // - and not the hand holding something.
             var last = moments[moments.Count - 2];
-            float dt = Mathf.Max((float)(m.t - last.t), 0.001f);
+            float dt = Mathf.Max(m.t - last.t, 0.001f);
             var fwd = m.head.rotation * Vector3.forward;
             // A new peak is looked for only when none is pending and half a second has passed
             // since the last punch.
