@@ -1,5 +1,5 @@
 // Stands in for BoneLib's CommonBarcodes, names for the game's crates. The gun barcodes are the ten the mod gives its bots guns
-// from (Bot.26.cs); which kind of gun each name calls is this stand-in's own choice. The melee barcodes name stand-in crates.
+// from (Bot.Tripping.cs); which kind of gun each name calls is this stand-in's own choice. The melee barcodes name stand-in crates.
 namespace BoneLib
 {
     public static class CommonBarcodes
