@@ -843,9 +843,8 @@ namespace ValvaRel.Bots
         // down to the time around it. Idle, climbs, reloads and firing are left as they are.
         static void Tighten(Kind kind, List<Frame> frames)
         {
-            // Clips of fewer than 20 frames, about a third of a second, are left as they are. Most
-            // is used here as that number of frames.
-            if (frames.Count < Most || kind == Kind.Idle || kind == Kind.Climb || kind == Kind.Reload || kind == Kind.Fire) return;
+            // Clips of fewer than 20 frames, about a third of a second, are left as they are.
+            if (frames.Count < 20 || kind == Kind.Idle || kind == Kind.Climb || kind == Kind.Reload || kind == Kind.Fire) return;
             int start = 0, end = frames.Count - 1;
             if (kind == Kind.Jump)
             {
