@@ -37,7 +37,7 @@ namespace ValvaRel.Bots
             if (enemy && Hunted != null)
                 to = Hunted.position - Vector3.up * 1.4f;
             else if (nearestSeen.transform != null) to = nearestSeen.Point - Vector3.up * 1.3f;
-            else if (Time.time - lastEnemyTime < DroppedFor && lastEnemyTime > 0f) to = lastEnemyAt - Vector3.up * 1.3f;
+            else if (Time.time - lastEnemyTime < 20f && lastEnemyTime > 0f) to = lastEnemyAt - Vector3.up * 1.3f;
             else return false;
             var at = rig.physicsRig.centerOfPressure.position;
             float up = to.y - at.y;
@@ -88,7 +88,7 @@ namespace ValvaRel.Bots
             // are touched.
             if (Tuning.F("fight.cover", 1f) < 0.5f || !GunThreat(out _)) return false;
             // a fresh threat after a lapse: it holds out a little before wanting cover
-            if (Time.time - gunThreatAt > DroppedFor)
+            if (Time.time - gunThreatAt > 20f)
                 coverWantAt = Time.time + UnityEngine.Random.Range(2.5f, 6f);
             gunThreatAt = Time.time;
             // resting from cover it has just given up on
@@ -147,7 +147,7 @@ namespace ValvaRel.Bots
                 && (Fit(goal, out _) > 0f || mustSettle)) best = goal;
             else why = bestReason;
             if (best != goal) SwitchGoal(best);
-            else if (Time.time - windowSince > 3f) LearnWindow();
+            else if (Time.time - windowSince > LearnEvery) LearnWindow();
         }
 
         // what came of the time spent in the goal so far is filed against the conditions
@@ -157,10 +157,9 @@ namespace ValvaRel.Bots
             // The 0.5 s floor keeps a window that was just reset from blowing up the reward per
             // second.
             float dur = Mathf.Max(Time.time - windowSince, 0.5f);
-            // Reward per second, scaled by SeekRadius, less a small cost that grows with time
-            // spent. For example, with a SeekRadius of 6, a reward of 1 over 3 s gives 2 - 0.01 =
-            // 1.99.
-            float score = goalReward / dur * SeekRadius - 0.02f * dur / SeekRadius;
+            // Reward per second, scaled by 10, less a small cost that grows with time
+            // spent. For example, a reward of 1 over 3 s gives 3.333 - 0.006 = 3.327.
+            float score = goalReward / dur * 10f - 0.02f * dur / 10f;
             Knowledge.Learn(goal.ToString(), windowSeen, score);
             goalReward = 0f;
             windowSince = Time.time;
@@ -252,7 +251,7 @@ namespace ValvaRel.Bots
                     if (HasStowed) { if (!Draw()) DropStowed(); } // nothing it can draw: let go of it so it can look again
                     else if (!Playing && !GetAWeapon())
                     {
-                        noGunUntil = Time.time + Tuning.F("brain.nogun", DroppedFor);
+                        noGunUntil = Time.time + Tuning.F("brain.nogun", 20f);
                         Lab.Event("brain: no weapon to be had, its fists for a while");
                         // Setting it to 0 makes the next frame sense and think again at once.
                         thinkAt = 0f; // and reconsider, instead of holding everything else for the rest of a second

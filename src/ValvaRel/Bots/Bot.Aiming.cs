@@ -99,7 +99,7 @@ public partial class Bot
                         shotsAtTarget = 0;
                         // A new target costs a fresh reaction delay, about halved while an enemy
                         // bot is furious.
-                        reaction = UnityEngine.Random.Range(ThinkEvery, 0.4f) * personality.reaction * (enemy && Furious ? Tuning.F("fury.reaction", 0.5f) : 1f);
+                        reaction = UnityEngine.Random.Range(0.15f, 0.4f) * personality.reaction * (enemy && Furious ? Tuning.F("fury.reaction", 0.5f) : 1f);
                     }
                 }
             }
@@ -131,7 +131,7 @@ public partial class Bot
             {
                 targetSince = Time.time;
                 shotsAtTarget = 0;
-                reaction = UnityEngine.Random.Range(ThinkEvery, 0.4f) * personality.reaction * (enemy && Furious ? Tuning.F("fury.reaction", 0.5f) : 1f);
+                reaction = UnityEngine.Random.Range(0.15f, 0.4f) * personality.reaction * (enemy && Furious ? Tuning.F("fury.reaction", 0.5f) : 1f);
             }
 
             lostTargetAt = -1f;
@@ -488,7 +488,7 @@ public partial class Bot
 
         float roll = UnityEngine.Random.value;
         return roll < 0.22f ? UnityEngine.Random.Range(0.14f, 0.22f)
-            : roll < 0.85f ? UnityEngine.Random.Range(0.32f, 0.7f) : UnityEngine.Random.Range(0.9f, CloseCallRange);
+            : roll < 0.85f ? UnityEngine.Random.Range(0.32f, 0.7f) : UnityEngine.Random.Range(0.9f, 1.6f);
     }
 
     /// <summary>Rounds in the next burst, weighted by how close the target is.</summary>
@@ -519,7 +519,7 @@ public partial class Bot
         Transform head = Head;
         bool near = target.transform != null && head != null && (TargetPoint() - head.position).magnitude < 5f;
         float burst = UnityEngine.Random.value;
-        return burst < ThinkEvery ? 0.05f : burst < (near ? 0.6f : 0.85f) ? UnityEngine.Random.Range(0.12f, 0.35f) : UnityEngine.Random.Range(0.45f, 0.9f);
+        return burst < 0.15f ? 0.05f : burst < (near ? 0.6f : 0.85f) ? UnityEngine.Random.Range(0.12f, 0.35f) : UnityEngine.Random.Range(0.45f, 0.9f);
     }
 
     /// <summary>The pause after a burst, before the next one: how this body pauses between bursts.</summary>
@@ -531,7 +531,7 @@ public partial class Bot
             return Mathf.Clamp(sampled, 0.12f, 2.5f);
         }
 
-        return UnityEngine.Random.value < ThinkEvery ? UnityEngine.Random.Range(1.0f, 1.8f) : UnityEngine.Random.Range(0.3f, 0.9f);
+        return UnityEngine.Random.value < 0.15f ? UnityEngine.Random.Range(1.0f, 1.8f) : UnityEngine.Random.Range(0.3f, 0.9f);
     }
 
     private void Pull(bool on)
@@ -642,7 +642,7 @@ public partial class Bot
             Pose measuredLocal = Pose.Of(controller.transform).Inverse() * Pose.Of(hand.transform);
             // Measured only while the hand is close to its controller, so a hand pulled away by
             // physics does not spoil the offset.
-            if (measuredLocal.position.magnitude < Tuning.F("hold.free.near", ThinkEvery))
+            if (measuredLocal.position.magnitude < Tuning.F("hold.free.near", 0.15f))
             {
                 rightOnController = handMeasured ? Pose.Lerp(rightOnController, measuredLocal, 0.08f) : measuredLocal;
                 handMeasured = true;
@@ -689,7 +689,7 @@ public partial class Bot
         switch (hold)
         {
             case Hold.Low:
-                fromVrRoot = rifle ? Tuning.V("hold.rifle.low", new Vector3(0.14f, -0.55f, 0.22f)) : Tuning.V("hold.pistol.low", new Vector3(ThinkEvery, -0.6f, 0.28f));
+                fromVrRoot = rifle ? Tuning.V("hold.rifle.low", new Vector3(0.14f, -0.55f, 0.22f)) : Tuning.V("hold.pistol.low", new Vector3(0.15f, -0.6f, 0.28f));
                 break;
             case Hold.Reload:
                 fromVrRoot = Tuning.V("hold.reload", new Vector3(0.07f, -0.42f, 0.24f));
@@ -762,8 +762,8 @@ public partial class Bot
         else
         {
             playPitch = Mathf.Clamp(-Mathf.Atan2(toPointVr.y, Mathf.Max(new Vector2(toPointVr.x, toPointVr.z).magnitude, 0.1f)) * Mathf.Rad2Deg, -50f, 60f);
-            // Yaw is clamped between -50 degrees and Range.
-            playYaw = Mathf.Clamp(Mathf.Atan2(toPointVr.x, toPointVr.z) * Mathf.Rad2Deg, -50f, Range);
+            // Yaw is clamped between -50 degrees and 50 degrees.
+            playYaw = Mathf.Clamp(Mathf.Atan2(toPointVr.x, toPointVr.z) * Mathf.Rad2Deg, -50f, 50f);
         }
     }
 

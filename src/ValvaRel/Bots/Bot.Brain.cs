@@ -105,9 +105,9 @@ namespace ValvaRel.Bots
                     // only when told to stay near; the further off, the more it wants to catch up
                     reason = "keeping up with you";
                     if (!BotManager.StayNear) return 0f;
-                    // The fit rises with distance: 0.7 beyond 18 m, 0.4 beyond SeekRadius, 0.05
+                    // The fit rises with distance: 0.7 beyond 18 m, 0.4 beyond 10 m, 0.05
                     // otherwise.
-                    return playerDistance > 18f ? 0.7f : playerDistance > SeekRadius ? 0.4f : 0.05f;
+                    return playerDistance > 18f ? 0.7f : playerDistance > 10f ? 0.4f : 0.05f;
                 // stays close to the player and watches their back
                 case Goal.Guard:
                     reason = PlayerWatch.Fighting ? "watching your back" : "staying by you";
@@ -128,14 +128,14 @@ namespace ValvaRel.Bots
                     if (Assisting && hasSight) return 0.98f;
                     // no gun and something too close to go looking for one
                     if (hasSight && !Armed && nearestSeenDistance < Tuning.F("brain.tooclose", 2.2f) && seenEnemies.Count < 3) return 0.95f;
-                    // Brawls while guns are unavailable only if the target is within DroppedFor
+                    // Brawls while guns are unavailable only if the target is within 20
                     // metres.
-                    return hasSight && !Armed && Time.time < noGunUntil && seenEnemies.Count < 3 && nearestSeenDistance < DroppedFor ? 0.7f : 0f;
+                    return hasSight && !Armed && Time.time < noGunUntil && seenEnemies.Count < 3 && nearestSeenDistance < 20f ? 0.7f : 0f;
                 // play for the sake of it; never over a real fight
                 case Goal.Play: reason = "bored"; return !Armed && hostiles.Count == 0 ? 0.25f : 0f;
                 case Goal.Practice: reason = "target practice"; return Armed && !hasSight && Targets.Practice ? 0.3f : 0f;
-                // The default goal's fit is ThinkEvery, a small fixed value.
-                default: reason = "looking around"; return ThinkEvery;
+                // The default goal's fit is 0.15, a small fixed value.
+                default: reason = "looking around"; return 0.15f;
             }
         }
     }

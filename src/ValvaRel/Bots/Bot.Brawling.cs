@@ -216,9 +216,9 @@ namespace ValvaRel.Bots
             Quaternion face = Quaternion.Euler(playPitch, playYaw, 0f);
             Vector3 shift = new Vector3(0f, playHeight, 0f);
             Vector3 standShift = new Vector3(0f, f.height * scale, 0f);
-            // Eases in over the first ThinkEvery seconds and out over the last, so a blow blends
+            // Eases in over the first 0.15 seconds and out over the last, so a blow blends
             // from and back into the guard instead of snapping.
-            float lean = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(Mathf.Min(since, length - since) / ThinkEvery));
+            float lean = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(Mathf.Min(since, length - since) / 0.15f));
             handAt = Vector3.Lerp(handAt, shift + face * (f.rightPos * scale - standShift), lean);
             handTurn = Quaternion.Slerp(handTurn, play == Play.Melee ? face * f.rightRot * ToolFix : face * f.rightRot, lean);
             leftAt = Vector3.Lerp(leftAt, shift + face * (f.leftPos * scale - standShift), lean);
@@ -342,7 +342,7 @@ namespace ValvaRel.Bots
             float pace = (hitClip != null && strikePace > 0f) ? strikePace : Tuning.F("punch.speed", 1.2f);
             // A new blow starts only when none is playing, the target is within reach plus a
             // little, the combo timer allows it and it is not defending.
-            if (hitClip == null && range < FistReach + ThinkEvery && Time.time >= nextPunchAt && !defending)
+            if (hitClip == null && range < FistReach + 0.15f && Time.time >= nextPunchAt && !defending)
             {
                 punchRight = !punchRight;
                 hitClip = this.PickStrike();
@@ -456,7 +456,7 @@ namespace ValvaRel.Bots
                 if (g == null || !g.enabled || g.IsInteractionDisabled || g.HasAttachedHands() || g.TryCast<WorldGrip>() != null) continue;
                 string nm = g.name.ToLowerInvariant();
                 float s = (g.transform.position - rb.worldCenterOfMass).magnitude;
-                if (nm.Contains("handle") || nm.Contains("hilt") || nm.Contains("grip_main") || nm.Contains("primary")) s += SeekRadius;
+                if (nm.Contains("handle") || nm.Contains("hilt") || nm.Contains("grip_main") || nm.Contains("primary")) s += 10f;
                 // Blade, head, rim and pan grips lose 5, putting them behind almost any other grip
                 // in reach.
                 if (nm.Contains("blade") || nm.Contains("head") || nm.Contains("rim") || nm.Contains("pan")) s -= 5f;
@@ -498,7 +498,7 @@ namespace ValvaRel.Bots
                 float away = (rb.worldCenterOfMass - feet).magnitude;
                 // far shrinks to the best distance found so far, so only nearer candidates go on
                 // to the costlier checks below.
-                if (height < -0.5f || height > CloseCallRange || away >= far || !IsMelee(rb)) continue;
+                if (height < -0.5f || height > 1.6f || away >= far || !IsMelee(rb)) continue;
 
                 Grip g = HandleOf(rb);
                 // one with nothing to take it by is no use to it.
@@ -676,9 +676,9 @@ namespace ValvaRel.Bots
             catch (System.Exception)
             {
             }
-            // Example: a 1 m reach gives 0.75 + 0.8 = 1.55 m, assuming CloseCallRange is at least
+            // Example: a 1 m reach gives 0.75 + 0.8 = 1.55 m, assuming the 1.6 m cap is at least
             // 1 m.
-            meleeReach = 0.75f + Mathf.Clamp(reach, 0.2f, CloseCallRange) * 0.8f;
+            meleeReach = 0.75f + Mathf.Clamp(reach, 0.2f, 1.6f) * 0.8f;
             meleeSeenAt = Time.time;
             // A new weapon starts over: the learned axis goes back to -Z and any blow playing is
             // dropped.

@@ -225,9 +225,9 @@ namespace ValvaRel.Bots
                 grabWhy = "the game's own grab given a moment";
                 return false;
             }
-            // Close means within 0.06 m, or, after 0.5 s of waiting, within ThinkEvery metres;
+            // Close means within 0.06 m, or, after 0.5 s of waiting, within 0.15 m;
             // each limit can be tuned.
-            bool close = gap <= Tuning.F("clone.grab.near", 0.06f) || (Time.time - started >= Tuning.F("clone.grab.wait", 0.5f) && gap <= Tuning.F("clone.grab.most", ThinkEvery));
+            bool close = gap <= Tuning.F("clone.grab.near", 0.06f) || (Time.time - started >= Tuning.F("clone.grab.wait", 0.5f) && gap <= Tuning.F("clone.grab.most", 0.15f));
             // Seated, a grip of the car it sits in is taken from further off once it has waited a while.
             if (!close && cloneLesson != null && rig.activeSeat != null && Time.time - started >= Tuning.F("lesson.seated.wait", 0.3f) && gap <= Tuning.F("lesson.seated.reach", 0.6f))
             {

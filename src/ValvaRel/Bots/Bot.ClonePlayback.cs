@@ -577,7 +577,7 @@ namespace ValvaRel.Bots
                 // Too close is measured on the flat ground distance from the player's head. The
                 // range is larger when bots spawn their own things.
                 return head != null && Flat(p.transform.position - head.position).magnitude
-                    < (BotManager.OwnSpawns ? Tuning.F("drive.yours", 5f) : Tuning.F("drive.yours.map", CloseCallRange));
+                    < (BotManager.OwnSpawns ? Tuning.F("drive.yours", 5f) : Tuning.F("drive.yours.map", 1.6f));
             }
             catch (Exception)
             {

@@ -18,7 +18,7 @@ namespace ValvaRel.Bots
                 // vertically and the feet are grounded is treated as stuck, so the rig's jump
                 // state is reset by hand; climbing and lessons are left alone because they drive
                 // the rig themselves.
-                if (jumping && remap != null && Time.time - jumpedAt > Tuning.F("jump.longest", CloseCallRange) && !climbing && !InLesson)
+                if (jumping && remap != null && Time.time - jumpedAt > Tuning.F("jump.longest", 1.6f) && !climbing && !InLesson)
                 {
                     Rigidbody pelvis = Pelvis();
                     if (pelvis != null && Mathf.Abs(pelvis.velocity.y) < 0.6f
@@ -456,8 +456,8 @@ namespace ValvaRel.Bots
                 }
                 if (!pointHas)
                 {
-                    // With no hit the pointed place falls DroppedFor along the ray.
-                    pointPlace = from + dir * DroppedFor;
+                    // With no hit the pointed place falls 20 m along the ray.
+                    pointPlace = from + dir * 20f;
                     pointHas = true;
                 }
                 pointedAt = Time.time;
@@ -655,12 +655,12 @@ namespace ValvaRel.Bots
             switch (what)
             {
                 case "kill": goalReward++; break;
-                case "prop": goalReward += ThinkEvery; break;
+                case "prop": goalReward += 0.15f; break;
                 case "armed": goalReward += 0.4f; break;
-                case "reloaded": goalReward += ThinkEvery; break;
+                case "reloaded": goalReward += 0.15f; break;
                 case "found": goalReward += 0.4f; break;
                 case "new place": goalReward += 0.08f; break;
-                case "caught up": goalReward += ThinkEvery; break;
+                case "caught up": goalReward += 0.15f; break;
                 case "in cover": goalReward += 0.3f; break;
                 case "close call": goalReward -= 0.5f; break;
                 case "in the way": goalReward -= 0.2f; break;

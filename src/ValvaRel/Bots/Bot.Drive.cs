@@ -126,7 +126,7 @@ namespace ValvaRel.Bots
 
             // the hands ease toward the turn asked for, at a pace set by the model's
             // range of turn
-            float hand = (m.turnRight - m.turnLeft) * Tuning.F("drive.hands", CloseCallRange);
+            float hand = (m.turnRight - m.turnLeft) * Tuning.F("drive.hands", 1.6f);
             driveTurnNow = Mathf.MoveTowards(driveTurnNow, driveTurn, hand * Time.deltaTime);
             m.Hands(driveTurnNow, out Pose gl, out Pose gr);
             Pose left = seatAt * gl;
@@ -240,7 +240,7 @@ namespace ValvaRel.Bots
             if (BotManager.OwnSpawns || you == null) return false;
             // The same follow distance gates DriveAfterYou, so it never heads for a car it would
             // then refuse to drive after you in.
-            if (far < Tuning.F("drive.follow", SeekRadius)) return false;
+            if (far < Tuning.F("drive.follow", 10f)) return false;
             if (InLesson) return false;
             var rig = BoneLib.Player.RigManager;
             // Once the player is out of the seat, any sought vehicle is dropped at once.
@@ -280,7 +280,7 @@ namespace ValvaRel.Bots
         /// most once every four seconds.</summary>
         private bool DriveAfterYou(Transform you, float far)
         {
-            if (you == null || far < Tuning.F("drive.follow", SeekRadius)
+            if (you == null || far < Tuning.F("drive.follow", 10f)
                 || Time.time < driveFollowAt) return false;
             // The gap is started before the seat check, so a refusal still waits the four seconds.
             driveFollowAt = Time.time + 4f;
@@ -610,7 +610,7 @@ namespace ValvaRel.Bots
         /// player's hands.</summary>
         private static Poolee ExactFindThere(ExactClone.Item item)
         {
-            foreach (Collider c in Physics.OverlapSphere(item.at.position, ThinkEvery, ~0,
+            foreach (Collider c in Physics.OverlapSphere(item.at.position, 0.15f, ~0,
                 QueryTriggerInteraction.Ignore))
             {
                 Poolee found = c != null ? c.GetComponentInParent<Poolee>() : null;

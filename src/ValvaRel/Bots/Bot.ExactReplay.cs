@@ -418,7 +418,7 @@ namespace ValvaRel.Bots
                 if (!eligible || Tuning.F("fidget.every", 0f) <= 0f) { fidNext = -1f; return; }
                 // Calmer personalities wait longer: the delay grows from x0.8 up to x1.3 as calm
                 // goes from 0.5 to 1.8.
-                if (fidNext < 0f) fidNext = Time.time + Tuning.F("fidget.every", 0f) * Random(0.5f, CloseCallRange)
+                if (fidNext < 0f) fidNext = Time.time + Tuning.F("fidget.every", 0f) * Random(0.5f, 1.6f)
                     * Mathf.Lerp(0.8f, 1.3f, Mathf.InverseLerp(0.5f, 1.8f, personality.calm));
                 if (Time.time < fidNext) return;
                 BeginFidget();
@@ -460,7 +460,7 @@ namespace ValvaRel.Bots
                 {
                     var at = P(s * 0.09f + Mathf.Sin(age * 8f) * 0.02f, -0.1f, -0.1f);
                     OneHand(s, at, Quaternion.Euler(-125f, -s * 35f, 0f), e);
-                    pose.head = Quaternion.Euler(-8f * e, s * SeekRadius * Mathf.Sin(age * 1.6f) * e, s * 8f * e) * pose.head;
+                    pose.head = Quaternion.Euler(-8f * e, s * 10f * Mathf.Sin(age * 1.6f) * e, s * 8f * e) * pose.head;
                     curl = Mathf.Lerp(curl, 0.45f, e);
                     break;
                 }

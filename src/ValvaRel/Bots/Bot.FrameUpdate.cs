@@ -627,8 +627,8 @@ public partial class Bot
         catch (Exception)
         {
         }
-        // The click is held for ThinkEvery after it is made, not just for one frame.
-        return Time.time - sprintClickAt < ThinkEvery;
+        // The click is held for 0.15 s after it is made, not just for one frame.
+        return Time.time - sprintClickAt < 0.15f;
     }
 
     private float jumpDue = -1f;

@@ -178,7 +178,7 @@ namespace ValvaRel.Bots
             target = default; targetCheckAt = 0f;
             // Gunplay shoots with no end, and so does the Brain while it has hostiles; otherwise only for a while.
             shootUntil = (mode == Mode.Gunplay || (mode == Mode.Brain && hostiles.Count > 0))
-                ? float.MaxValue : UnityEngine.Time.time + UnityEngine.Random.Range(SeekRadius, 20f);
+                ? float.MaxValue : UnityEngine.Time.time + UnityEngine.Random.Range(10f, 20f);
             // chamber straight away
             Load(false);
             // The load is given this long (default 1.5 s, tunable) to settle before the gun is
@@ -270,7 +270,7 @@ namespace ValvaRel.Bots
                 {
                     return true;
                 }
-                if (directAsked && !gun.HasMagazine() && gun.ammoSocket != null && UnityEngine.Time.time - magAskedAt > ThinkEvery)
+                if (directAsked && !gun.HasMagazine() && gun.ammoSocket != null && UnityEngine.Time.time - magAskedAt > 0.15f)
                 {
                     var mag = SpawnedMag();
                     if (mag != null && mag.magazinePlug != null)

@@ -232,9 +232,9 @@ namespace ValvaRel.Bots
             { magAsked = true; reload = Reload.Fetch;
                 SpawnMag(den.transform.position, den.transform.rotation);
             }
-            // The spawned magazine is only looked for after ThinkEvery seconds from the request,
+            // The spawned magazine is only looked for after 0.15 s from the request,
             // then again on every step until it is found.
-            if (newMag == null && magAsked && Time.time - magAskedAt > ThinkEvery) newMag = SpawnedMag();
+            if (newMag == null && magAsked && Time.time - magAskedAt > 0.15f) newMag = SpawnedMag();
             // The left hand only takes the new magazine while it holds nothing and the gun is
             // empty, so a seated magazine is never grabbed again.
             if (newMag != null && newMag.grip != null && den != null
@@ -251,7 +251,7 @@ namespace ValvaRel.Bots
                 {
                     // InsertPlug once when the plug is close; ForceInSocket once
                     // the insert moment is well past.
-                    if (d < ThinkEvery && !learnedInsertTried)
+                    if (d < 0.15f && !learnedInsertTried)
                     {
                         learnedInsertTried = true;
                         newMag.magazinePlug.InsertPlug(socket);
@@ -273,20 +273,20 @@ namespace ValvaRel.Bots
                 reload = Reload.Rack;
                 if (slide == null) slide = SlideGrip(gun);
                 // The slide is only taken in the 0.3 s before the rack moment, and only by an
-                // empty hand within ThinkEvery metres of it.
+                // empty hand within 0.15 m of it.
                 if (slide != null && !slideHeld
                     && t >= rl.rack - 0.3f && t < rl.rack)
                 {
                     float d = (den.transform.position - slide.transform.position).magnitude;
-                    if (d < ThinkEvery && den.m_CurrentAttachedGO == null)
+                    if (d < 0.15f && den.m_CurrentAttachedGO == null)
                         slideHeld = Grab(den, slide);
                 }
             }
             // ... and let go just after it; a gun still not charged is charged.
             if (slideHeld && t >= rl.rack + 0.1f) { LetGoOf(slide, den); slideHeld = false; }
-            // A gun still not charged ThinkEvery seconds after the rack is charged directly, at
+            // A gun still not charged 0.15 s after the rack is charged directly, at
             // most once every 0.6 s.
-            if (rl.rack >= 0f && t >= rl.rack + ThinkEvery && gun.HasMagazine()
+            if (rl.rack >= 0f && t >= rl.rack + 0.15f && gun.HasMagazine()
                 && gun.cartridgeState != Gun.CartridgeStates.SPENT && !slideHeld
                 && Time.time - chargedAt > 0.6f)
             {
@@ -351,9 +351,9 @@ namespace ValvaRel.Bots
                 }
                 float rise = rb.worldCenterOfMass.y - feet.y;
                 float d = (rb.worldCenterOfMass - feet).magnitude;
-                // Guns more than 0.5 m below the feet or higher than CloseCallRange above them are
-                // passed over.
-                if (rise < -0.5f || rise > CloseCallRange || d >= far)
+                // Guns more than 0.5 m below the feet or higher than 1.6 m above them are passed
+                // over.
+                if (rise < -0.5f || rise > 1.6f || d >= far)
                 {
                     continue;
                 }
@@ -440,7 +440,7 @@ namespace ValvaRel.Bots
                 }
                 // a gun far below or above the feet is out of reach
                 float rise = rb.worldCenterOfMass.y - feet.y;
-                if (rise < -0.5f || rise > CloseCallRange)
+                if (rise < -0.5f || rise > 1.6f)
                 {
                     continue;
                 }
@@ -469,9 +469,9 @@ namespace ValvaRel.Bots
                 return true;
             }
             // No gun nearby: when this side spawns its own, ask for one, at
-            // most once every DroppedFor seconds.
+            // most once every 20 s.
             if (!BotManager.OwnSpawns
-                || Time.time - lastSpawnAt < DroppedFor)
+                || Time.time - lastSpawnAt < 20f)
             {
                 return false;
             }
@@ -727,9 +727,9 @@ namespace ValvaRel.Bots
                     continue;
                 }
                 float ahead_ = Vector3.Dot(candidate.transform.position - trigger, forward);
-                // Grips nearer than ThinkEvery metres ahead of the trigger or farther than 0.5 m
+                // Grips nearer than 0.15 m ahead of the trigger or farther than 0.5 m
                 // are passed over.
-                if (ahead_ < ThinkEvery || ahead_ > 0.5f)
+                if (ahead_ < 0.15f || ahead_ > 0.5f)
                 {
                     continue;
                 }

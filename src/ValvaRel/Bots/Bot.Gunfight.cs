@@ -307,7 +307,7 @@ namespace ValvaRel.Bots
                 }
                 else
                 {
-                    if (!nav.HasGoal && Navigator.RandomPlace(Feet, 3f, SeekRadius, out Vector3 spot))
+                    if (!nav.HasGoal && Navigator.RandomPlace(Feet, 3f, 10f, out Vector3 spot))
                         nav.SetGoal(spot);
                     if (nav.HasGoal &&
                         (Travel(MotionLibrary.WalkPush * 0.8f, 0.8f, dt) || nav.StuckCount >= 3))
@@ -369,7 +369,7 @@ namespace ValvaRel.Bots
                 else if (keepOrder > 0 && distance > keep + 1f && distance <= keep + 6f)
                     move.y = MotionLibrary.WalkPush;
                 // Far off: walking in, or running when very far.
-                else if (distance > keep + 6f) move.y = distance > keep + SeekRadius ? MotionLibrary.RunPush : MotionLibrary.WalkPush;
+                else if (distance > keep + 6f) move.y = distance > keep + 10f ? MotionLibrary.RunPush : MotionLibrary.WalkPush;
             }
             // Moving on a foe that can turn and shoot back: always in motion, around cover.
             bool canFight = needsHands && target.hostile && ShootsBack(target) &&
@@ -397,7 +397,7 @@ namespace ValvaRel.Bots
             else
             {
                 // Against a foe that doesn't shoot back: now and then a short sidestep.
-                float eagerness = Mathf.Lerp(0.25f, CloseCallRange,
+                float eagerness = Mathf.Lerp(0.25f, 1.6f,
                     Knowledge.Style.Mean(Knowledge.Style.strafe, 0.25f));
                 if (Time.time > sidestepUntil + 1.5f && UnityEngine.Random.value < dt * eagerness)
                 {
@@ -464,7 +464,7 @@ namespace ValvaRel.Bots
             bool onGun = target.hostile && (point - head.position).magnitude <
                 Tuning.F("assist.close", 2.3f);
             bool losing = target.hostile && (!clear ||
-                (onGun && offLine > Tuning.F("assist.close.off", DroppedFor)));
+                (onGun && offLine > Tuning.F("assist.close.off", 20f)));
             if (losing)
             {
                 // Out of reach of the hands: a step aside for another line.
@@ -552,7 +552,7 @@ namespace ValvaRel.Bots
             {
                 crouchLookAt = Time.time + 0.4f;
                 // The crouch depth scales with the bot's height.
-                float Reach = Mathf.Clamp(standingHeight / CloseCallRange, 0.5f, 2f);
+                float Reach = Mathf.Clamp(standingHeight / 1.6f, 0.5f, 2f);
                 Vector3 stood = Feet;
                 Vector3 eyes = stood + Vector3.up * standingHeight;
                 Vector3 low = stood + Vector3.up * (standingHeight -
@@ -645,7 +645,7 @@ namespace ValvaRel.Bots
             {
                 footLikes = new float[6];
                 for (int i = 0; i < footLikes.Length; i++)
-                    footLikes[i] = UnityEngine.Random.Range(0.25f, CloseCallRange);
+                    footLikes[i] = UnityEngine.Random.Range(0.25f, 1.6f);
                 footLikes[5] *= Tuning.F("fight.still", 0.35f);
                 // A pace and a step length of this bot's own.
                 footPace = UnityEngine.Random.Range(0.75f, 1f);
@@ -667,8 +667,8 @@ namespace ValvaRel.Bots
                     // axis rather than left to chance.
                     Vector3 wideBy = Quaternion.Euler(0f, -bodyYaw, 0f) * missBy;
                     // A dodge goes to the side the shot misses by, when the miss is wider than
-                    // ThinkEvery; otherwise it flips.
-                    footSide = Mathf.Abs(wideBy.x) > ThinkEvery ? Mathf.Sign(wideBy.x) : -footSide;
+                    // 0.15 m; otherwise it flips.
+                    footSide = Mathf.Abs(wideBy.x) > 0.15f ? Mathf.Sign(wideBy.x) : -footSide;
                 }
                 else footSide = -footSide;
                 footMove = new Vector2(footSide, UnityEngine.Random.Range(-0.35f, 0.2f)).normalized *
@@ -715,7 +715,7 @@ namespace ValvaRel.Bots
                     case 3: // a longer run to the side
                         footMove = new Vector2(footSide, UnityEngine.Random.Range(-0.15f, 0.25f)).normalized *
                             MotionLibrary.RunPush;
-                        long_ = UnityEngine.Random.Range(CloseCallRange, 3.2f);
+                        long_ = UnityEngine.Random.Range(1.6f, 3.2f);
                         break;
                     case 4: // in towards the foe
                         footMove = new Vector2(footSide * UnityEngine.Random.Range(0f, 0.35f), 1f).normalized * pace;
@@ -800,9 +800,9 @@ namespace ValvaRel.Bots
             target = worthFighting;
             targetSince = Time.time;
             shotsAtTarget = 0;
-            // The reaction delay is drawn between ThinkEvery and 0.4 s and scaled by personality.
+            // The reaction delay is drawn between 0.15 s and 0.4 s and scaled by personality.
             // A furious enemy reacts at half the delay by default.
-            reaction = UnityEngine.Random.Range(ThinkEvery, 0.4f) * personality.reaction
+            reaction = UnityEngine.Random.Range(0.15f, 0.4f) * personality.reaction
                        * (enemy && Furious ? Tuning.F("fury.reaction", 0.5f) : 1f);
         }
     }

@@ -393,7 +393,7 @@ namespace ValvaRel.Bots
                 /* Carrying a gun looks like lifting a box in front of the chest -
                    arms together, the whole body doing the carrying - not like
                    sighting with the barrel. */
-                wantPitch = MaxMass;
+                wantPitch = 15f;
                 wantYaw = 0f;
             }
 
@@ -496,9 +496,9 @@ namespace ValvaRel.Bots
            centre and in a little, scaled with body height. */
         Vector3 ChestHold()
         {
-            // Everything is scaled by body height over CloseCallRange, kept within half to double,
+            // Everything is scaled by body height over 1.6 m, kept within half to double,
             // so a very small or very large body still gets a sane hold.
-            float s = Mathf.Clamp(standingHeight / CloseCallRange, 0.5f, 2f);
+            float s = Mathf.Clamp(standingHeight / 1.6f, 0.5f, 2f);
 
             /* Two hands only for a long gun whose foregrip is well away from
                its trigger grip. */

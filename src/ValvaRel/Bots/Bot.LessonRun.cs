@@ -236,7 +236,7 @@ namespace ValvaRel.Bots
             Pose leftPose = LeftHand != null ? Pose.Of(LeftHand.transform) : headPose;
             Pose rightPose = RightHand != null ? Pose.Of(RightHand.transform) : headPose;
             EndLesson("at the edge of its wall (" + height.ToString("0.0") + " m to the top): up onto it its own way");
-            lessonDueAt = Time.time + DroppedFor;
+            lessonDueAt = Time.time + 20f;
             nav.Clear();
             climbing = true;
             climbLifting = false;
@@ -571,7 +571,7 @@ namespace ValvaRel.Bots
         {
             if (Lessons.Count == 0 || enemy || Tuning.F("lesson.every", 90f) <= 0f) return;
             // A first lesson is set some while off once lessons exist.
-            if (lessonDueAt < 0f) lessonDueAt = Time.time + Random(DroppedFor, 60f);
+            if (lessonDueAt < 0f) lessonDueAt = Time.time + Random(20f, 60f);
             if (Time.time < lessonDueAt) return;
             // Not mid walk up a tall ledge: the lesson starts somewhere else entirely next time, so
             // breaking off there gets it stuck at the foot of that ledge instead

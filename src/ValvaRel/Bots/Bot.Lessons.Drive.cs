@@ -51,7 +51,7 @@ namespace ValvaRel.Bots
             Look(SelfTaught.NewsAt, null, "what it found", Random(1.5f, 3f));
             tinkerWant = SelfTaught.NewsItem;
             if ((mode == Mode.Wander || mode == Mode.Brain) && !Playing && !climbing)
-                actUntil = Mathf.Min(actUntil, Time.time + Random(3f, SeekRadius));
+                actUntil = Mathf.Min(actUntil, Time.time + Random(3f, 10f));
             Lab.Event("curious: heard about the " + SelfTaught.NewsName + ", wants to try it");
         }
 
@@ -195,9 +195,9 @@ namespace ValvaRel.Bots
             if (spare == null && facing.sqrMagnitude > 0.01f && offWay.sqrMagnitude > 0.01f) offWay = facing;
             if (spare == null && offWay.sqrMagnitude < 0.01f)
             {
-                // Limits the no-room message to once per DroppedFor. The retry is still pushed 12
+                // Limits the no-room message to once every 20 s. The retry is still pushed 12
                 // s out every time.
-                if (Time.time - driveNoRoomSaid > DroppedFor)
+                if (Time.time - driveNoRoomSaid > 20f)
                 {
                     driveNoRoomSaid = Time.time;
                     Lab.Event("driving: no room here for a " + lesson.name + ", not from here");

@@ -101,9 +101,9 @@ namespace ValvaRel.Bots
                 float youFar = Flat(you.position - feet).magnitude;
                 if (youFar > 6f && youFar < 40f && Ground(you.position - Vector3.up * 1.4f - Flat(you.position - feet).normalized * 2.5f, out Vector3 byYou))
                 {
-                    bool longStill = YouStoodFor > Tuning.F("you.still", Range);
+                    bool longStill = YouStoodFor > Tuning.F("you.still", 50f);
                     ideas.Add((byYou, you.position, Sight.You, longStill ? "coming over, you have been there a while" : "coming to see what you are doing",
-                        BotManager.StayNear ? CloseCallRange : longStill && Time.time - cameOverAt > Tuning.F("you.still.every", 150f) ? 1.4f : 0.2f));
+                        BotManager.StayNear ? 1.6f : longStill && Time.time - cameOverAt > Tuning.F("you.still.every", 150f) ? 1.4f : 0.2f));
                 }
             }
 
@@ -299,7 +299,7 @@ namespace ValvaRel.Bots
                 return;
             running = false;
             // Only the real goal counts; ending on the bend or a detour is not arrival.
-            bool there = !viaLeft && !onDetour && Flat(planPlace - at).magnitude < 3f && Mathf.Abs(planPlace.y - at.y) < CloseCallRange;
+            bool there = !viaLeft && !onDetour && Flat(planPlace - at).magnitude < 3f && Mathf.Abs(planPlace.y - at.y) < 1.6f;
             if (!there)
             {
                 if (viaLeft)

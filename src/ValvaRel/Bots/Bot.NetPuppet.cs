@@ -109,7 +109,7 @@ namespace ValvaRel.Bots
                     // Climbing only starts while the lab window is open.
                     if (Time.time >= labClimbUntil) { return false; }
                     // now and then it goes up to somewhere it has already been
-                    if (UnityEngine.Random.value < 0.35f && SelfTaught.KnownTop(feet, Range, out Vector3 known))
+                    if (UnityEngine.Random.value < 0.35f && SelfTaught.KnownTop(feet, 50f, out Vector3 known))
                     {
                         nav.SetGoal(known);
                         Lab.Event("life: back up to a high place it knows");
@@ -145,7 +145,7 @@ namespace ValvaRel.Bots
         {
             place = feet;
             float best = float.MinValue;
-            float near = Tuning.F("explore.near", DroppedFor), far = Tuning.F("explore.far", 60f);
+            float near = Tuning.F("explore.near", 20f), far = Tuning.F("explore.far", 60f);
             // 28 random spots on a ring from near to far. The best score wins, even if every spot
             // is poor.
             for (int i = 0; i < 28; i++)
@@ -222,9 +222,9 @@ namespace ValvaRel.Bots
                 }
                 float rise = ground.point.y - feet.y;
                 if (rise < Tuning.F("climb.min", 1.2f) || rise > Tuning.F("climb.max", 2.5f)) { continue; }
-                // Anything overhead within CloseCallRange means there isn't headroom to stand on
+                // Anything overhead within 1.6 m means there isn't headroom to stand on
                 // top.
-                if (Physics.Raycast(ground.point + Vector3.up * 0.05f, Vector3.up, CloseCallRange, ~0, QueryTriggerInteraction.Ignore)) { continue; }
+                if (Physics.Raycast(ground.point + Vector3.up * 0.05f, Vector3.up, 1.6f, ~0, QueryTriggerInteraction.Ignore)) { continue; }
                 if (SelfTaught.ClimbFails(ground.point) >= 2) { continue; }     // it has tried this climb twice - the wall won
                 top = ground.point + Vector3.up * 0.05f;
                 return true;

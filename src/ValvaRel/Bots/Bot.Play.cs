@@ -31,7 +31,7 @@ public partial class Bot
             {
                 if (item == null || grip == null || !item.gameObject.activeInHierarchy) return EndPlay();
                 if (grip.HasAttachedHands()) return GiveUp("somebody else has it");
-                if (since > DroppedFor || nav.StuckCount >= 3) return GiveUp("could not get to it");
+                if (since > 20f || nav.StuckCount >= 3) return GiveUp("could not get to it");
                 Vector3 at = item.worldCenterOfMass;
                 // A thing that rolls on is followed.
                 if (!nav.HasGoal || Flat(nav.Goal - at).magnitude > 1f) nav.SetGoal(at);

@@ -56,7 +56,7 @@ namespace ValvaRel.Bots {
             float far=Flat(at-head.position).magnitude;
             var root=controls.vrRoot;
             if(shoveStage==0){
-                if(Time.time-playAt>DroppedFor||nav.StuckCount>=3)return EndPlay();
+                if(Time.time-playAt>20f||nav.StuckCount>=3)return EndPlay();
                 if(far>Tuning.F("play.shove.reach",1f)){nav.SetGoal(at);Travel(MotionLibrary.WalkPush,0.6f,dt);}
                 else {nav.Clear();shoveStage=1;shoveStageAt=Time.time;}
                 return true;
@@ -96,8 +96,8 @@ namespace ValvaRel.Bots {
             }
             walk=Vector2.zero;
             Face(at,dt,120);
-            playPitch=DroppedFor;
-            if(t>Tuning.F("play.shove.watch",CloseCallRange))return EndPlay();
+            playPitch=20f;
+            if(t>Tuning.F("play.shove.watch",1.6f))return EndPlay();
             return true;
         }
 
@@ -117,10 +117,10 @@ namespace ValvaRel.Bots {
             // Walking out, not there yet.
             handOverride=true;
             playHeight=standingHeight;
-            if(near>Tuning.F("play.bring.near",CloseCallRange)&&carrying<Tuning.F("play.bring.most",25f)) {
+            if(near>Tuning.F("play.bring.near",1.6f)&&carrying<Tuning.F("play.bring.most",25f)) {
                 handAt=new Vector3(0.18f,standingHeight-0.50f,0.35f);
-                handTurn=Quaternion.Euler(DroppedFor,-20,0);
-                playPitch=SeekRadius;
+                handTurn=Quaternion.Euler(20f,-20,0);
+                playPitch=10f;
                 nav.SetGoal(hugely);
                 running=near>8;
                 if(Travel(running?MotionLibrary.RunPush:MotionLibrary.WalkPush,1.2f,dt)||nav.StuckCount>=3)nav.Clear();
@@ -132,7 +132,7 @@ namespace ValvaRel.Bots {
             Face(you.position,dt,200);
             if(offerSince<0){offerSince=Time.time;Lab.Event("play: holding the "+item.name+" out to you");}
             handAt=new Vector3(0.12f,standingHeight-0.35f,0.50f);
-            handTurn=Quaternion.Euler(SeekRadius,-10,0);
+            handTurn=Quaternion.Euler(10f,-10,0);
             playPitch=LookPitch(you,head);
             if(Time.time-offerSince>Tuning.F("play.bring.offer",2f)){
                 Lab.Event("play: put the "+item.name+" down at your feet");
@@ -256,7 +256,7 @@ namespace ValvaRel.Bots {
                 running=(entry-feet).magnitude>6f;
                 bool there=Travel(running?MotionLibrary.RunPush:MotionLibrary.WalkPush,0.45f,dt)||Flat(entry-feet).magnitude<0.6f;
                 if(there||floor&&Flat(entry-feet).magnitude<0.4f){portalPhase=1;portalPhaseAt=Time.time;}
-                else if(Time.time-portalSince>DroppedFor||nav.StuckCount>=4)GiveUpPortal("could not get to it");
+                else if(Time.time-portalSince>20f||nav.StuckCount>=4)GiveUpPortal("could not get to it");
                 return portalGoing;
             }
             running=false;
@@ -345,7 +345,7 @@ namespace ValvaRel.Bots {
             portalGoing=false;
             // A failed attempt shuts portals off for a while so the bot does not retry the same
             // one every frame.
-            portalNotBefore=Time.time+DroppedFor;
+            portalNotBefore=Time.time+20f;
             nav.Clear();
             Lab.Event("portals: gave up ("+why+")");
         }
@@ -520,7 +520,7 @@ namespace ValvaRel.Bots {
             // The top must be near flat, higher than a plain climb, and not on a moving body.
             if(down.normal.y<0.7f||height<=Tuning.F("climb.max",2.5f)||down.collider.attachedRigidbody!=null)return false;
             // Nothing hanging over where it lands, and wall under the top edge.
-            if(Physics.Raycast(down.point+Vector3.up*0.05f,Vector3.up,CloseCallRange,~0,QueryTriggerInteraction.Ignore))return false;
+            if(Physics.Raycast(down.point+Vector3.up*0.05f,Vector3.up,1.6f,~0,QueryTriggerInteraction.Ignore))return false;
             // Wall must lie under the top edge, not a ledge on stilts.
             if(!Physics.Raycast(new Vector3(hit.point.x,down.point.y-0.4f,hit.point.z)-inward*0.6f,inward,1.2f,~0,QueryTriggerInteraction.Ignore))return false;
             top=down.point;

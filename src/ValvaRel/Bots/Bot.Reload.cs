@@ -207,9 +207,9 @@ namespace ValvaRel.Bots
             //A greeting at a body that comes up after being away: a wave hello.
             bool near = far < 8f;
             // The hello is given only on the frame the player comes within 8 m, after at least
-            // wave.hello.after seconds apart, and not in its first DroppedFor seconds of life.
+            // wave.hello.after seconds apart, and not in its first 20 s of life.
             if (near && !nearYou && Time.time - lastNearYou > Tuning.F("wave.hello.after", 45f) &&
-                Time.time - born > DroppedFor && calm && UnityEngine.Random.value < Tuning.F("wave.hello.chance", 0.5f))
+                Time.time - born > 20f && calm && UnityEngine.Random.value < Tuning.F("wave.hello.chance", 0.5f))
             {
                 StartWave(2, Random(0.5f, 1.2f));
                 Lab.Event("waves hello");
@@ -406,7 +406,7 @@ namespace ValvaRel.Bots
             AmmoSocket socket = gun.ammoSocket;
 
             //The gun held low and in front while the reload goes on.
-            Aim(head.position + Quaternion.Euler(0f, bodyYaw - MaxMass, 0f) * new Vector3(0f, -0.9f, 2.5f), head, Hold.Reload);
+            Aim(head.position + Quaternion.Euler(0f, bodyYaw - 15f, 0f) * new Vector3(0f, -0.9f, 2.5f), head, Hold.Reload);
             leftOverride = true;
             //The anchor fallbacks below are relative to the standing height, not to the
             //floor.
@@ -415,7 +415,7 @@ namespace ValvaRel.Bots
             if (socket == null || gun.defaultMagazine == null)
             {
                 leftAt = Vector3.Lerp(hip, new Vector3(0.05f, standingHeight - 0.55f, 0.32f), Mathf.PingPong(since * 2f, 1f));
-                leftTurn = Quaternion.Euler(60f, DroppedFor, 0f);
+                leftTurn = Quaternion.Euler(60f, 20f, 0f);
                 if (since > 1f) FinishReload(true);
                 return;
             }
@@ -471,9 +471,8 @@ namespace ValvaRel.Bots
                         magAsked = true;
                         SpawnMag(supportHand.transform.position, supportHand.transform.rotation);
                     }
-                    // The world is searched only after a think interval, so the crate has had time
-                    // to spawn.
-                    if (newMag == null && magAsked && Time.time - magAskedAt > ThinkEvery)
+                    // The world is searched only after 0.15 s, so the crate has had time to spawn.
+                    if (newMag == null && magAsked && Time.time - magAskedAt > 0.15f)
                         newMag = SpawnedMag();
                     if (newMag != null && newMag.grip != null && supportHand != null)
                     {
@@ -687,7 +686,7 @@ namespace ValvaRel.Bots
             }
 
             // The slide is drawn back up to 10 cm along the gun's rear axis.
-            leftAt = controls.vrRoot.InverseTransformPoint(slideFrom + pull * Mathf.Clamp01(since / ThinkEvery) * 0.10f);
+            leftAt = controls.vrRoot.InverseTransformPoint(slideFrom + pull * Mathf.Clamp01(since / 0.15f) * 0.10f);
             if (since > 0.22f)
             {
                 LetGoOf(slide, supportHand);

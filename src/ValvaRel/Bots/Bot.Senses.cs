@@ -156,7 +156,7 @@ namespace ValvaRel.Bots
             seen[3] = Mathf.Clamp01(seenEnemies.Count / 4f);
             seen[4] = Armed ? 1f : 0f;
             seen[5] = Armed && AmmoFraction() < 0.3f ? 1f : 0f;
-            seen[6] = playerDistance > SeekRadius ? 1f : 0f;
+            seen[6] = playerDistance > 10f ? 1f : 0f;
             seen[7] = nearestSeen.transform == null && Time.time - lastEnemyTime < 25f ? 1f : 0f;
             seen[8] = Time.time - closeCallAt < 5f ? 1f : 0f;
             seen[9] = PlayerWatch.Fighting ? 1f : 0f;
@@ -168,7 +168,7 @@ namespace ValvaRel.Bots
         /// (12, 0, -3) gives x 2 and z -1, so the key is 0x2_FFFFFFFF.
         /// </summary>
         private static long Cell(Vector3 p)
-            => ((long)Mathf.FloorToInt(p.x / 5f) << 32) ^ (Mathf.FloorToInt(p.z / 5f) & 0xffffffffL);
+            => ((long)Mathf.FloorToInt(p.x / CellSize) << 32) ^ (Mathf.FloorToInt(p.z / CellSize) & 0xffffffffL);
 
         // what the gun is, as the catalogue knows it: the crate barcode, shared by
         // everything stamped with it, and the object's own name as a fallback

@@ -221,7 +221,7 @@ namespace ValvaRel.Bots
             Look(m.head.position, m.head, "someone running", wait);
             // runnerPoint is ahead of them on their path, and runnerFrom is 9 m behind them. The
             // look-back later picks between these two points.
-            runnerPoint = m.head.position + way * SeekRadius;
+            runnerPoint = m.head.position + way * 10f;
             runnerFrom = m.head.position - way * 9f;
             var crowd = 0;
             foreach (var other in Movers.All)
@@ -351,7 +351,7 @@ namespace ValvaRel.Bots
             var dist = oh != null ? Flat(oh.position - head.position).magnitude : 0f;
             // After done, oh may be null. The return keeps the Look call below from running on a
             // null head.
-            if (done || dist > SeekRadius) { EndMeet(); return; }
+            if (done || dist > 10f) { EndMeet(); return; }
 
             if (Time.time >= meetLookAt)
             {
@@ -382,7 +382,7 @@ namespace ValvaRel.Bots
                 var turns = Time.time - meetNearAt - 2.4f;
                 // When the meeting is about to run out, stage 2 starts and the one who did not
                 // lead waves goodbye.
-                if (meetUntil - Time.time < CloseCallRange)
+                if (meetUntil - Time.time < 1.6f)
                 {
                     meetStage = 2;
                     if (!meetLead) WaveNow(1);

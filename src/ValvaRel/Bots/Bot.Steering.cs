@@ -36,8 +36,8 @@ public partial class Bot
             if (driveWaitSince < 0f) driveWaitSince = Time.time;
             if (seat == null || !seat.seated)
             {
-                // The seating wait is measured against SeekRadius, in seconds.
-                if (Time.time - driveWaitSince > SeekRadius) EndLesson("driving: could not get into it");
+                // The seating wait is measured against 10 s.
+                if (Time.time - driveWaitSince > 10f) EndLesson("driving: could not get into it");
                 return false;
             }
             driving = true;
@@ -157,7 +157,7 @@ public partial class Bot
         if (Time.time >= driveFeelAt)
         {
             driveFeelAt = Time.time + 0.1f;
-            feelLength = Mathf.Clamp(4f + Mathf.Abs(along) * CloseCallRange, 5f, 22f);
+            feelLength = Mathf.Clamp(4f + Mathf.Abs(along) * 1.6f, 5f, 22f);
             DriveFeel(seat, at, fwd, feelLength);
         }
         float feel = Tuning.F("drive.turn", 1.45f);
@@ -251,20 +251,20 @@ public partial class Bot
         {
             // Favours clear rays up to the needed distance, and takes off one point per 75 degrees
             // away from the wanted heading.
-            float score = (Mathf.Min(feelClear[i], pick) / pick) * CloseCallRange - Mathf.Abs(feelAngles[i] - want) / 75f;
+            float score = (Mathf.Min(feelClear[i], pick) / pick) * 1.6f - Mathf.Abs(feelAngles[i] - want) / 75f;
             if (score > bestScore) { bestScore = score; best = i; }
         }
         float goAng = off, goFar = Mathf.Max(3f, to.magnitude);
         // The picked ray overrides the aim only when it differs from the wanted heading by more
-        // than SeekRadius.
-        if (Mathf.Abs(feelAngles[best] - want) > SeekRadius)
+        // than 10 degrees.
+        if (Mathf.Abs(feelAngles[best] - want) > 10f)
         {
             goAng = feelAngles[best];
             goFar = Mathf.Max(2.5f, feelClear[best] * 0.7f);
         }
 
         // Past 100 degrees it steers hard to that side, and the clamp below bounds it.
-        float aim = Mathf.Abs(goAng) > 100f ? Mathf.Sign(goAng) * SeekRadius : 2f * Mathf.Sin(goAng * Mathf.Deg2Rad) / goFar;
+        float aim = Mathf.Abs(goAng) > 100f ? Mathf.Sign(goAng) * 10f : 2f * Mathf.Sin(goAng * Mathf.Deg2Rad) / goFar;
         float ignore = aim * skill[3] / Mathf.Clamp(saw.answers, 0.6f, 1.5f);
         float limit = saw.inSeat ? 0.05f : 0.3f;
         // Trim is learned only while going straight and steady, at least 2 s after backing.
@@ -289,7 +289,7 @@ public partial class Bot
         float wait = best == 0 ? feelClear[0] : Mathf.Lerp(feelClear[0], feelClear[best], 0.5f);
         // Speed it can still stop from, v = sqrt(2ad), keeping 2.5 m in hand. For example, a=4
         // with 10.5 m clear gives sqrt(64) = 8 m/s.
-        float stop = Mathf.Sqrt(2f * skill[2] * Mathf.Max(ThinkEvery, wait - 2.5f));
+        float stop = Mathf.Sqrt(2f * skill[2] * Mathf.Max(0.15f, wait - 2.5f));
         // Slows toward the finish. For example, 5 m past the arrive distance gives 1 + sqrt(25) =
         // 6 m/s.
         float ramp = 1f + Mathf.Sqrt(5f * Mathf.Max(0f, far - (driveAfter != null ? Tuning.F("drive.near", 6f) : Tuning.F("drive.arrive", 3.5f))));

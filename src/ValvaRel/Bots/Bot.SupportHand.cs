@@ -128,7 +128,7 @@ public partial class Bot
                 var open = Pose.Of(lc.transform).Inverse() * Pose.Of(sup.transform);
                 // The speed limit adds the pelvis speed, so a hand carried along by a walking body
                 // still counts as resting.
-                if (open.position.magnitude < Tuning.F("hold.free.near", ThinkEvery)
+                if (open.position.magnitude < Tuning.F("hold.free.near", 0.15f)
                     && (sup.rb == null || sup.rb.velocity.magnitude
                         < Tuning.F("hold.free.calm", 0.5f) + (Pelvis() != null ? Pelvis().velocity.magnitude : 0f))) {
                     // Blends 8% per call toward the new reading to smooth out jitter; the first
@@ -136,7 +136,7 @@ public partial class Bot
                     leftOnController = leftMeasured ? Pose.Lerp(leftOnController, open, 0.08f) : open;
                     leftMeasured = true;
                 }
-                else if (leftMeasured && leftOnController.position.magnitude > Tuning.F("hold.free.near", ThinkEvery))
+                else if (leftMeasured && leftOnController.position.magnitude > Tuning.F("hold.free.near", 0.15f))
                     leftOnController = Pose.identity;   // shot away since: measure again
             }
 
@@ -189,20 +189,20 @@ public partial class Bot
                 leftTurn = Quaternion.Inverse(yawQ) * ctlNext.rotation;
                 // How close the hand is to its place on the grip.
                 float hg = (sup.transform.position - target.position).magnitude;
-                // 1 once the hand is within 3 cm, falling to 0 one ThinkEvery of distance further
+                // 1 once the hand is within 3 cm, falling to 0 at 0.15 m further
                 // out.
-                frontClosing = Mathf.Clamp01(1f - (hg - 0.03f) / ThinkEvery);
+                frontClosing = Mathf.Clamp01(1f - (hg - 0.03f) / 0.15f);
                 frontClosingAt = Time.time;
                 float hang = Quaternion.Angle(sup.transform.rotation, target.rotation);
                 // Decays 3% per call and holds the largest recent gun spin in deg/s, the "before"
                 // figure logged with the hold.
                 if (item != null) frontBefore = Mathf.Max(frontBefore * 0.97f, item.angularVelocity.magnitude * Mathf.Rad2Deg);
                 // There: close enough in place and turn, looser once the reach runs late.
-                bool close = a > CloseCallRange;
-                // Arrived only once the reach time is up; after CloseCallRange seconds the limits
-                // loosen to 4 cm and MaxMass degrees.
+                bool close = a > 1.6f;
+                // Arrived only once the reach time is up; after 1.6 s the limits
+                // loosen to 4 cm and 15 degrees.
                 bool there = u >= 1f && hg < (close ? Tuning.F("front.there.late", 0.04f) : Tuning.F("front.there", 0.025f))
-                                     && hang < (close ? MaxMass : Tuning.F("front.there.turn", SeekRadius));
+                                     && hang < (close ? 15f : Tuning.F("front.there.turn", 10f));
                 if (there) {
                     // The arrival time and the gap and angle at arrival are kept from the first
                     // frame only.
@@ -289,7 +289,7 @@ public partial class Bot
             var rbG = Pelvis();
             // The gun's speed is taken relative to the pelvis, so walking while holding still
             // counts as calm.
-            bool calmOk = item.angularVelocity.magnitude * Mathf.Rad2Deg < Tuning.F("hold.calm.spin", DroppedFor)
+            bool calmOk = item.angularVelocity.magnitude * Mathf.Rad2Deg < Tuning.F("hold.calm.spin", 20f)
                           && (item.velocity - (rbG != null ? rbG.velocity : Vector3.zero)).magnitude
                              < Tuning.F("hold.calm.speed", 0.12f);
             if (!calmOk) settleCalmSince = -1f;
@@ -521,7 +521,7 @@ public partial class Bot
             if (NotForBots(rb)) continue;
             if (rb.GetComponentInParent<Poolee>() == null) continue;   // only spawned things
             float rise = rb.worldCenterOfMass.y - from.y;          // within playing height
-            if (rise < -0.5f || rise > CloseCallRange) continue;
+            if (rise < -0.5f || rise > 1.6f) continue;
             // Up to 3 m of random added to distance, so nearby objects of similar range are picked
             // in varying order.
             float d = (rb.worldCenterOfMass - from).magnitude + UnityEngine.Random.value * 3f;

@@ -403,7 +403,7 @@ public partial class Bot
     /// call for a short person is one their own size, not an average one's.
     /// Clamped to a range that is still the same kind of creature being asked
     /// about instead of some unrelated scale error.</summary>
-    private float Size => Mathf.Clamp(standingHeight / CloseCallRange, 0.5f, 2f);
+    private float Size => Mathf.Clamp(standingHeight / 1.6f, 0.5f, 2f);
 
     /// <summary>Back out of cover for whatever reason — the fight they are in has
     /// delivered nothing yet, or they found they could not reach it.</summary>
@@ -528,7 +528,7 @@ public partial class Bot
         // side spot.
         Vector3 target = peeking && !coverLow ? peekAt : coverAt;
         to = Flat(target - feet);
-        move = to.magnitude > ThinkEvery
+        move = to.magnitude > 0.15f
             ? Local(to.normalized) * Mathf.Lerp(MotionLibrary.WalkPush * 0.4f, MotionLibrary.WalkPush, Mathf.Clamp01(to.magnitude / 1.2f))
             : Vector2.zero;
         CoverNoPush(true);
@@ -564,7 +564,7 @@ public partial class Bot
         // Still running to the spot means walking at full speed and standing; once there it only
         // adjusts at 70 % and crouches behind low cover.
         bool still = coverPhase == CoverPhase.Going;
-        walk = to.magnitude > ThinkEvery
+        walk = to.magnitude > 0.15f
             ? Local(to.normalized) * (still ? MotionLibrary.WalkPush : MotionLibrary.WalkPush * 0.7f)
             : Vector2.zero;
         running = false;

@@ -504,7 +504,7 @@ namespace ValvaRel.Bots
             Quaternion relaxed = Quaternion.Euler(mine ? 42f : 0f, 0f, 0f);
             handOverride = true;
             playHeight = keep;
-            playPitch = mine ? 32f : SeekRadius;
+            playPitch = mine ? 32f : 10f;
             handAt = aside;
             handTurn = relaxed;
 
@@ -519,7 +519,7 @@ namespace ValvaRel.Bots
                     if (trialN == 0 && ran < wait - 0.3f)
                     {
                         handAt = new Vector3(0.16f * fit, keep - 0.36f * fit, 0.34f * fit);
-                        handTurn = Quaternion.Euler(DroppedFor + Mathf.Sin(ran * 5f) * 25f, -20f, Mathf.Sin(ran * 4f) * 45f);
+                        handTurn = Quaternion.Euler(20f + Mathf.Sin(ran * 5f) * 25f, -20f, Mathf.Sin(ran * 4f) * 45f);
                         playPitch = 34f;
                     }
                     if (ran >= wait)

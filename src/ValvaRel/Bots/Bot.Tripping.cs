@@ -252,8 +252,8 @@ public partial class Bot
         float h = tall / 1.70f;
 
         // The eyes start low and fade up to full height. They begin to rise only once progress
-        // passes ThinkEvery.
-        float appear = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(ThinkEvery, 1f, ind));
+        // passes 0.15.
+        float appear = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.15f, 1f, ind));
         float legEyes = Mathf.Lerp(tall * Tuning.F("trip.low", 0.38f), tall, appear);
         // seated stays at 1 until progress reaches 0.35 and is 0 after 0.85: the hands push off
         // the floor, then fall away.
@@ -266,7 +266,7 @@ public partial class Bot
         float palm = Mathf.Lerp(legEyes - 0.78f * h, Mathf.Max(0.08f * h, legEyes - 0.62f * h), seated);
         p.leftPos = new Vector3(-0.24f * h, palm, Mathf.Lerp(0.06f, 0.34f, seated) * h);
         p.rightPos = new Vector3(0.24f * h, palm, Mathf.Lerp(0.06f, 0.34f, seated) * h);
-        p.leftRot = Quaternion.Euler(Mathf.Lerp(65f, 80f, seated), SeekRadius, 0f);
+        p.leftRot = Quaternion.Euler(Mathf.Lerp(65f, 80f, seated), 10f, 0f);
         p.rightRot = Quaternion.Euler(Mathf.Lerp(65f, 80f, seated), -10f, 0f);
         pose = p;
         curl = Mathf.Lerp(0.25f, 0.05f, seated);
@@ -360,7 +360,7 @@ public partial class Bot
                 // hold.recorded.aimed degrees of straight ahead.
                 for (int i = 0; i < recFrames.Count; i++)
                     (Vector3.Angle(recFrames[i].thingInHead.rotation * along, Vector3.forward)
-                        < Tuning.F("hold.recorded.aimed", DroppedFor) ? recAimed : recCarried).Add(i);
+                        < Tuning.F("hold.recorded.aimed", 20f) ? recAimed : recCarried).Add(i);
             }
             recCursor = UnityEngine.Random.Range(0f, 1000f);
         }
@@ -374,9 +374,9 @@ public partial class Bot
             recWasAimed = aimed;
             recCursor = UnityEngine.Random.Range(0f, pool.Count);
         }
-        // The cursor walks the pool at MaxMass frames per second and wraps. The 0 to 1000 start
+        // The cursor walks the pool at 15 frames per second and wraps. The 0 to 1000 start
         // above is wrapped into range here.
-        recCursor = (recCursor + Time.deltaTime * MaxMass) % pool.Count;
+        recCursor = (recCursor + Time.deltaTime * 15f) % pool.Count;
         var row = recFrames[pool[(int)recCursor]];
         var givenHand = Pose.Of(headset) * row.thingInHead;
         // The gun is the hand's business: its own place in the hand is recorded too, not left to grab.
@@ -405,7 +405,7 @@ public partial class Bot
         // the way to the target.
         float ease = Mathf.Clamp01(Time.deltaTime * Tuning.F("hold.recorded.ease", 9f));
         aimedWant = aimedWantSet ? Pose.Lerp(aimedWant, wanted, ease)
-                                 : Pose.Lerp(Pose.Of(item.transform), wanted, ThinkEvery);
+                                 : Pose.Lerp(Pose.Of(item.transform), wanted, 0.15f);
         aimedWantSet = true;
         var vrRoot = controls.vrRoot;
         var flatTurn = Quaternion.Euler(0f, bodyYaw, 0f);

@@ -100,7 +100,7 @@ public partial class Bot
         float up = nav.Goal.y - feet.y;
         float left = nav.Remaining(feet);
         // Near across and on about the same level counts as there.
-        if (left < near && Mathf.Abs(up) < CloseCallRange)
+        if (left < near && Mathf.Abs(up) < 1.6f)
         {
             walk = Vector2.zero;
             travelEnded = "there";

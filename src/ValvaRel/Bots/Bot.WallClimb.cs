@@ -43,8 +43,8 @@ public partial class Bot
         // A wall ahead first, else one towards where it is going.
         bool found = FindEdge(stand, dir, out Vector3 edge, out Vector3 ledge, out float rise);
         // Only looks along the bearing to the goal when the goal is more than 0.3 m away and
-        // within SeekRadius.
-        if (!found && up && bearing.magnitude > 0.3f && bearing.magnitude < SeekRadius)
+        // within 10 m.
+        if (!found && up && bearing.magnitude > 0.3f && bearing.magnitude < 10f)
             found = FindEdge(stand, bearing.normalized, out edge, out ledge, out rise);
         // No wall low enough to climb by hand: a taller one, to get up with a tool.
         if ((!found || rise > Tuning.F("climb.max", 2.5f)) && up
@@ -58,7 +58,7 @@ public partial class Bot
             if (!keen && high >= Tuning.F("climb.roam.most", 5f))
             {
                 Lab.Event("climb: a " + high.ToString("0.0") + " m wall, too high to bother with while going about: somewhere else");
-                climbLookAt = Time.time + MaxMass;
+                climbLookAt = Time.time + 15f;
                 nav.GiveUp();
                 return false;
             }
@@ -103,15 +103,15 @@ public partial class Bot
         // Three tries in a row at the same spot, or soon after the last climb: given up on for a
         // while.
         bool samePlace = (edge - climbLastEdge).magnitude < 1.5f;
-        // A wall within 1.5 m of the last one, or any climb started within SeekRadius seconds of
+        // A wall within 1.5 m of the last one, or any climb started within 10 s of
         // the last success, counts as a repeat try.
-        if (samePlace || Time.time - climbUpAt < SeekRadius)
+        if (samePlace || Time.time - climbUpAt < 10f)
         {
             // The fourth try gives up: keen bots only pause for 1.5 s, others drop the goal.
             if (++climbTries > 3)
             {
                 climbTries = 0;
-                climbLookAt = Time.time + (keen ? 1.5f : DroppedFor);
+                climbLookAt = Time.time + (keen ? 1.5f : 20f);
                 Lab.Event(keen ? "climb: not up yet, at it again in a moment" : "climb: gave up on that wall for a while");
                 if (!keen) nav.GiveUp();
                 return false;
@@ -119,7 +119,7 @@ public partial class Bot
         }
         else climbTries = 1;
         // A spot where it has failed before is mostly passed over, unless it has reason to climb.
-        if (!keen && SelfTaught.ClimbFails(edge) >= 2 && UnityEngine.Random.value > ThinkEvery)
+        if (!keen && SelfTaught.ClimbFails(edge) >= 2 && UnityEngine.Random.value > 0.15f)
         {
             climbLookAt = Time.time + 6f;
             return false;
@@ -170,7 +170,7 @@ public partial class Bot
     {
         edge = inward = Vector3.zero; height = 0f;
         // Cast from 0.6 m above the feet so low steps and the floor are not taken for a wall.
-        if (!Physics.Raycast(feet + Vector3.up * 0.6f, dir, out RaycastHit hit, CloseCallRange, ~0,
+        if (!Physics.Raycast(feet + Vector3.up * 0.6f, dir, out RaycastHit hit, 1.6f, ~0,
             QueryTriggerInteraction.Ignore)) return false;
         // Not a body or anything loose that moves: only fixed walls.
         if (hit.collider.GetComponentInParent<RigManager>() != null || hit.collider.attachedRigidbody != null) return false;

@@ -478,8 +478,8 @@ namespace ValvaRel.Bots
                 }
                 if (away.sqrMagnitude < 0.0001f) return dir;
 
-                // Speed never falls below ThinkEvery even when leave is zero.
-                speed *= Mathf.Max(ThinkEvery, leave);
+                // Speed never falls below 0.15 even when leave is zero.
+                speed *= Mathf.Max(0.15f, leave);
                 Vector3 turned = dir + away * Tuning.F("apart.push", 0.8f);
                 return turned.sqrMagnitude > 0.0001f ? Flat(turned).normalized : dir;
             }
@@ -517,7 +517,7 @@ namespace ValvaRel.Bots
         // the hips within reach.
         private bool OffTheGround(Rigidbody hips)
         {
-            float room = Tuning.F("guard.rise.clear", CloseCallRange);
+            float room = Tuning.F("guard.rise.clear", 1.6f);
             foreach (RaycastHit h in Physics.RaycastAll(hips.position, Vector3.down, room,
                 -1, QueryTriggerInteraction.Ignore))
             {

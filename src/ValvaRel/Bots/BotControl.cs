@@ -145,7 +145,7 @@ public partial class Bot
             playPitch = o != null ? LookPitch(o, head) : 0f;
             // Nothing thrown within catch.wait seconds ends the game, so a thrower that never
             // throws does not leave this one standing.
-            if (Time.time - catchWaitSince > Tuning.F("catch.wait", MaxMass)) return EndCatch("no throw came");
+            if (Time.time - catchWaitSince > Tuning.F("catch.wait", 15f)) return EndCatch("no throw came");
             return true;
         }
         // Reach for the ball where it is.

@@ -122,7 +122,7 @@ public partial class Bot
         // Standing near him must be continuous: stepping out of range or losing the head resets
         // the clock, so with the 3 s default you must stay close for over 3 s.
         if (me == null || head == null
-            || ((head.position - me.position).magnitude >= Tuning.F("rescue.you.near", CloseCallRange)))
+            || ((head.position - me.position).magnitude >= Tuning.F("rescue.you.near", 1.6f)))
             youOverSince = -1f;
         else if (youOverSince < 0f) youOverSince = Time.time;
         else if (Time.time - youOverSince > Tuning.F("rescue.time", 3f)) Revive("you");
@@ -303,7 +303,7 @@ public partial class Bot
         var at = head.position + face * 6f;
         // The ray starts 3 m above the spot so the crate sits 0.5 m above the ground when it hits;
         // if nothing is hit, the crate is put at head height.
-        if (Physics.Raycast(at + Vector3.up * 3f, Vector3.down, out var hit, SeekRadius, -1,
+        if (Physics.Raycast(at + Vector3.up * 3f, Vector3.down, out var hit, 10f, -1,
                             QueryTriggerInteraction.Ignore))
             at = hit.point + Vector3.up * 0.5f;
         Lab.Event("crate: " + barcode + " put 6 m in front of you");
@@ -376,7 +376,7 @@ public partial class Bot
             Lab.Event("ride: sat in " + rig.activeSeat.name + " already");
             return;
         }
-        var seat = FreeSeat(Tuning.F("ride.seek", MaxMass), true);
+        var seat = FreeSeat(Tuning.F("ride.seek", 15f), true);
         if (seat == null)
         {
             Lab.Event("ride: no free seat near");
@@ -535,7 +535,7 @@ public partial class Bot
             var across = Flat(c.position - head.position).magnitude;
             // Your car may be up to 30 m away by default; a bot's car is looked for within
             // ride.bot.range.
-            if (across > (withYou ? Tuning.F("ride.you.range", 30f) : Tuning.F("ride.bot.range", MaxMass))) continue;
+            if (across > (withYou ? Tuning.F("ride.you.range", 30f) : Tuning.F("ride.bot.range", 15f))) continue;
             if (across >= best) continue;
             var free = SeatIn(c);
             if (free == null) continue;
@@ -588,7 +588,7 @@ public partial class Bot
             }
             walk = Vector2.zero;
             running = false;
-            headYaw = Mathf.Sin(Time.time * 0.4f + born) * Range;
+            headYaw = Mathf.Sin(Time.time * 0.4f + born) * 50f;
             RideShoot(head, dt);
             if (HasDriver(ridingCar)) noDriverSince = -1f;
             else if (noDriverSince < 0f) noDriverSince = Time.time;
@@ -601,7 +601,7 @@ public partial class Bot
         {
             var still = boardingSeat.rigManager == null && HasDriver(boardingCar)
                         && CarSpeed(boardingCar) < Tuning.F("ride.board.speed", 1.5f) + 1f;
-            if (!still || !FreeToBoard() || Time.time - boardingSince > Tuning.F("ride.board.most", DroppedFor))
+            if (!still || !FreeToBoard() || Time.time - boardingSince > Tuning.F("ride.board.most", 20f))
             {
                 Lab.Event("ride: not getting in after all ("
                     + (!still ? "the seat or the car went" : !FreeToBoard() ? "something else came up" : "too long") + ")");
