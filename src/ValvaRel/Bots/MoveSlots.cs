@@ -1000,6 +1000,16 @@ namespace ValvaRel.Bots
             }
         }
 
+        // A reload or fire slot's gun is only forgotten when no other slot of this kind was made with it.
+        static void ForgetGunOf(Kind kind, int i, Slot old)
+        {
+            if ((kind != Kind.Reload && kind != Kind.Fire) || old.gun.Length == 0) return;
+            bool otherStill = false;
+            var list = Slots[(int)kind];
+            for (int j = 0; j < list.Count; j++) otherStill |= j != i && list[j].filled && list[j].gun == old.gun;
+            if (!otherStill) GunMoves.ForgetGun(old.gun, kind == Kind.Reload, kind == Kind.Fire);
+        }
+
         static void Clear(Kind kind, int i)
         {
             Slot old = Slots[(int)kind][i];
@@ -1007,14 +1017,7 @@ namespace ValvaRel.Bots
             if (old.clip != null) byClip.Remove(old.clip);
             // Climbs are kept by tag, so the tag's climbs are forgotten along with the slot.
             if (kind == Kind.Climb) ClimbMoves.ClearSlot(Tag(kind, i));
-            if (kind == Kind.Reload || kind == Kind.Fire)
-                if (old.gun.Length > 0)
-                {
-                    bool otherStill = false;
-                    var list = Slots[(int)kind];
-                    for (int j = 0; j < list.Count; j++) otherStill |= j != i && list[j].filled && list[j].gun == old.gun;
-                    if (!otherStill) GunMoves.ForgetGun(old.gun, kind == Kind.Reload, kind == Kind.Fire);
-                }
+            ForgetGunOf(kind, i, old);
             Slots[(int)kind][i] = new Slot();
             try { File.Delete(FileOf(kind, i)); } catch (Exception) { }
             Spawnables.Notify(Names[(int)kind] + " " + (i + 1) + " cleared");
@@ -1047,15 +1050,8 @@ namespace ValvaRel.Bots
             Slot old = list[i];
             if (old.clip != null) byClip.Remove(old.clip);
             if (kind == Kind.Climb) ClimbMoves.ClearSlot(Tag(kind, i));
-            if (kind == Kind.Reload || kind == Kind.Fire)
-                // The gun is only forgotten when no other slot of this kind was made with it.
-                if (old.gun.Length > 0)
-                {
-                    bool otherStill = false;
-                    // This checks the other slots of the list before the one at i is removed.
-                    for (int j = 0; j < list.Count; j++) otherStill |= j != i && list[j].filled && list[j].gun == old.gun;
-                    if (!otherStill) GunMoves.ForgetGun(old.gun, kind == Kind.Reload, kind == Kind.Fire);
-                }
+            // This checks the other slots of the list before the one at i is removed.
+            ForgetGunOf(kind, i, old);
             list.RemoveAt(i);
             try
             {
