@@ -57,14 +57,7 @@ public static class CarDoors
                 // Bot colliders are fetched lazily, only when the bot has some door to look at.
                 botCols ??= rig.GetComponentsInChildren<Collider>(true);
                 if (!done.Add((bot.rig.Pointer, door.Pointer)) && StillSewn(door, botCols)) continue;
-                foreach (var dc in door.GetComponentsInChildren<Collider>(true))
-                {
-                    // Only solid colliders owned by this exact door body are cut, so frame or seat
-                    // colliders under the same door object still collide.
-                    if (dc == null || dc.isTrigger || dc.attachedRigidbody != door) continue;
-                    foreach (var bc in botCols)
-                        if (bc != null && !bc.isTrigger) Physics.IgnoreCollision(dc, bc, true);
-                }
+                foreach (var (dc, bc) in SolidPairs(door, botCols)) Physics.IgnoreCollision(dc, bc, true);
                 sewn++;
             }
         }
@@ -74,12 +67,19 @@ public static class CarDoors
 
     private static bool StillSewn(Rigidbody door, Collider[] botCols)
     {
+        foreach (var (dc, bc) in SolidPairs(door, botCols)) return Physics.GetIgnoreCollision(dc, bc);
+        return true;
+    }
+
+    private static IEnumerable<(Collider, Collider)> SolidPairs(Rigidbody door, Collider[] botCols)
+    {
         foreach (var dc in door.GetComponentsInChildren<Collider>(true))
         {
+            // Only solid colliders owned by this exact door body are cut, so frame or seat
+            // colliders under the same door object still collide.
             if (dc == null || dc.isTrigger || dc.attachedRigidbody != door) continue;
             foreach (var bc in botCols)
-                if (bc != null && !bc.isTrigger) return Physics.GetIgnoreCollision(dc, bc);
+                if (bc != null && !bc.isTrigger) yield return (dc, bc);
         }
-        return true;
     }
 }
