@@ -135,7 +135,7 @@ public sealed class DesktopSwitchOverlayService : IDisposable
 
         _overlayWindow ??= new DesktopSwitchOverlayWindow();
         string subtitle = FormatNoDesktopSubtitle(direction);
-        _overlayWindow.SetContent("ウィンドウがありません", subtitle, mapSnapshot);
+        _overlayWindow.SetContent("デスクトップがありません", subtitle, mapSnapshot);
         _overlayWindow.PrepareForShow();
 
         IntPtr hwnd = EnsureOverlayHandle();

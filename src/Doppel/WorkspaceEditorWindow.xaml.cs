@@ -48,11 +48,11 @@ public partial class WorkspaceEditorWindow : Window
             _selectedDesktopId = Guid.Empty;
             _selectedWorkspaceId = Guid.Empty;
             LayoutRoot.Children.Clear();
-            SelectedNameText.Text = "ワークスペースがありません";
-            SelectedDetailText.Text = "「ワークスペースを追加」で作成してください。";
             UpdateWorkspaceNameEditor();
             UpdateDesktopActionButtons();
             UpdateSelectionVisuals();
+            SelectedNameText.Text = "ワークスペースがありません";
+            SelectedDetailText.Text = "「ワークスペースを追加」で作成してください。";
             return;
         }
 
