@@ -44,6 +44,24 @@ public class JobTests
     }
 
     [Fact]
+    public void RemovingABotLetsGoOfTheGunOnItsHip()
+    {
+        using var run = new ModRun();
+        StandInMenu.Press("Doppel/Spawn bot");
+        run.Frames(30);
+        run.Lab("gun");
+        run.Frames(60);
+        run.Lab("mode fists");
+        run.Frames(30);
+        Assert.Contains("put away on its hip", File.ReadAllText(Path.Combine(run.Saves, "lab", "events.log")));
+        StandInMenu.Press("Doppel/Remove bots");
+        run.Frames(60);
+        var gun = Assert.Single(Object.FindObjectsOfType<Il2CppSLZ.Marrow.Gun>()).GetComponentInParent<Rigidbody>();
+        Assert.False(gun.isKinematic);
+        Assert.All(gun.GetComponentsInChildren<Collider>(), c => Assert.True(c.enabled));
+    }
+
+    [Fact]
     public void FollowMeStandStillAndBringBotsToMe()
     {
         using var run = new ModRun();

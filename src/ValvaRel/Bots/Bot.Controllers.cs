@@ -370,6 +370,7 @@ namespace ValvaRel.Bots
         /// </summary>
         public void Remove() {
             HideThought();
+            DropStowed();
             if (rig == null)
                 return;
             try { StopPlaying(); }

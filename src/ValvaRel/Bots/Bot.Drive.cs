@@ -328,11 +328,13 @@ namespace ValvaRel.Bots
                 foreach (Seat seat in Object.FindObjectsOfType<Seat>())
                 {
                     Poolee bike = seat != null ? seat.GetComponentInParent<Poolee>() : null;
-                    // A vehicle is passed over if this seat has someone in it. Any other seat on
-                    // it that is found first can still clear it away.
-                    if (bike == null || !tidied.Add(bike.Pointer)
-                        || seat.rigManager != null || !bike.gameObject.activeInHierarchy)
+                    if (bike == null || !tidied.Add(bike.Pointer) || !bike.gameObject.activeInHierarchy)
                         continue;
+                    // A vehicle is passed over if anyone is in any of its seats.
+                    bool taken = false;
+                    foreach (Seat other in bike.GetComponentsInChildren<Seat>(true))
+                        taken |= other != null && other.rigManager != null;
+                    if (taken) continue;
                     if (pp != null)
                     {
                         Vector3 gap = Flat(bike.transform.position - pp.position);

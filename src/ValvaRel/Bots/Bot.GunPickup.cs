@@ -319,7 +319,7 @@ namespace ValvaRel.Bots
         {
             // The seek radius shrinks to each better candidate's distance, so far ends as the
             // nearest gun's distance, or the full radius when none is found.
-            far = Tuning.F("gun.seek", 45f);
+            far = Tuning.F("gun.seek", 30f);
             Gun best = null;
             Vector3 feet = Feet;
             // A gun has several colliders on one body; each body is looked at once, keyed by its
@@ -356,6 +356,10 @@ namespace ValvaRel.Bots
                 if (rise < -0.5f || rise > 1.6f || d >= far)
                 {
                     continue;
+                }
+                if (ClaimedByAnother(candidate))
+                {
+                    continue; // already the gun of another bot
                 }
                 far = d;
                 best = candidate;

@@ -146,9 +146,9 @@ namespace ValvaRel.Bots
             if (stowed == null) return;
             try
             {
-                // A disabled item or a lost body part ends the stow; the item is dropped from
-                // tracking without restoring its colliders or kinematic state.
-                if (!stowed.gameObject.activeInHierarchy || stowOn == null) { stowed = null; return; }
+                // A disabled item or a lost body part ends the stow; the item gets its colliders
+                // and kinematic state back.
+                if (!stowed.gameObject.activeInHierarchy || stowOn == null) { DropStowed(); return; }
                 Vector3 p = stowOn.TransformPoint(stowAt);
                 Quaternion turn = stowOn.rotation * stowTurn;
                 // A bad position or rotation skips this frame only; the stow stays in place.
@@ -159,7 +159,7 @@ namespace ValvaRel.Bots
                 stowed.rotation = turn;
                 stowed.transform.SetPositionAndRotation(p, turn);
             }
-            catch (Exception) { stowed = null; }
+            catch (Exception) { DropStowed(); }
         }
 
         private Rigidbody Unstow()

@@ -582,6 +582,7 @@ public partial class Bot
             if (rig.activeSeat == null)
             {
                 IgnoreCar(ridingCar, false);
+                IgnoreGunCar(ridingCar, false);
                 riding = null;
                 ridingCar = null;
                 return false;
@@ -638,6 +639,7 @@ public partial class Bot
             catch (Exception e)
             {
                 IgnoreCar(ridingCar, false);
+                IgnoreGunCar(ridingCar, false);
                 ridingCar = null;
                 Lab.Event("ride: could not get in: " + e.Message);
             }

@@ -444,12 +444,12 @@ namespace ValvaRel.Bots
             {
                 taking = new Reload { eject = 0f };
                 takingSince = Time.time;
-                takingKey = key;
                 // A gun with more than one other grip is treated as two-handed for the reload even
-                // if the second hand is off it now.
+                // if the second hand is off it now, and the reload is kept under that key.
                 takingTwoHanded = twoHanded || Safe(() => gun.otherGrips != null && gun.otherGrips.Length > 1, false);
+                takingKey = KeyOf(gun, takingTwoHanded);
                 takeFrameAt = 0f;
-                Lab.Event("teach: reload started (" + key + ")");
+                Lab.Event("teach: reload started (" + takingKey + ")");
             }
             hadMagazine = has;
             // While a reload is followed, no hold is sampled.
