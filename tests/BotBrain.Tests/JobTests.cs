@@ -254,6 +254,35 @@ public class JobTests
     }
 
     [Fact]
+    public void InCopyModeTheBotWalksAfterThePlayer()
+    {
+        using var run = new ModRun();
+        StandInMenu.Press("Doppel/Spawn bot");
+        run.Frames(30);
+        run.Lab("mode copy");
+        run.Seconds(0.5f);
+        object bot = Assert.Single(run.Bots);
+        Assert.Equal("Copy", ModRun.Mode(bot));
+        Vector3 from = ModRun.Feet(ModRun.Rig(bot));
+        StandInGame.WalkPlayerTo(new Vector3(0f, 0f, 12f));
+        run.Frames(600);
+        // It takes the player's stick, and so walks the way he went.
+        Assert.True(ModRun.Feet(ModRun.Rig(bot)).z - from.z > 3f);
+    }
+
+    [Fact]
+    public void TrainingFightsEveryRoundAndThenSaysItIsDone()
+    {
+        using var run = new ModRun();
+        StandInMenu.Press("Doppel/Spawn bot");
+        run.Frames(30);
+        run.Lab("train 2");
+        run.Seconds(15f);
+        Assert.Equal(3, File.ReadAllLines(Path.Combine(run.Saves, "lab", "episodes.csv")).Length);
+        Assert.Contains("training done", File.ReadAllText(Path.Combine(run.Saves, "lab", "events.log")));
+    }
+
+    [Fact]
     public void PopUpMessagesAreKeptInThePreferences()
     {
         using var run = new ModRun();

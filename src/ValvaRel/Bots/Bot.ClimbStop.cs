@@ -28,7 +28,8 @@ public partial class Bot
         // These how strings are matched by value; a new reason string needs adding here to be
         // recorded as a failure.
         if (how == "up") { climbUpAt = Time.time; SelfTaught.Top(climbEdge); }
-        else if (how == "took too long" || how == "did not get up" || how == "its body went wild")
+        else if (how == "took too long" || how == "did not get up" || how == "its body went wild"
+                 || how == "its pose went bad")
             SelfTaught.ClimbFailed(climbEdge);
         HoldWorld(0, false, Vector3.zero); HoldWorld(1, false, Vector3.zero);
         climbing = false;

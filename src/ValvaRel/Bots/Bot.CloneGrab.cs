@@ -180,7 +180,8 @@ namespace ValvaRel.Bots
             {
                 return true;
             }
-            if (hand.m_CurrentAttachedGO != null)
+            // A hand already on this grip keeps it.
+            if (hand.m_CurrentAttachedGO != null && (best.attachedHands == null || !best.attachedHands.Contains(hand)))
             {
                 FreeHand(hand);
             }
@@ -549,10 +550,10 @@ namespace ValvaRel.Bots
             // With the game's own grab on, the grip is written as recorded; otherwise it is held just under the game's
             // grab threshold, so the grabbing stays with the clone's own code.
             bool gameGrabs = cloneLesson == null && Tuning.F("clone.grab.game", 1f) >= 0.5f;
-            PutInput(controls.leftController, left2, b.leftIn, k, unsafeLeft, gameGrabs);
-            PutInput(controls.rightController, right2, b.rightIn, k, unsafeRight, gameGrabs);
             PutButtons(controls.leftController, left2, p1, cloneHeld[0] != null);
             PutButtons(controls.rightController, right2, p2, cloneHeld[1] != null);
+            PutInput(controls.leftController, left2, b.leftIn, k, unsafeLeft, gameGrabs);
+            PutInput(controls.rightController, right2, b.rightIn, k, unsafeRight, gameGrabs);
             controls._primaryAButton = a.aPrimary;
             controls._secondaryAButton = a.aSecondary;
             rig.remapHeptaRig._crouchTarget = Mathf.Lerp(a.crouch, b.crouch, k);

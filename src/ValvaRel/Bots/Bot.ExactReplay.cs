@@ -78,14 +78,15 @@ namespace ValvaRel.Bots
         float ExactTime => exactReady ? Time.time - exactStart : 0f;
 
         /// <summary>
-        /// Advances a cursor that only moves forward, so t must not go back within one take (the
-        /// cursor is presumably reset when a take begins). The cursor stops at Count - 2, so b = a
-        /// + 1 always exists when there are two or more frames. Example: frames at 1.0 and 1.5 s
+        /// Advances a cursor that moves forward; if t goes back, or the cursor is past the end, as
+        /// when another take begins, the search begins again from 0. The cursor stops at Count - 2,
+        /// so b = a + 1 always exists when there are two or more frames. Example: frames at 1.0 and 1.5 s
         /// with t = 1.2 give k = 0.4. A zero span gives k = 0.
         /// </summary>
         bool ExactAt(float t, out int a, out int b, out float k)
         {
             var fr = exactTake.frames;
+            if (exactCursor >= fr.Count || fr[exactCursor].t > t) exactCursor = 0;
             while (exactCursor < fr.Count - 2 && fr[exactCursor + 1].t <= t) exactCursor++;
             a = exactCursor; b = Mathf.Min(a + 1, fr.Count - 1);
             float span = fr[b].t - fr[a].t;

@@ -456,7 +456,6 @@ public partial class Bot
                     jumpAsked = Recorder.PlayerJumpedAt;
                     AskJump();
                 }
-                walk = Vector2.zero;
                 curl = -1f;
                 break;
 

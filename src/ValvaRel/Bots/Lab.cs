@@ -631,6 +631,7 @@ namespace ValvaRel.Bots
                     Event("round " + round + " done: " + spell.ToString("0") + " s, " + killed + " kills, "
                         + living + " left, " + close + " close calls, " + shot + " shots, " + reloaded + " reloads");
                     ClearEnemies();
+                    roundsLeft--;
                     roundEndAt = Time.time;
                 }
                 return;
@@ -643,7 +644,6 @@ namespace ValvaRel.Bots
                 Knowledge.Save();
                 return;
             }
-            roundsLeft--;
             round++;
             // Rounds are always fought in Brain mode; the first bot's mode stands for all of them.
             if (a.mode != Bot.Mode.Brain) BotManager.SetModeAll(Bot.Mode.Brain);

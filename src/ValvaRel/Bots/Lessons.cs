@@ -601,6 +601,7 @@ public static class Lessons
                 var take = Clone.Lesson.taking;
                 take.item = "wall"; take.itemName = "Bare hands"; take.level = Level;
                 wallLesson = true; watchedThing = null; lastHeldAt = Time.time;
+                LookAbout();
                 Lab.Event("lesson: watching you climb by your hands");
             }
             if (Clone.Lesson.On && wallLesson)
@@ -625,6 +626,7 @@ public static class Lessons
     {
         Clone.End(Clone.Lesson);
         watchedThing = null;
+        wallLesson = false;
     }
 
     private static void Finish(float until)
@@ -688,8 +690,8 @@ public static class Lessons
             // The seconds-level timestamp keeps names unique and sortable. Two saves of one item
             // in the same second would share a path.
             string path = Path.Combine(Folder, Safe(take.item) + "__" + System.DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".bin");
-            Clone.Save(take, path);
             var list = All;
+            Clone.Save(take, path);
             var lesson = new Lesson { file = path, item = take.item, name = take.itemName, level = take.level, length = take.Length, take = take, savedAt = Time.time };
             // What it did, for judging; and the count is saved too, so it is
             // there when the lesson is loaded again.

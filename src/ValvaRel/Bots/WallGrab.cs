@@ -132,8 +132,12 @@ public static class WallGrab
     /// <summary>Every pinned hand lets go.</summary>
     public static void DropAll()
     {
-        // Lessons is not told of these releases, unlike Release.
-        foreach (var h in held.Values) if (h.joint != null) UnityEngine.Object.Destroy(h.joint);
+        // Lessons is told of the player's own releases, as in Release.
+        foreach (var h in held.Values)
+        {
+            if (h.joint != null) UnityEngine.Object.Destroy(h.joint);
+            if (h.players) Lessons.OnWall(h.hand == Player.LeftHand ? 0 : 1, false);
+        }
         held.Clear();
     }
 }
