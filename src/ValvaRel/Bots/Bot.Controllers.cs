@@ -610,13 +610,14 @@ namespace ValvaRel.Bots
                     : what == "heave" ? (Clips(avatar.bigEffort) > 0 ? avatar.bigEffort : avatar.smallEffort)
                     : avatar.recovery;
                 // Avatars without clips fall back to the head's built-in sounds, except spotting
-                // and all clear, which then stay silent; that path does not set voiceAt.
+                // and all clear, which then stay silent.
                 if (Clips(sounds) == 0)
                 {
                     Il2CppSLZ.Marrow.HeadSFX sfx = what == "spot" || what == "clear" ? null : rig.GetComponentInChildren<Il2CppSLZ.Marrow.HeadSFX>(true);
                     if (sfx == null)
                         return;
                     calledAt[what] = Time.time;
+                    voiceAt = Time.time;
                     if (what == "up")
                         sfx.RecoveryVocal();
                     else

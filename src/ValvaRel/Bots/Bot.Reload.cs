@@ -168,7 +168,7 @@ namespace ValvaRel.Bots
         public void LabStartle()
         {
             if (Head != null)
-                Startle(Head.position + Quaternion.Euler(0f, bodyYaw + 90f, 0f) *
+                Startle(Head.position + Quaternion.Euler(0f, bodyYaw + 180f, 0f) *
                         Vector3.forward * 3f, 3f);
         }
 

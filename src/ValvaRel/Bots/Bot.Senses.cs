@@ -123,9 +123,9 @@ namespace ValvaRel.Bots
                     else
                     {
                         Feel("kill");
-                        // One seen or none left means this was the last, so it calls the area
+                        // None left in sight means this was the last, so it calls the area
                         // clear.
-                        if (seenEnemies.Count <= 1) Call("clear");
+                        if (seenEnemies.Count == 0) Call("clear");
                         Knowledge.KilledWith(heldBarcode, (engaged.Point - from).magnitude);
                     }
                 }

@@ -136,8 +136,10 @@ public partial class Bot
                     leftOnController = leftMeasured ? Pose.Lerp(leftOnController, open, 0.08f) : open;
                     leftMeasured = true;
                 }
-                else if (leftMeasured && leftOnController.position.magnitude > Tuning.F("hold.free.near", 0.15f))
+                else if (leftMeasured && leftOnController.position.magnitude > Tuning.F("hold.free.near", 0.15f)) {
                     leftOnController = Pose.identity;   // shot away since: measure again
+                    leftMeasured = false;
+                }
             }
 
             switch (step) {

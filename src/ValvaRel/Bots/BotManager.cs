@@ -611,9 +611,8 @@ public static class BotManager
                 bot.ClimbFixed(delta);
                 bot.StowFollow();
                 bot.SpeedGuard();
-                // This is cleared before GunFixed, so gun work is not tagged with the bot's name.
-                Lab.Who = null;
                 bot.GunFixed(delta);
+                Lab.Who = null;
             }
             catch (Exception bad) { MelonLogger.Error("Bot Player clone: " + bad.Message); }
         }

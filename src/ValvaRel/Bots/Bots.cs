@@ -265,8 +265,8 @@ public partial class Bot
         // The hands push down 0 to 0.06 m; the sine under the absolute value repeats every π/6,
         // about 0.52 s.
         var push = Mathf.Abs(Mathf.Sin((Time.time - kneelSince) * 6f)) * 0.06f;
-        pose.leftPos  = at + new Vector3(-0.10f, push, 0f);
-        pose.rightPos = at + new Vector3(0.10f, push, 0f);
+        pose.leftPos  = at + new Vector3(-0.10f, -push, 0f);
+        pose.rightPos = at + new Vector3(0.10f, -push, 0f);
         // A pitch of 90° turns both palms towards the ground, onto the chest.
         pose.leftRot  = Quaternion.Euler(90f, 0f, 0f);
         pose.rightRot = Quaternion.Euler(90f, 0f, 0f);

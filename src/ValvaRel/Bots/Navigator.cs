@@ -217,7 +217,7 @@ namespace ValvaRel.Bots
                         firstLeg = fresh;
                         // Index 0 is the start point sampled under the feet, so walking begins at
                         // corner 1.
-                        corners = c; next = 1; OnMesh = true; return;
+                        corners = c; next = 1; OnMesh = true; offMeshFrom = -1f; return;
                     }
                 }
             }

@@ -71,7 +71,7 @@ public static class PlayerWatch
             if (gap > BurstGap || !lastAuto)
             {
                 // the last burst is over: note how long it ran, its rounds and the pause after it
-                if (lastAuto && gap < 3f && burstRounds > 0)
+                if (lastAuto && burstRounds > 0)
                 {
                     // The 0.08 s stands for the last round of the burst, which the gap from first
                     // to last shot leaves out.
@@ -79,7 +79,7 @@ public static class PlayerWatch
                     Knowledge.Style.Add(Knowledge.Style.burstRounds, burstRounds);
                     // Pauses of 3 s or more are not recorded, since they are taken as a break in
                     // fighting rather than a pause between bursts.
-                    Knowledge.Style.Add(Knowledge.Style.pauses, gap);
+                    if (gap < 3f) Knowledge.Style.Add(Knowledge.Style.pauses, gap);
                 }
                 burstStart = now;
                 burstRounds = 0;
