@@ -28,6 +28,10 @@ public sealed class NavigationJobTests
         Assert.True(map.TryMoveDesktop(C, 0, 1));
         Assert.True(new DesktopNavigationMap().TryGetNeighbor(A, DesktopNavigationDirection.Down, out var moved));
         Assert.Equal(C, moved);
+
+        File.WriteAllText(map.ConfigFilePath, "{ \"desktops\": [");
+        new DesktopNavigationMap().SyncWithSystemDesktops([A]);
+        Assert.Equal("{ \"desktops\": [", File.ReadAllText(map.ConfigFilePath + ".bad"));
     }
 
     [Fact]
@@ -56,6 +60,10 @@ public sealed class NavigationJobTests
 
         File.WriteAllText(map.ConfigFilePath, "{}");
         Assert.Empty(new WorkspaceNavigationMap().Workspaces);
+
+        File.WriteAllText(map.ConfigFilePath, "{ \"workspaces\": [");
+        new WorkspaceNavigationMap().SyncWithSystemDesktops([A]);
+        Assert.Equal("{ \"workspaces\": [", File.ReadAllText(map.ConfigFilePath + ".bad"));
     }
 
     [Fact]

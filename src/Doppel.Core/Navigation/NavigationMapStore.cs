@@ -17,8 +17,12 @@ internal sealed class NavigationMapStore
 
     public string FilePath { get; }
 
+    // Set when the file is there but cannot be read or parsed, so the next save keeps it aside.
+    private bool _unreadable;
+
     /// <summary>
-    /// A missing, unreadable or damaged file, or the JSON literal null, reads as an empty map.
+    /// A missing, unreadable or damaged file, or the JSON literal null, reads as an empty map. An
+    /// unreadable or damaged file is kept as navigation-map.json.bad by the next save.
     /// </summary>
     public MapFile LoadOrEmpty()
     {
@@ -32,12 +36,16 @@ internal sealed class NavigationMapStore
         }
         catch
         {
+            _unreadable = true;
             return new MapFile([]);
         }
     }
 
     public void Save(IReadOnlyList<DesktopEntry> desktops)
     {
+        if (_unreadable && File.Exists(FilePath))
+            File.Copy(FilePath, FilePath + ".bad", overwrite: true);
+        _unreadable = false;
         File.WriteAllText(FilePath, JsonSerializer.Serialize(new MapFile([.. desktops]), JsonOptions));
     }
 

@@ -35,6 +35,9 @@ internal sealed class WorkspaceMapStore
 
     public string FilePath { get; }
 
+    // Set when the file is there but cannot be read or parsed, so the next save keeps it aside.
+    private bool _unreadable;
+
     public WorkspaceMapFile LoadOrEmpty()
     {
         if (!File.Exists(FilePath))
@@ -52,7 +55,9 @@ internal sealed class WorkspaceMapStore
         catch
         {
             // Any read or parse failure also yields an empty map, so construction never throws
-            // because of the file's contents.
+            // because of the file's contents. The file is kept as workspaces.json.bad by the
+            // next save, so the saved layout is not written over and lost.
+            _unreadable = true;
             return new WorkspaceMapFile([]);
         }
     }
@@ -60,6 +65,12 @@ internal sealed class WorkspaceMapStore
     public void Save(IReadOnlyList<WorkspaceEntry> workspaces)
     {
         var payload = new WorkspaceMapFile([.. workspaces]);
+        if (_unreadable && File.Exists(FilePath))
+        {
+            File.Copy(FilePath, FilePath + ".bad", overwrite: true);
+        }
+
+        _unreadable = false;
         // Each save rewrites the whole file from the in-memory list.
         File.WriteAllText(FilePath, JsonSerializer.Serialize(payload, JsonOptions));
     }
